@@ -1,0 +1,8 @@
+using System;
+
+namespace Sydenor.Utils
+{
+    public class ObsoleteRunningModeAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace Sydenor.Backend.AR
+{
+    public enum ManipulatorAxis
+    {
+        None,
+        X,
+        Y,
+        Z,
+        All
+    }
+}

@@ -1,0 +1,12 @@
+namespace Sydenor.Backend.AR
+{
+    public enum Tool
+    {
+        Move,
+        Rotate,
+        Scale,
+        Replace,
+        Select,
+        Distance,
+    }
+}

@@ -1,0 +1,13 @@
+namespace Sydenor.Backend.Settings
+{
+    public class AppSettingsChangedMessage
+    {
+        public AppSettingsData Data { get; private set; }
+
+
+        public AppSettingsChangedMessage(AppSettingsData data)
+        {
+            Data = data;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Sydenor.UI.Player
+{
+    public enum VideoQuality
+    {
+        High,
+        Preview,
+    }
+}

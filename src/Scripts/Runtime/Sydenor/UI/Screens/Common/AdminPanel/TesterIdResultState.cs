@@ -1,0 +1,9 @@
+namespace Sydenor.UI.Screens.Common.AdminPanel
+{
+    public enum TesterIdResultState
+    {
+        Success,
+        LoadFromCloudFailed,
+        LoadProjectFailed
+    }
+}

@@ -1,0 +1,18 @@
+namespace Sydenor.UI.Screens.Common
+{
+    public enum ScreenStep
+    {
+        Import,
+        Cutting,
+        Submit,
+        StartFinish,
+        Segments,
+        LaneWidth,
+        Models,
+        Lighting,
+        Visibility,
+        HeightProfile,
+        Summary,
+        ModelEditor,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Sydenor.UI.Screens.Common
+{
+    public enum SelectionMode
+    {
+        Replace,
+        Add,
+        Subtract,
+    }
+}

@@ -1,0 +1,10 @@
+namespace Sydenor.UI.Shortcuts
+{
+    public enum Modifier
+    {
+        None,
+        Control,
+        Shift,
+        Alt
+    }
+}

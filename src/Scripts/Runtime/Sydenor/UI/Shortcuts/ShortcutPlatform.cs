@@ -1,0 +1,9 @@
+namespace Sydenor.UI.Shortcuts
+{
+    public enum Platform
+    {
+        Both,
+        Windows,
+        MacOSX
+    }
+}

@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+namespace Sydenor.UI.Elements.Templates
+{
+    [UxmlElement]
+    public partial class DynamicTemplate : Template
+    {
+        private readonly Dictionary<int, StyleSheet> styles = new();
+
+        public virtual void AddChild(VisualElement item, int index = -1)
+        {
+            AddStyles(item);
+            this.Insert(index < 0 ? childCount : index, item);
+            UpdatePseudoClasses();
+            DistributeStyles();
+        }
+
+        protected override void Init()
+        {
+            base.Init();
+            AddStyles(this);
+            AddStyles(StyleSheetFromAttribute);
+        }
+
+        protected void DistributeStyles(VisualElement element = null)
+        {
+            foreach (var (_, sheet) in styles)
+            {
+                var styleSheet = sheet;
+                if (element != null)
+                {
+                    if (!element.styleSheets.Contains(styleSheet))
+                    {
+                        element.styleSheets.Add(styleSheet);
+                    }
+                    continue;
+                }
+                    
+                if (!styleSheets.Contains(styleSheet))
+                {
+                    styleSheets.Add(styleSheet);
+                }
+
+                foreach (var child in this.Children())
+                {
+                    if (!child.styleSheets.Contains(styleSheet))
+                    {
+                        child.styleSheets.Add(styleSheet);
+                    }
+                }
+                OnDistributeStyle(styleSheet);
+            }
+        }
+        private void AddStyles(StyleSheet sheet)
+        {
+            if (sheet == null)
+            {
+                return;
+            }
+            styles[sheet.contentHash] = sheet;
+        }
+        
+        private void AddStyles(VisualElement element)
+        {
+            if (element.visualTreeAssetSource == null)
+            {
+                return;
+            }
+
+            foreach (var sheet in element.visualTreeAssetSource.stylesheets)
+            {
+                styles[sheet.contentHash] = sheet;
+            }
+        }
+
+        protected virtual void OnDistributeStyle(StyleSheet sheet)
+        {
+        }
+        
+        private void UpdatePseudoClasses()
+        {
+            var childList = this.Children().ToList();
+            childList.ForEach(child => child.RemoveFromClassList("last-child"));
+            childList.Last().AddToClassList("last-child");
+        }
+    }
+}

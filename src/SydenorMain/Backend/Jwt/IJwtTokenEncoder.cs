@@ -1,0 +1,11 @@
+namespace Sydenor.Backend.Jwt
+{
+    public interface IJwtTokenEncoder
+    {
+        string Name { get; }
+        string EncoderAlgorithmId { get; }
+        byte[] Encode(object key, byte[] value);
+        byte[] Encode(object key, string value);
+        bool Verify(object key, byte[] rawData, byte[] signedData);
+    }
+}

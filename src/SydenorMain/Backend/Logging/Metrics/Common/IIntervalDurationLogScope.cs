@@ -1,0 +1,7 @@
+namespace Sydenor.Backend.Logging.Metrics
+{
+    public interface IIntervalDurationLogScope : IDurationLogScope
+    {
+        void AddInterval(string name);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Sydenor.Backend.Logging.Metrics
+{
+    public enum MetricType
+    {
+        Fps
+    }
+}

@@ -1,0 +1,10 @@
+namespace Sydenor.Backend.NetworkChecking.Model
+{
+    public enum CheckAttemptResultType
+    {
+        Unknown, 
+        Success, 
+        Timeout, 
+        Fail = 99
+    }
+}

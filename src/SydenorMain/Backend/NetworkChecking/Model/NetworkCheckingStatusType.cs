@@ -1,0 +1,10 @@
+namespace Sydenor.Backend.NetworkChecking.Model
+{
+    public enum NetworkCheckingStatusType
+    {
+        NotInitialized,
+        NotReachable,
+        ReachableNotConnected,
+        Connected
+    }
+}

@@ -1,0 +1,8 @@
+namespace Sydenor.Backend.Project
+{
+    public enum ARAssetDataValidationState
+    {
+        Ok,
+        Duplicity
+    }
+}

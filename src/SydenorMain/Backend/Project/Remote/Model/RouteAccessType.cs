@@ -1,0 +1,9 @@
+namespace Sydenor.Backend.Project.Remote.Model
+{
+    public enum RouteAccessType
+    {
+        Private,
+        Protected,
+        Public
+    }
+}

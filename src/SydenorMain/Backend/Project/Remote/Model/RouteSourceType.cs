@@ -1,0 +1,8 @@
+namespace Sydenor.Backend.Project.Remote.Model
+{
+    public enum RouteSourceType
+    {
+        Community,
+        Official
+    }
+}

@@ -1,0 +1,10 @@
+namespace Sydenor.Backend.Project
+{
+    public enum VideoFileCheckResult
+    {
+        OK,
+        VideoFileNotExist,
+        VideoFileChanged,
+        GpsFileNotExist
+    }
+}

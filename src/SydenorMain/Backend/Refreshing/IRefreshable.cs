@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Sydenor.Backend.Refreshing
+{
+    public interface IRefreshable
+    {
+        Task RefreshAsync();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Sydenor.Backend.Segments
+{
+    public enum SegmentProperty
+    {
+        AverageGrade,
+        Length
+    }
+}

@@ -1,0 +1,9 @@
+namespace Sydenor.Backend.Segments
+{
+    public enum SegmentType
+    {
+        Climb,
+        Roll,
+        Sprint
+    }
+}

@@ -1,0 +1,8 @@
+namespace Sydenor.Backend.Settings
+{
+    public enum FloatingPanelId
+    {
+        HeightScreenToolSelector,
+        ModelsScreenToolSelector
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Sydenor.Backend.Storage
+{
+    public interface IDataEditable<T>
+    {
+        void Save(Action<T> dataActions);
+
+        void SaveIf(Func<T, bool> dataActionsFunc);
+    }
+}

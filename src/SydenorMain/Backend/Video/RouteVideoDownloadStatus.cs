@@ -1,0 +1,14 @@
+namespace Sydenor.Backend.Video
+{
+    public enum RouteVideoDownloadStatus
+    {
+        None,
+        Running,
+        Pausing,
+        Paused,
+        Cancelling,
+        Cancelled,
+        Failed,
+        Done
+    }
+}

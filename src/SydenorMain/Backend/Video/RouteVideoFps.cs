@@ -1,0 +1,8 @@
+namespace Sydenor.Backend.Video
+{
+    public enum RouteVideoFps
+    {
+        Fps30,
+        Fps60
+    }
+}

@@ -1,0 +1,6 @@
+namespace Sydenor.Backend.FeatureFlags.Messages
+{
+    public class FeatureFlagManagerInitializedMessage
+    {
+    }
+}
