@@ -11,7 +11,6 @@ using Sydenor.Backend.Project.DataImport;
 using Sydenor.Utils;
 using Sydenor.Utils.GpsData;
 using SydenorLib.Logging;
-using SydenorLib.Maths;
 
 namespace Sydenor.Backend.Project.Model;
 

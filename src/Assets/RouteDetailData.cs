@@ -4,7 +4,6 @@ using Sydenor.Backend.Project.Model;
 using Sydenor.Backend.Project.Remote.Model;
 using Sydenor.Backend.Video;
 using Sydenor.Utils.GpsData;
-using SydenorLib.Maths;
 
 namespace Sydenor.Backend.Project.PreviewData;
 

@@ -15,7 +15,6 @@ using Sydenor.UI.Screens.Projects.ListItems;
 using Sydenor.UI.Shortcuts;
 using Sydenor.Utils;
 using SydenorLib.Utils.Clocks;
-using SydenorLib.Utils.Formatters;
 using UnityEngine;
 using UnityEngine.UIElements;
 using static Sydenor.Backend.Project.Remote.Model.RemoteProjectDataExtensions;
@@ -428,7 +427,7 @@ namespace Sydenor.UI.Screens.Projects
             }
 
             var formatter = Units.GetMemoryFormatter(progress.TotalBytes, out var convertedValue);
-            var convertedFinishedValue = SydenorLib.Utils.Units.UnitConverter.ConvertInformationFromBytes(progress.DownloadedBytes, formatter.Unit);
+            var convertedFinishedValue = global::SydenorLib.Utils.Units.UnitConverter.ConvertInformationFromBytes(progress.DownloadedBytes, formatter.Unit);
             var formattedFinishedValue = formatter.FormatParts(convertedFinishedValue);
             var formattedRemainValue = formatter.Format(convertedValue);
             return $"{formattedFinishedValue[0]}/{formattedRemainValue}";

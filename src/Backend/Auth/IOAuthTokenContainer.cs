@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using Sydenor.Backend.Api.Auth;
 
 namespace Sydenor.Backend.Auth
 {

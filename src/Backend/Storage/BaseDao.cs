@@ -1,5 +1,4 @@
 using NLog;
-using Sydenor.Backend.Common.Interfaces;
 using SydenorLib.Logging;
 using Caliburn.Micro;
 

@@ -64,7 +64,7 @@ namespace Sydenor.UI.Elements.CachedImage
 
         public void LoadUrlData(byte[] data)
         {
-            Texture2D texture = SydenorLib.Utils.UIUtils.CreateTexture(data, false);
+            Texture2D texture = global::SydenorLib.Utils.UIUtils.CreateTexture(data, false);
             SetTexture(texture);
         }
 

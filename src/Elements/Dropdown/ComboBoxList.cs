@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Sydenor.UI.Elements.Utils;
-using SydenorLib.Utils;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -4,16 +4,8 @@ using System.Collections.Generic;
 using Unity.VisualScripting;
 using UnityEngine;
 using Sydenor.Backend.AR.Model;
-using Sydenor.Backend.AR.Managers;
-using SydenorLib.AR;
-using SydenorLib.AR.Managers.VideoManager;
 using System.Net.Http;
 using static UnityEngine.UI.GridLayoutGroup;
-using SydenorLib.Media;
-using SydenorLib.AR.Managers;
-using SydenorLib.AR.Managers.Agent;
-using SydenorLib.AR.Managers.Recording.Models;
-using SydenorLib.AR.Managers.VideoManager.Models;
 
 namespace Utils.GpsData
 {

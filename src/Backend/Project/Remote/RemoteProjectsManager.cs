@@ -431,7 +431,7 @@ namespace Sydenor.Backend.Project.Remote
 						.SendAsync(requestManager, QueueId.ServiceRequests)
 						.ConfigureAwait(true);
 					currentRequest = UnityWebRequest.Put(remoteUrl, "");
-					currentRequest.httpForcedVersion = HttpForcedVersion.Http20;
+					currentRequest.httpForcedVersion = HttpForcedVersion.HTTP2;
 					currentRequest.uploadHandler = new UploadHandlerRaw(dataToUpload);
 					oResult = currentRequest.SendWebRequest();
 				}

@@ -1,5 +1,4 @@
 using System.Reflection;
-using SydenorLib.Utils;
 using UnityEngine;
 using UnityEngine.UIElements;
 

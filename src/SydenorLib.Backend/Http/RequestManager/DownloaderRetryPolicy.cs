@@ -7,7 +7,7 @@ namespace Sydenor.Backend.Http.RequestManager
 {
     public class DownloaderRetryPolicy
     {
-        private static readonly NLog.ILogger Log = SydenorLib.Logging.SydenorLogger.GetLogger();
+        private static readonly NLog.ILogger Log = global::SydenorLib.Logging.SydenorLogger.GetLogger();
 
         private int FiredAttempts { get; set; }
 

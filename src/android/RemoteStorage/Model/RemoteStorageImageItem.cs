@@ -1,4 +1,3 @@
-using SydenorLib.UI.Utils;
 using UnityEngine;
 
 namespace Sydenor.Backend.Storage.RemoteStorage.Model

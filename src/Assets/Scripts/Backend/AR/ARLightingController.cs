@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SydenorLib.Analytics;
 using Sydenor.Backend.AR.KeyPoints;
 using Sydenor.Backend.AR.Object;
 using Sydenor.Backend.AR.Controller;

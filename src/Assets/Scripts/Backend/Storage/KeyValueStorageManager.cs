@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Sydenor.Backend.Storage.KeyValueStorage;
-using SydenorLib.Configurations;
 using Caliburn.Micro;
 
 namespace Sydenor.Backend.Storage

@@ -22,6 +22,7 @@ using Sydenor.Backend.Utils.DateTimeHelper;
 using Sydenor.Utils;
 using UnityEngine;
 using Caliburn.Micro;
+using NotNullAttribute = JetBrains.Annotations.NotNullAttribute;
 
 namespace Sydenor.Backend.Updater
 {

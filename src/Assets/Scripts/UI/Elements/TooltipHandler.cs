@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using I18n;
 using Sydenor.UI.Shortcuts;
 using SydenorLib.Utils.Clocks;
 using UnityEngine;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using JetBrains.Annotations;
 using Sydenor.Backend.AR;
 using UnityEngine;
-using SydenorLib.Maths;
 using static Sydenor.Backend.AR.ARModelsController;
 using Object = UnityEngine.Object;
 

@@ -1,8 +1,6 @@
 using System;
 using NLog;
-using SydenorLib.Common;
 using SydenorLib.Logging;
-using SydenorLib.Utils;
 using UnityEngine;
 
 namespace Sydenor.UI.Utils

@@ -1,11 +1,9 @@
 using System;
 using JetBrains.Annotations;
 using Sydenor.Backend.AR;
-using Sydenor.Backend.AR.UndoRedo;
 using Sydenor.Backend.Segments;
 using Sydenor.UI.Screens.Common;
 using Sydenor.Utils;
-using Sydenor.Utils.VideoPlayer;
 
 namespace Sydenor.UI.Screens.Summary {
     public class SegmentsScreenController : EditRouteScreenControllerBase {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Sydenor.Backend.AR.Config;
 using Sydenor.Backend.AR.Object;
 using Sydenor.Backend.AR.Serialization;
 using Sydenor.TransformationTools;

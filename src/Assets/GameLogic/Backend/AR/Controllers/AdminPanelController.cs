@@ -9,7 +9,6 @@ using Sydenor.Backend.AR.Model;
 using Sydenor.Backend.AR.Object;
 using Sydenor.Backend.Project.Remote;
 using Sydenor.Backend.Settings;
-using Sydenor.Util;
 using UnityEngine;
 using Utils;
 using Utils.GpsData;

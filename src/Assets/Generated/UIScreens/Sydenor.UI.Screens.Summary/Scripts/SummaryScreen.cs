@@ -1,6 +1,4 @@
 using System;
-using ArApp.Bff.Model;
-using Sydenor.AR.Ride;
 using Sydenor.Backend;
 using Sydenor.Backend.Project.Remote.Model;
 using Sydenor.UI.Dialogs;
@@ -8,7 +6,6 @@ using Sydenor.UI.Elements.Utils;
 using Sydenor.UI.Screens.Common;
 using Sydenor.UI.Screens.Common.ContentMenu;
 using Sydenor.UI.Screens.Summary.Widgets;
-using SydenorLib.Logging;
 using SydenorLib.Maths;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -65,7 +65,7 @@ namespace Sydenor.Backend.AR.Controller
 		public float GetGpsBearing(float distance) => gpsData.GetBearing(distance);
 		public GpsDataPoint[] GetGpsPoints() => gpsData.DataPoints().ToArray();
 
-		public SydenorLib.AR.ARRoute Route => route;
+		public global::SydenorLib.AR.ARRoute Route => route;
 
 		public List<ClimbDetector.Climb> Climbs
 		{
@@ -152,7 +152,7 @@ namespace Sydenor.Backend.AR.Controller
 			InitVideoSynchronization(gpsData, videoController.FrameRate);
 		}
 
-		public async Task InitSceneAsync(SydenorLib.AR.ARRoute route, List<ARModel> chunks, ARSceneData sceneData, Func<bool> isPlaying, Action<float> progressCallback, CancellationToken ct = default)
+		public async Task InitSceneAsync(global::SydenorLib.AR.ARRoute route, List<ARModel> chunks, ARSceneData sceneData, Func<bool> isPlaying, Action<float> progressCallback, CancellationToken ct = default)
 		{
 			if(videoSync == null)
 				throw new InvalidOperationException("Video is not opened. Call InitVideoAsync first.");

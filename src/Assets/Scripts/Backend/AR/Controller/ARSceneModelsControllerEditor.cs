@@ -38,7 +38,7 @@ namespace Sydenor.Backend.AR.Controller
         private Shader standardShader = Shader.Find("Standard");
 
         private ARRoute route;
-        private SydenorLib.Video.IVideoSync videoSync;
+        private global::SydenorLib.Video.IVideoSync videoSync;
         private Vector3 cameraOffset;
         private bool cameraOffsetChanged;
 
@@ -61,7 +61,7 @@ namespace Sydenor.Backend.AR.Controller
 
         public GameObject GameObject => modelsGameObject;
 
-        public void Init(ARRoute arRoute, SydenorLib.Video.IVideoSync videoSync)
+        public void Init(ARRoute arRoute, global::SydenorLib.Video.IVideoSync videoSync)
         {
             route = arRoute;
             this.videoSync = videoSync;

@@ -6,7 +6,6 @@ using Sydenor.Backend.AR.Controller;
 using Sydenor.Backend.AR.KeyPoints;
 using Sydenor.Backend.AR.Object;
 using Sydenor.TransformationTools;
-using Sydenor.AppTools;
 using Sydenor.UI;
 using Sydenor.UI.Analytics;
 using SydenorLib.Logging;

@@ -8,8 +8,6 @@ using Sydenor.Backend.Project.Model;
 using Sydenor.Backend.Utils.IO;
 using Sydenor.UI.Screens.Cutting;
 using Sydenor.Utils;
-using SydenorLib.Maths;
-using SydenorLib.UI.ScreenManagement;
 using SydenorLib.Utils.Threading;
 using Caliburn.Micro;
 using Sydenor.Backend.Utils;
@@ -18,7 +16,6 @@ using System.Threading.Tasks;
 using Sydenor.Utils.GpsData;
 using UnityEngine;
 using Path = System.IO.Path;
-using I18n = Sydenor.Utils.I18n.I18n;
 
 namespace Sydenor.UI.Screens.Import
 {

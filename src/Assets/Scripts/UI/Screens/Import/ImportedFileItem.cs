@@ -4,7 +4,6 @@ using Sydenor.UI.Elements.Utils;
 using System;
 using System.IO;
 using UnityEngine.UIElements;
-using I18n = Sydenor.Utils.I18n.I18n;
 
 namespace Sydenor.UI.Screens.Import
 {

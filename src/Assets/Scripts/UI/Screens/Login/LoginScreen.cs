@@ -2,7 +2,6 @@ using System;
 using Sydenor.UI.Dialogs;
 using Sydenor.UI.Elements.Utils;
 using Sydenor.Utils;
-using SydenorLib.Utils.Attributes;
 using SydenorLib.Utils.Threading;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -6,8 +6,6 @@ using NLog;
 using Sydenor.Backend.AR;
 using Sydenor.Backend.AR.Model;
 using Sydenor.Backend.AR.Object;
-using Sydenor.Common.Logging;
-using Sydenor.Maths;
 using Sydenor.UI.Elements;
 using Sydenor.UI.Elements.PopUpBox;
 using Sydenor.UI.Elements.Templates;
@@ -22,8 +20,6 @@ using SydenorLib.Utils.Threading;
 using UnityEngine;
 using UnityEngine.Serialization;
 using UnityEngine.UIElements;
-using Logger = Sydenor.Common.Logging.Logger;
-using Screen = Sydenor.UI.Screens.Common.Screen;
 
 #nullable enable
 namespace Sydenor.UI.Screens.Models

@@ -5,17 +5,14 @@ using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using SydenorLib.Utils.Threading;
-using Sydenor.AR.Object.Scene;
 using Sydenor.Backend.AR;
 using Sydenor.Backend.AR.Model;
 using Sydenor.Backend.AR.Object;
 using Sydenor.Backend.Project;
 using Sydenor.Backend.Settings;
-using Sydenor.Common;
 using Sydenor.TransformationTools;
 using Sydenor.UI.Screens.Common;
 using Sydenor.UI.Screens.Models.Widgets;
-using Sydenor.UI.Screens.Video;
 
 namespace Sydenor.UI.Screens.Models
 {

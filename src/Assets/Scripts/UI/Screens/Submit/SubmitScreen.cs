@@ -15,10 +15,7 @@ using UnityEngine.UIElements;
 
 using IO = System.IO;
 
-using SydenorLib.Analytics.Model;
-using SydenorLib.Maths;
 
-using Logger = SydenorLib.Logging.Logger;
 using VTMath = SydenorLib.Maths.VTMath;
 
 namespace Sydenor.UI.Screens.Submit

@@ -22,7 +22,7 @@ using Sydenor.Backend.Video;
 using Sydenor.UI.Dialogs;
 using Sydenor.UI.Screens;
 using Sydenor.UI.Screens.Summary;
-using Sydenor.Utils.ClimbDetector;
+using static Sydenor.Utils.ClimbDetector;
 using SydenorLib.Utils;
 using SydenorLib.Utils.Image;
 using SydenorLib.Utils.Threading;

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using CommandPalette.Runtime.Computations;
-using Sydenor.AR.Session;
 using Sydenor.Backend.AR;
 using Sydenor.Backend.AR.Model;
 using Sydenor.Backend.AR.Object;
@@ -17,11 +15,8 @@ using Sydenor.UI.Screens.Common.AR;
 using Sydenor.UI.Screens.Common.ContentMenu;
 using Sydenor.UI.Screens.Common.Timeline;
 using Sydenor.UI.Shortcuts;
-using Sydenor.UI.Views.Common;
 using Unity.VisualScripting;
 using UnityEngine;
-using SydenorLib.Maths;
-using SydenorLib.UI.Views;
 
 namespace Sydenor.UI.Screens.Visibility
 {

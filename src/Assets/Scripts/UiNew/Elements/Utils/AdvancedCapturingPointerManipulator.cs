@@ -71,7 +71,7 @@ namespace Sydenor.UI.Elements.Utils
         {
             if (IsManipulating && !IsDragging)
             {
-                if ((e.position - startPosition).magnitude > DragThreshold)
+                if (((Vector2)e.position - startPosition).magnitude > DragThreshold)
                 {
                     IsDragging = true;
                 }

@@ -78,7 +78,7 @@ namespace Sydenor.UI.Elements.Utils
         {
             if (isManipulating && !drag)
             {
-                if ((e.position - startPosition).magnitude > DragThreshold)
+                if (((Vector2)e.position - startPosition).magnitude > DragThreshold)
                 {
                     drag = true;
                 }

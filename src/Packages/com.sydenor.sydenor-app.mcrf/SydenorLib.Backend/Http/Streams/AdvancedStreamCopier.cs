@@ -21,7 +21,7 @@ namespace Sydenor.Backend.Http.Streams
 
     public class AdvancedStreamCopier : IStreamCopier
     {
-        private static readonly NLog.ILogger Log = SydenorLib.Logging.SydenorLogger.GetLogger();
+        private static readonly NLog.ILogger Log = global::SydenorLib.Logging.SydenorLogger.GetLogger();
 
         private readonly int minUpdateDelta;
         private readonly int bufferCount;

@@ -5,11 +5,11 @@ namespace Sydenor.Utils
 {
     public static class ApplicationUtils
     {
-        /// <inheritdoc cref="SydenorLib.Utils.ApplicationUtils.Quit"/>
+        /// <inheritdoc cref="global::SydenorLib.Utils.ApplicationUtils.Quit"/>
         public static void Quit(int exitCode = 0)
         {
             IoC.Get<ILoggingManager>()?.SetUserMetadata("quitting", "true");
-            SydenorLib.Utils.ApplicationUtils.Quit(exitCode);
+            global::SydenorLib.Utils.ApplicationUtils.Quit(exitCode);
         }
     }
 }

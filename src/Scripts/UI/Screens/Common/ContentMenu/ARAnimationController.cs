@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Backend.Interface;
 using Sydenor.Backend;
 using Sydenor.Backend.AR;
 using Sydenor.Backend.AR.Controller;
 using Sydenor.Backend.AR.Object;
 using Sydenor.UI.Shortcuts;
-using SydenorLib.Extensions;
-using SydenorLib.Maths.Extension;
 using SydenorLib.Utils;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -1,7 +1,5 @@
 using System;
-using SydenorLib.UI;
 using UnityEngine;
-using Sydenor.Backend.UI.Components.Menus;
 using UnityEngine.UIElements;
 
 namespace Sydenor.Backend.AR

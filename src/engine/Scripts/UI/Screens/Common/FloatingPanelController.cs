@@ -1,7 +1,6 @@
 using Sydenor.Backend.Settings;
 using Sydenor.UI.Elements.Utils;
 using SydenorLib.AR;
-using SydenorLib.Logging;
 using SydenorLib.UI;
 using UnityEngine;
 using UnityEngine.UIElements;

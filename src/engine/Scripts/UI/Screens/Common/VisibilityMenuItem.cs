@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Sydenor.UI.Analytics;
-using SydenorLib.Analytics.Model;
 using SydenorLib.Utils.Threading;
 
 namespace Sydenor.UI.Screens.Common

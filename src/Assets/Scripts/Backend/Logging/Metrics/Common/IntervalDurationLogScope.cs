@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using NLog;
-using SydenorLib.Logging;
 
 namespace Sydenor.Backend.Logging.Metrics.Common
 {

@@ -1,5 +1,4 @@
 using System;
-using SydenorLib.Logging;
 
 namespace Sydenor.Backend.Logging.Metrics.Common
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Sydenor.Backend.AR.Model;
 using Sydenor.Backend.Segments;
-using Sydenor.Common;
 using Sydenor.UI.Elements.Utils;
 using Sydenor.UI.Screens.Common.Timeline;
 using Sydenor.UI.Screens.HeightProfile;

@@ -1,4 +1,3 @@
-using SydenorLib.AR;
 
 namespace Sydenor.UI.Screens.Lighting
 {

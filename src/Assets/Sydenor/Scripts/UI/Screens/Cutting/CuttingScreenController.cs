@@ -17,7 +17,6 @@ using Sydenor.Utils;
 using Sydenor.Utils.GpsData;
 using UnityEngine;
 using UnityEngine.Assertions;
-using Application = Sydenor.UI.Application;
 
 namespace Sydenor.UI.Screens.Cutting
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Assets.Scripts.Elements;
 using Caliburn.Micro;
 using Sydenor.Backend.FeatureFlags;
 using Sydenor.Backend.Project;

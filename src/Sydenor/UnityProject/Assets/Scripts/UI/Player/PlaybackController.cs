@@ -15,12 +15,6 @@ using UnityEngine;
 
 namespace Sydenor.UI.Player
 {
-    public enum VideoQuality
-    {
-        High,
-        Preview
-    }
-    
     public class PlaybackController : MonoBehaviourWithLog
     {
         public event Action<bool> PlayStateChanged;

@@ -9,7 +9,7 @@ using Sydenor.Backend.AR.Object;
 using Sydenor.Backend.AR.Serialization;
 using Sydenor.UI.Analytics;
 using Sydenor.UI.Screens.HeightProfile;
-using Sydenor.Utils.ClimbDetector;
+using static Sydenor.Utils.ClimbDetector;
 using SydenorLib.Logging;
 using SydenorLib.Maths.Spline;
 using UnityEngine;

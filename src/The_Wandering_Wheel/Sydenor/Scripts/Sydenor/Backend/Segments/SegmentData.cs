@@ -1,4 +1,4 @@
-using Sydenor.Utils.ClimbDetector;
+using static Sydenor.Utils.ClimbDetector;
 using System;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using System;
-using I18NTranslation;
 using Sydenor.UI.Dialogs;
 using Sydenor.UI.Elements.Utils;
 using UnityEngine;

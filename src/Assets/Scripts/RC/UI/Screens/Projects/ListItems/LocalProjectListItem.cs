@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using I18NTranslation;
 using Sydenor.Backend.FeatureFlags;
 using Sydenor.Backend.Project;
 using Sydenor.Backend.Project.Model;

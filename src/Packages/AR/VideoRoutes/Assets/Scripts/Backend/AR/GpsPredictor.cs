@@ -8,7 +8,6 @@ using Sydenor.Backend.AR.Model;
 using Unity.VisualScripting;
 using SydenorLib.Logging;
 using NLog;
-using SydenorLib.CommonUtils;
 
 namespace Sydenor.Backend.AR
 {

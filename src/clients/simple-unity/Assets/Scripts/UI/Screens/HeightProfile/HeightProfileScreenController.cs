@@ -6,7 +6,6 @@ using JetBrains.Annotations;
 using Sydenor.Backend.AR;
 using Sydenor.Backend.AR.Model;
 using Sydenor.Backend.Project.Model;
-using Sydenor.Backend.Project.PathProviders;
 using Sydenor.UI.Screens.Common;
 using SydenorLib.Maths;
 using SydenorLib.Utils;
@@ -15,7 +14,6 @@ using UnityEngine;
 using Utils;
 using Utils.GpsData;
 using static Utils.GpsData.GpsSyncUtils;
-using static Sydenor.Backend.AR.Model.AdditionalAltitudeData;
 
 namespace Sydenor.UI.Screens.HeightProfile
 {
