@@ -78,7 +78,7 @@ namespace Sydenor.UI
             catch (Exception e)
             {
                 log.Fatal(e, $"Backend init failed: {e.StrictToString()}");
-                ApplicationUtils.Quit(-1);
+                Sydenor.Utils.ApplicationUtils.Quit(-1);
                 return;
             }
 

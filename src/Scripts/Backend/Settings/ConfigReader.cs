@@ -1,16 +1,20 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
+using System.Linq;
 using System.IO;
 using System.Text;
 using NLog;
 using SydenorLib.Logging;
+using SydenorLib.Utils;
 using SydenorLib.Utils.Security;
 using UnityEngine; 
 using File = System.IO.File;
 
 namespace Sydenor.Backend.Settings
 {
-    public class ConfigReader
+    public class ConfigParser
     {
         private static readonly ILogger Log = SydenorLogger.GetLogger();
         private static bool Debug => Log.IsDebugEnabled;
@@ -138,6 +142,46 @@ namespace Sydenor.Backend.Settings
             return !values.ContainsKey(key)
                 ? defaultValue
                 : values[key];
+        }
+
+        public bool GetBoolValue(string key)
+        {
+            var value = GetValue(key);
+            return value == "1" || bool.TryParse(value, out var result) && result;
+        }
+
+        /// <summary>A trailing comma (<c>DiagnosticsLevel = 0,</c>) is tolerated.</summary>
+        public int GetIntValue(string key, int defaultValue)
+        {
+            var value = GetValue(key)?.TrimEnd(',', ' ');
+            return int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : defaultValue;
+        }
+
+        public double GetDoubleValue(string key, double defaultValue)
+        {
+            return ParserUtils.TryParseDouble(GetValue(key), out var result) ? result : defaultValue;
+        }
+
+        public T? GetEnum<T>(string key, T? defaultValue) where T : struct, Enum
+        {
+            return Enum.TryParse<T>(GetValue(key), true, out var result) ? result : defaultValue;
+        }
+
+        /// <summary>
+        /// A comma-separated list of enum names; names that are not members of <typeparamref name="T"/> become
+        /// <paramref name="unknownValue"/>. Null when the key is not set.
+        /// </summary>
+        public SortedSet<T> GetSortedSet<T>(string key, T unknownValue) where T : struct, Enum
+        {
+            var value = GetValue(key);
+            if (value == null)
+            {
+                return null;
+            }
+
+            return new SortedSet<T>(value
+                .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(name => Enum.TryParse<T>(name.Trim(), true, out var item) ? item : unknownValue));
         }
 
         public void Clear()

@@ -130,7 +130,7 @@ namespace Sydenor.Backend.Updater
             }
 
             System.Diagnostics.Process.Start(installerFileLocalPath);
-            ApplicationUtils.Quit(0);
+            Sydenor.Utils.ApplicationUtils.Quit(0);
         }
 
         public async Task DownloadInstaller()

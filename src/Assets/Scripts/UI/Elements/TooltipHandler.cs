@@ -268,7 +268,7 @@ namespace Sydenor.UI.Elements
 
             // Process text.
             text = null;
-            if (!string.IsNullOrEmpty(textToken) && !Ugc.TryGetString(textToken, out text, true))
+            if (!string.IsNullOrEmpty(textToken) && !I18n.Ugc.TryGetString(textToken, out text, true))
                 text = textToken; // Keep the original string.
 
             return text != null || shortcut != null;

@@ -111,7 +111,7 @@ namespace Sydenor.Backend.AR.Controller
             cameraOffsetChanged = this.cameraOffset != cameraOffset;
             this.cameraOffset = cameraOffset;
 
-            var now = Clocks.Clock.Now;
+            var now = global::SydenorLib.Utils.Clocks.Clock.Now;
             if (updateTimestamp != null)
                 updateDeltaTime = (now - updateTimestamp.Value).TotalSeconds;
             updateTimestamp = now;

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Caliburn.Micro;
-using I18n;
+using static Sydenor.I18n;
 using Sydenor.Backend.AR;
 using Sydenor.Backend.AR.Controller;
 using Sydenor.Backend.AR.Model;

@@ -1,0 +1,10 @@
+namespace SydenorLib.Common
+{
+    public enum PlatformType
+    {
+        Windows,
+        Mac,
+        Android,
+        Ios
+    }
+}

@@ -1,0 +1,9 @@
+namespace SydenorLib.Configurations
+{
+    public interface IBuildConfig
+    {
+        bool IsDebug { get; }
+
+        int BuildNumber { get; }
+    }
+}

@@ -1,0 +1,34 @@
+namespace SydenorLib.Utils.Units
+{
+    public enum Unit
+    {
+        Meter,
+        CentiMeter,
+        Kilometer,
+        Inch,
+        Feets,
+        Mile,
+        Joule,
+        Kilojoule,
+        MeterPerSecond,
+        KilometerPerHour,
+        MilePerHour,
+        Kilogram,
+        Pound,
+        Watt,
+        WattKg,
+        Percent,
+        BeatsPerMinute,
+        RevolutionsPerMinute,
+        StepsPerMinute,
+        MinutePerKilometer,
+        MinutePerMile,
+        Byte,
+        Kilobyte,
+        Megabyte,
+        Gigabyte,
+        Zone,
+        FTP,
+        TSS
+    }
+}

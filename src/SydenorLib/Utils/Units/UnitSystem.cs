@@ -1,0 +1,8 @@
+namespace SydenorLib.Utils.Units
+{
+    public enum UnitSystem
+    {
+        Metric,
+        Imperial
+    }
+}
