@@ -28,7 +28,7 @@ namespace Sydenor.Backend.Auth
         /// <summary>
         /// Login user with email / password
         /// </summary>
-        Task<IUserProfile> LoginByPassword(string email, string password, bool rememberMe);
+        Task<IUserProfile> LoginByPassword(string email, string password, bool rememberMe = true);
 
         /// <summary>
         /// Currently logged out 

@@ -46,7 +46,7 @@ namespace Sydenor.Backend.Project {
         public List<LocalProjectData> LoadAllProjects() {
             string dirKey = GetProjectsDirKey();
             var allProjects = new List<LocalProjectData>();
-            var prjDirs = storage.GetSubKeys(dirKey);
+            var prjDirs = storage.GetSubKeys(dirKey, false);
             foreach (string prjDirName in prjDirs) {
                 if (int.TryParse(prjDirName, out int prjId)) {
                     LocalProjectData data = LoadProject(prjId);
@@ -62,6 +62,10 @@ namespace Sydenor.Backend.Project {
         public void SaveProject(LocalProjectData project) {
             string key = GetProjectFileKey(project.Id);
             storage.SaveJson(key, project);
+        }
+
+        public int FindNewProjectId() {
+            return storage.FindNewKey(GetProjectFileKey);
         }
 
         public void RemoveProject(int id) {

@@ -13,6 +13,7 @@ using NLog;
 using Sydenor.Backend.AR;
 using Sydenor.Backend.AR.Model;
 using Sydenor.Backend.AR.Serialization;
+using Sydenor.Backend.AR.Update;
 using Sydenor.Backend.FeatureFlags;
 using Sydenor.Backend.Http;
 using Sydenor.Backend.Http.RequestManager;
@@ -83,7 +84,7 @@ namespace Sydenor.Backend.Project.Remote
 			featureManager = IoC.Get<IFeatureFlagManager>();
 			remoteProjectDao = new RemoteProjectsDao(userId);
 			remoteProjectsCache = new FileUrlCache(remoteProjectDao.ProjectsDir,
-				expiration: TimeSpan.FromDays(7), autoDelete: TimeSpan.FromDays(180));
+				validTimeSpan: TimeSpan.FromDays(7), cleanDelay: TimeSpan.FromDays(180));
 			remoteProjectsCache.Load();
 
 			var projects = remoteProjectDao.LoadAllProjects();
@@ -427,7 +428,7 @@ namespace Sydenor.Backend.Project.Remote
 			{
 				try
 				{
-					var remoteUrl = await new GetUploadUrlApiGatewayOperation(projectId, fileName, cancellationToken: ct)
+					var remoteUrl = await new GetUploadUrlApiGatewayOperation(projectId, fileName, false, cancellationToken: ct)
 						.SendAsync(requestManager, QueueId.ServiceRequests)
 						.ConfigureAwait(true);
 					currentRequest = UnityWebRequest.Put(remoteUrl, "");

@@ -117,6 +117,7 @@ namespace Sydenor.Backend.Logging
 
             var dataDogTarget = new DataDogTarget
             {
+                Host = AppConfig.DatadogHost,
                 ApiKey = AppConfig.DatadogApiKey,
                 Layout = DataDogTarget.CreateDefaultLayout(),
                 BatchSize = 20,

@@ -15,7 +15,6 @@ using SydenorLib.Utils.Threading;
 using Sydenor.Backend.Http;
 using Sydenor.Backend.Http.RequestManager;
 using Sydenor.Backend.Logging;
-using Sydenor.Backend.Logging.UrlFormatter;
 using Sydenor.Backend.Settings;
 using Sydenor.Backend.Updater.Api;
 using Sydenor.Backend.Utils.DateTimeHelper;

@@ -38,7 +38,7 @@ namespace Sydenor.Backend.Video
 		{
 			var dirKey = GetVideosDirKey();
 			var result = new System.Collections.Generic.List<RouteVideoInfo>();
-			foreach (string sub in storage.GetSubKeys(dirKey))
+			foreach (string sub in storage.GetSubKeys(dirKey, false))
 			{
 				var videoInfo = Load(sub);
 				if (videoInfo != null) result.Add(videoInfo);

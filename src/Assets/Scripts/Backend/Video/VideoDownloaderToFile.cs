@@ -16,7 +16,7 @@ namespace Sydenor.Backend.Video
 		private readonly DownloaderToLargeFile downloader;
 		public VideoDownloaderToFile(RouteVideoInfo info, string filePath, IMetricManager metricManager)
 		{
-			downloader = new DownloaderToLargeFile(info.Url, filePath, metricManager, bufferSize: 150000000); //150mb
+			downloader = new DownloaderToLargeFile(info.Url, filePath, metricManager, partSize: 150000000); //150mb
 		}
 		
 		

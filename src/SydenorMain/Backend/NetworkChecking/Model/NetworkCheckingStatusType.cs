@@ -5,6 +5,7 @@ namespace Sydenor.Backend.NetworkChecking.Model
         NotInitialized,
         NotReachable,
         ReachableNotConnected,
+        Reachable = ReachableNotConnected,
         Connected
     }
 }

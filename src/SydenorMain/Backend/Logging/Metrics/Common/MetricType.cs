@@ -2,6 +2,6 @@ namespace Sydenor.Backend.Logging.Metrics
 {
     public enum MetricType
     {
-        Fps
+        FPS
     }
 }

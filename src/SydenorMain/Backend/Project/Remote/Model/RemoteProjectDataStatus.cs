@@ -2,6 +2,7 @@ namespace Sydenor.Backend.Project.Remote.Model
 {
     public enum RemoteProjectDataStatus
     {
+        Created,
         ReadyForUpload,
         DataUploading,
         ReadyForProcessing,

@@ -40,12 +40,21 @@ namespace Sydenor.Backend.Logging.Datadog.V2
                 throw new ArgumentNullException(nameof(host));
             }
             this.httpClient = httpClient ?? new HttpClient();
-            baseLogUri = new Uri(string.Format(PostLogEndpointTemplate, host));
-            var builder = new UriBuilder(string.Format(BaseUrlTemplate, host))
+            if (host.Contains("://"))
             {
-                Path = SendMetricsPath
-            };
-            sendMetricUri = builder.Uri;
+                // a base URL (a local intake) instead of a Datadog site: both endpoints under it
+                baseLogUri = new Uri(host.TrimEnd('/') + "/api/v2/logs");
+                sendMetricUri = new Uri(host.TrimEnd('/') + "/" + SendMetricsPath);
+            }
+            else
+            {
+                baseLogUri = new Uri(string.Format(PostLogEndpointTemplate, host));
+                var builder = new UriBuilder(string.Format(BaseUrlTemplate, host))
+                {
+                    Path = SendMetricsPath
+                };
+                sendMetricUri = builder.Uri;
+            }
             this.apiKey = apiKey;
             
             jsonSerializerOptions = JsonUtils.MakeCopy(options =>

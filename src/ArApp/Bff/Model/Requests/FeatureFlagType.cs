@@ -1,0 +1,11 @@
+namespace ArApp.Bff.Model.Requests
+{
+    public enum FeatureFlagType
+    {
+        Bool,
+        Int,
+        Float,
+        String,
+        Json
+    }
+}

@@ -1,0 +1,7 @@
+namespace Sydenor.Backend.Common.Interfaces
+{
+    public interface IWithId
+    {
+        int Id { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace SydenorLib.Analytics
+{
+    public interface IEventDataCollector
+    {
+        IEventDataCollector WithParameterValue(string name, object value);
+
+        Task SendAsync();
+    }
+}

@@ -1,0 +1,8 @@
+namespace SydenorLib.Analytics.Model
+{
+    public enum AnalyticsComponentType
+    {
+        Main,
+        Screen
+    }
+}

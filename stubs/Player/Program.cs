@@ -1,0 +1,507 @@
+// Stands in for the Unity host (the player), because Unity cannot run here: it loads the scene (builds the
+// GameObjects and serialized fields the scene and the screen prefabs hold, by type name through reflection, as
+// Unity's loader does), runs the frame loop at about 60 frames a second, and is the keyboard, mouse and screen
+// through typed commands, one a line from stdin or --script FILE (see README / DESIGN.md "The Player's commands").
+// Usage: Player [--data DIR] [--resources DIR] [--script FILE]
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.UIElements;
+using TMPro;
+using Image = UnityEngine.UI.Image;
+using Object = UnityEngine.Object;
+
+namespace Sydenor.Player
+{
+    public static class Program
+    {
+        private const double FrameSeconds = 1.0 / 60.0;
+        private const BindingFlags AllInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        private static readonly Stopwatch Clock = Stopwatch.StartNew();
+        private static double nextFrame;
+        private static Assembly program;
+        private static bool failed;
+
+        public static int Main(string[] args)
+        {
+            string data = null, resources = null, script = null;
+            for (int i = 0; i < args.Length; i++)
+            {
+                string value = i + 1 < args.Length ? args[i + 1] : null;
+                switch (args[i])
+                {
+                    case "--data": data = value; i++; break;
+                    case "--resources": resources = value; i++; break;
+                    case "--script": script = value; i++; break;
+                    default:
+                        Console.Error.WriteLine("usage: Player [--data DIR] [--resources DIR] [--script FILE]");
+                        return 2;
+                }
+            }
+
+            if (data != null)
+            {
+                // BuildConfig.ApplicationDataPath (sydenor.ini, projects, PlayerPrefs) is persistentDataPath.
+                Application.persistentDataPath = Path.GetFullPath(data);
+                Directory.CreateDirectory(Application.persistentDataPath);
+            }
+            Resources.RootPath = Path.GetFullPath(resources ?? FindResources());
+            UIElementsHost.Init();
+            program = Assembly.Load("Sydenor");
+
+            EngineHost.Init();
+            LoadScene();
+
+            var commands = new BlockingCollection<string>();
+            var reader = new Thread(() =>
+            {
+                using (var input = script != null ? new StreamReader(script) : Console.In)
+                {
+                    string line;
+                    while ((line = input.ReadLine()) != null)
+                    {
+                        commands.Add(line);
+                    }
+                }
+                commands.CompleteAdding();
+            }) { IsBackground = true };
+            reader.Start();
+
+            while (!EngineHost.QuitRequested)
+            {
+                Frame();
+                if (commands.TryTake(out var line))
+                {
+                    if (!Run(line.Trim()))
+                    {
+                        break;
+                    }
+                }
+                else if (commands.IsCompleted)
+                {
+                    break;
+                }
+            }
+
+            NLog.LogManager.Shutdown();
+            return failed ? 1 : Application.ExitCode;
+        }
+
+        // src/Resources beside the solution file, found by walking up from the binary, then from the working folder.
+        private static string FindResources()
+        {
+            foreach (var start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
+            {
+                for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+                {
+                    if (File.Exists(Path.Combine(dir.FullName, "Sydenor.sln")))
+                    {
+                        return Path.Combine(dir.FullName, "src", "Resources");
+                    }
+                }
+            }
+            return Resources.RootPath;
+        }
+
+        // ---- the scene (ui-map.md §1.1) ----
+
+        private static void Warn(string text)
+        {
+            Console.Error.WriteLine("player: " + text);
+        }
+
+        private static Type ProgramType(string fullName)
+        {
+            var type = program.GetType(fullName);
+            if (type == null)
+            {
+                Warn(fullName + " is not in the build yet: skipped");
+            }
+            return type;
+        }
+
+        private static void SetField(object target, string name, object value)
+        {
+            for (var t = target.GetType(); t != null; t = t.BaseType)
+            {
+                var field = t.GetField(name, AllInstance);
+                if (field != null)
+                {
+                    field.SetValue(target, value);
+                    return;
+                }
+            }
+            Warn(target.GetType().Name + "." + name + ": no such field");
+        }
+
+        private static VisualTreeAsset View(string name)
+        {
+            return Resources.Load<VisualTreeAsset>("Views/" + name);
+        }
+
+        // A scene object: created inactive so that Awake runs only after its serialized fields are set.
+        private static GameObject SceneObject(string name, List<GameObject> scene, string typeName = null, Action<Component> setFields = null)
+        {
+            var type = typeName != null ? ProgramType(typeName) : null;
+            if (typeName != null && type == null)
+            {
+                return null;
+            }
+            var go = new GameObject(name);
+            go.SetActive(false);
+            if (type != null)
+            {
+                var component = go.AddComponent(type);
+                setFields?.Invoke(component);
+            }
+            scene.Add(go);
+            return go;
+        }
+
+        private static void LoadScene()
+        {
+            var scene = new List<GameObject>();
+
+            SceneObject("UIManager", scene, "Sydenor.UI.UIManager", c =>
+            {
+                SetField(c, "panelSettings", ScriptableObject.CreateInstance<PanelSettings>());
+                SetField(c, "winStyles", ScriptableObject.CreateInstance<ThemeStyleSheet>());
+                SetField(c, "macStyles", ScriptableObject.CreateInstance<ThemeStyleSheet>());
+            });
+
+            var prefabs = ScreenPrefabs();
+            SceneObject("ScreensManager", scene, "Sydenor.UI.Screens.ScreensManager", c =>
+            {
+                if (prefabs != null)
+                {
+                    SetField(c, "screenPrefabs", prefabs);
+                }
+                SetField(c, "modalBackgroundAsset", View("ModalBackground"));
+                SetField(c, "fullScreenLoadingAsset", View("FullScreenLoading"));
+                SetField(c, "basicDialogAsset", View("BasicDialog"));
+                SetField(c, "adminPanelAsset", View("AdminPanel"));
+                SetField(c, "inRideMessageAsset", View("InRideMessage"));
+                SetField(c, "segmentTimelineAsset", View("SegmentTimeline"));
+            });
+
+            SceneObject("ShortcutController", scene, "Sydenor.UI.Shortcuts.ShortcutController", c =>
+            {
+                var listType = program.GetType("Sydenor.UI.Shortcuts.ShortcutList");
+                var list = listType != null ? Resources.Load("ShortcutList", listType) : null;
+                if (list != null)
+                {
+                    SetField(c, "shortcuts", list);
+                }
+            });
+
+            SceneObject("AR", scene);
+            var uiControllerHost = SceneObject("UIController", scene);
+
+            var preloader = SceneObject("UIControllerPreloader", scene, "Sydenor.UI.UIControllerPreloader", c =>
+            {
+                SetField(c, "gameObjectToPlaceUIController", uiControllerHost);
+                SetField(c, "skipInEditor", false);
+                SetField(c, "background", Child(c.gameObject, "Background").AddComponent<Image>());
+                SetField(c, "logo", Child(c.gameObject, "Logo").AddComponent<Image>());
+                SetField(c, "text", Child(c.gameObject, "Text").AddComponent<TextMeshProUGUI>());
+                SetField(c, "fadeDuration", 0.2f);
+                SetField(c, "delay", 0.2f);
+                SetField(c, "minimumLogoDelay", 0.2f);
+            });
+
+            foreach (var go in scene)
+            {
+                go.SetActive(true);
+            }
+        }
+
+        private static GameObject Child(GameObject parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform);
+            return go;
+        }
+
+        // One prefab per non-abstract UIScreen subclass: screenAsset = Views/<Class>.uxml, every other serialized
+        // VisualTreeAsset field fooAsset = Views/Foo.uxml where that file exists.
+        private static Array ScreenPrefabs()
+        {
+            var baseType = ProgramType("Sydenor.UI.Screens.UIScreen");
+            if (baseType == null)
+            {
+                return null;
+            }
+            Type[] types;
+            try
+            {
+                types = program.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                types = e.Types.Where(t => t != null).ToArray();
+            }
+
+            var screens = types.Where(t => t != baseType && baseType.IsAssignableFrom(t) && !t.IsAbstract && !t.IsGenericTypeDefinition)
+                .OrderBy(t => t.Name).ToList();
+            var prefabs = Array.CreateInstance(baseType, screens.Count);
+            for (int i = 0; i < screens.Count; i++)
+            {
+                var type = screens[i];
+                var component = Resources.CreatePrefab("Screens/" + type.Name).AddComponent(type);
+                prefabs.SetValue(component, i);
+                for (var t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                {
+                    foreach (var field in t.GetFields(AllInstance).Where(f => f.FieldType == typeof(VisualTreeAsset)))
+                    {
+                        bool serialized = field.IsPublic || field.IsDefined(typeof(SerializeField));
+                        if (!serialized || !field.Name.EndsWith("Asset", StringComparison.Ordinal))
+                        {
+                            continue;
+                        }
+                        string view = field.Name == "screenAsset"
+                            ? type.Name
+                            : char.ToUpperInvariant(field.Name[0]) + field.Name.Substring(1, field.Name.Length - 6);
+                        var asset = View(view);
+                        if (asset == null)
+                        {
+                            Warn("Views/" + view + ".uxml missing: " + type.Name + "." + field.Name + " stays null");
+                        }
+                        field.SetValue(component, asset);
+                    }
+                }
+            }
+            return prefabs;
+        }
+
+        // ---- frames ----
+
+        private static void Frame()
+        {
+            EngineHost.Frame();
+            nextFrame = Math.Max(nextFrame + FrameSeconds, Clock.Elapsed.TotalSeconds - FrameSeconds);
+            double wait = nextFrame - Clock.Elapsed.TotalSeconds;
+            if (wait > 0)
+            {
+                Thread.Sleep(TimeSpan.FromSeconds(wait));
+            }
+        }
+
+        // Runs frames until the condition holds or the time is up; true if it held.
+        private static bool RunFrames(double seconds, Func<bool> until = null)
+        {
+            double end = Clock.Elapsed.TotalSeconds + seconds;
+            while (!EngineHost.QuitRequested)
+            {
+                if (until != null && until())
+                {
+                    return true;
+                }
+                if (Clock.Elapsed.TotalSeconds >= end)
+                {
+                    return until == null;
+                }
+                Frame();
+            }
+            return until == null;
+        }
+
+        // ---- the screen ----
+
+        // The panels of the active documents: the top screen, with its dialogs inside it.
+        private static IEnumerable<VisualElement> Roots()
+        {
+            return UIDocument.Active.ToList().Select(d => d.panel?.visualTree).Where(v => v != null).Distinct();
+        }
+
+        private static IEnumerable<VisualElement> Visible()
+        {
+            return Roots().SelectMany(r => r.Query<VisualElement>().Where(e => e != r && UIElementsHost.IsShown(e)).ToList());
+        }
+
+        private static string Shown(VisualElement e)
+        {
+            if (e is TextElement text)
+            {
+                return text.text;
+            }
+            var notify = e.GetType().GetInterfaces()
+                .FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(INotifyValueChanged<>));
+            object value = notify?.GetProperty("value")?.GetValue(e);
+            switch (value)
+            {
+                case null:
+                    return null;
+                case bool b:
+                    return b ? "true" : "false";
+                case IFormattable f:
+                    return f.ToString(null, CultureInfo.InvariantCulture);
+                default:
+                    return value.ToString();
+            }
+        }
+
+        private static void Print(VisualElement e, int depth)
+        {
+            if (!UIElementsHost.IsShown(e))
+            {
+                return;
+            }
+            string line = new string(' ', depth * 2) + e.GetType().Name;
+            if (!string.IsNullOrEmpty(e.name))
+            {
+                line += " #" + e.name;
+            }
+            // The engine's own unity-* classes only repeat the type, except the disabled state.
+            foreach (var cls in e.GetClasses().Where(c => !c.StartsWith("unity-", StringComparison.Ordinal) || c == VisualElement.disabledUssClassName))
+            {
+                line += " ." + cls;
+            }
+            string shown = Shown(e);
+            if (shown != null)
+            {
+                line += " \"" + shown.Replace("\n", "\\n") + "\"";
+            }
+            Console.WriteLine(line);
+            if (e.GetType().GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(INotifyValueChanged<>)) && !(e is TemplateContainer))
+            {
+                return; // a field's inner parts add nothing to its value
+            }
+            foreach (var child in e.Children())
+            {
+                Print(child, depth + 1);
+            }
+        }
+
+        private static VisualElement Find(string name, string text = null)
+        {
+            return Visible().FirstOrDefault(e => e.name == name && (text == null || (Shown(e) ?? "").Contains(text)));
+        }
+
+        // ---- commands ----
+
+        // Runs one command; false to stop (quit).
+        private static bool Run(string line)
+        {
+            if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal))
+            {
+                return true;
+            }
+            Console.WriteLine("> " + line);
+            var parts = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+            string arg = parts.Length > 1 ? parts[1] : null;
+            string rest = parts.Length > 2 ? parts[2] : null;
+            try
+            {
+                switch (parts[0])
+                {
+                    case "show":
+                        foreach (var root in Roots())
+                        {
+                            foreach (var child in root.Children())
+                            {
+                                Print(child, 0);
+                            }
+                        }
+                        break;
+                    case "click":
+                        Click(Need(arg), rest);
+                        break;
+                    case "type":
+                        if (!UIElementsHost.Type(Need(arg), rest ?? ""))
+                        {
+                            throw new InvalidOperationException(arg + " has no enabled field to type into");
+                        }
+                        break;
+                    case "key":
+                        Key(arg);
+                        break;
+                    case "wait":
+                        RunFrames(double.Parse(arg, CultureInfo.InvariantCulture));
+                        break;
+                    case "waitfor":
+                        string text = rest;
+                        if (!RunFrames(30, () => Find(arg, text) != null))
+                        {
+                            throw new TimeoutException(arg + (text != null ? " showing \"" + text + "\"" : "") + " not visible after 30 s");
+                        }
+                        break;
+                    case "quit":
+                        return false;
+                    default:
+                        throw new ArgumentException("unknown command " + parts[0]);
+                }
+            }
+            catch (Exception e)
+            {
+                failed = true;
+                Console.WriteLine("error: " + e.Message);
+            }
+            Console.Out.Flush();
+            return true;
+        }
+
+        private static VisualElement Need(string name)
+        {
+            if (name == null)
+            {
+                throw new ArgumentException("an element name is needed");
+            }
+            return Find(name) ?? throw new InvalidOperationException("no visible element " + name);
+        }
+
+        private static void Click(VisualElement element, string point)
+        {
+            Vector2? local = null;
+            if (point != null)
+            {
+                var xy = point.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                    .Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+                local = new Vector2(xy[0], xy[1]);
+            }
+            var wb = element.worldBound;
+            var at = local.HasValue ? new Vector2(wb.x + local.Value.x, wb.y + local.Value.y) : wb.center;
+            // Legacy Input has its origin bottom-left.
+            EngineHost.SetMouse(new Vector3(at.x, UIElementsHost.PanelSize.y - at.y, 0f), -1, false);
+            if (!UIElementsHost.Click(element, local))
+            {
+                throw new InvalidOperationException(element.name + " is disabled");
+            }
+        }
+
+        // Presses the key for one frame: Input (EngineHost.SetKey) and a UI key event to the focused element.
+        private static void Key(string spec)
+        {
+            var tokens = (spec ?? "").Split('+');
+            var held = new List<KeyCode>();
+            var modifiers = EventModifiers.None;
+            foreach (var mod in tokens.Take(tokens.Length - 1).Select(t => t.ToLowerInvariant()))
+            {
+                switch (mod)
+                {
+                    case "ctrl": modifiers |= EventModifiers.Control; held.Add(KeyCode.LeftControl); break;
+                    case "shift": modifiers |= EventModifiers.Shift; held.Add(KeyCode.LeftShift); break;
+                    case "alt": modifiers |= EventModifiers.Alt; held.Add(KeyCode.LeftAlt); break;
+                    default: throw new ArgumentException("unknown modifier " + mod);
+                }
+            }
+            string name = tokens[tokens.Length - 1];
+            if (!Enum.TryParse(name, true, out KeyCode key) || !Enum.IsDefined(typeof(KeyCode), key) || char.IsDigit(name[0]))
+            {
+                throw new ArgumentException("unknown key code " + name);
+            }
+            held.Add(key);
+            held.ForEach(k => EngineHost.SetKey(k, true));
+            UIElementsHost.Key(key, modifiers);
+            Frame();
+            held.ForEach(k => EngineHost.SetKey(k, false));
+            Frame();
+        }
+    }
+}
