@@ -53,6 +53,8 @@ namespace Sydenor.Player
                 Directory.CreateDirectory(Application.persistentDataPath);
             }
             Resources.RootPath = Path.GetFullPath(resources ?? FindResources());
+            // The shipped settings (sydenor.ini) sit beside Resources, as Unity's StreamingAssets.
+            Application.streamingAssetsPath = Path.Combine(Path.GetDirectoryName(Resources.RootPath), "StreamingAssets");
             UIElementsHost.Init();
             program = Assembly.Load("Sydenor");
 

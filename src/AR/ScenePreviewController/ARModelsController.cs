@@ -3,17 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using Caliburn.Micro;
 using NLog;
-using Sydenor.Backend.AR.Config;
 using Sydenor.Backend.AR.Controller;
 using Sydenor.Backend.AR.Model;
-using Sydenor.Backend.AR.Model.Application;
 using Sydenor.Backend.AR.Object;
-using Sydenor.ModelData;
-using Sydenor.ModelData.Models;
 using Sydenor.TransformationTools;
 using Sydenor.UI;
 using Sydenor.UI.Analytics;
-using Sydenor.UI.Scenes;
 using SydenorLib.AR;
 using SydenorLib.Logging;
 using SydenorLib.Maths;
@@ -966,7 +961,7 @@ namespace Sydenor.Backend.AR
             var basePoint = SceneController.GetWorldPosition(model.Frame, model.PositionOffset.x);
             var point = basePoint + Vector3.up * 10;
 
-            var results = Utils.PhysicsUtils.RaycastAllHitsWithinCollider(new Ray(point, Vector3.down), 100,
+            var results = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(new Ray(point, Vector3.down), 100,
                 RaycastEnvironmentMask, QueryTriggerInteraction.Collide);
             if (results.Length == 0)
             {
@@ -1000,13 +995,13 @@ namespace Sydenor.Backend.AR
             var l = new Ray(point - selectPointRight, Vector3.down);
 
 
-            var fresults = Utils.PhysicsUtils.RaycastAllHitsWithinCollider(f, 100, RaycastEnvironmentMask,
+            var fresults = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(f, 100, RaycastEnvironmentMask,
                 QueryTriggerInteraction.Collide);
-            var bresults = Utils.PhysicsUtils.RaycastAllHitsWithinCollider(b, 100, RaycastEnvironmentMask,
+            var bresults = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(b, 100, RaycastEnvironmentMask,
                 QueryTriggerInteraction.Collide);            
-            var rresults = Utils.PhysicsUtils.RaycastAllHitsWithinCollider(r, 100, RaycastEnvironmentMask,
+            var rresults = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(r, 100, RaycastEnvironmentMask,
                 QueryTriggerInteraction.Collide);            
-            var lresults = Utils.PhysicsUtils.RaycastAllHitsWithinCollider(l, 100, RaycastEnvironmentMask,
+            var lresults = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(l, 100, RaycastEnvironmentMask,
                 QueryTriggerInteraction.Collide);
             
             if (fresults.Length == 0 || bresults.Length == 0 || rresults.Length == 0 || lresults.Length == 0)

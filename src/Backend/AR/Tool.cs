@@ -8,5 +8,6 @@ namespace Sydenor.Backend.AR
         Replace,
         Select,
         Distance,
+        None,
     }
 }

@@ -7,7 +7,6 @@ using SydenorLib.AR;
 using SydenorLib.Common;
 using SydenorLib.Logging;
 using SydenorLib.Maths.Spline;
-using SydenorLib.Patterns;
 using SydenorLib.Utils;
 using SydenorLib.Video;
 using UnityEngine;

@@ -12,7 +12,7 @@ namespace Sydenor.Utils
             throw new ArgumentException(hexString + " is an invalid hexadecimal string", "hexString");
         }
 
-        public static string ToHexRGB(Color color) {
+        public static string ToHexRGB(this Color color) {
             return ColorUtility.ToHtmlStringRGB(color);
         }
 

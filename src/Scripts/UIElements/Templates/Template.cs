@@ -1,3 +1,4 @@
+using SydenorLib.Utils;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.UIElements;

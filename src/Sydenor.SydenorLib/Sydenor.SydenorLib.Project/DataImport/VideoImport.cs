@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Sydenor.Utils;
 using Sydenor.Utils.GpsData;
 using UnityEngine;
 

@@ -11,7 +11,7 @@ namespace Sydenor.UI.Shortcuts {
         private List<ShortcutEntry> shortcuts;
 
         public List<ShortcutEntry> GetShortcuts() {
-            return shortcuts.Where(s => s.Action.Platform == Platform.None || (s.Action.Platform == Platform.MacOSX))
+            return shortcuts.Where(s => s.Action.Platform == Platform.Both || (s.Action.Platform == Platform.MacOSX))
                 .ToList();
         }
     }

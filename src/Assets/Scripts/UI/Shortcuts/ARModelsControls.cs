@@ -214,7 +214,7 @@ namespace Sydenor.UI.Shortcuts
 
             if (steps.Count > 0)
             {
-                ModelsController.History.Record(new HistoryCompositeStep(steps));
+                ModelsController.History.Record(new ARModelsController.HistoryCompositeStep(steps));
                 switch (tool)
                 {
                     case Tool.Move:

@@ -72,7 +72,7 @@ namespace Sydenor.UI.Screens.Summary {
             SceneController.SetEditDistanceHelperActive(false);
             SceneController.SetWidthHelpersActive(false);
             SceneController.SetTrajectoryVisualizationActive(
-                isActive: false, splits: false, limits: true, roadWidth: true, roadAlpha: 0.1f
+                false, false, true, true, 0.1f
             );
             SceneController.SetSoundsActive(false);
         }

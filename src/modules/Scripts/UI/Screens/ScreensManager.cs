@@ -156,7 +156,7 @@ namespace Sydenor.UI.Screens
                 screens[i].gameObject.SetActive(i == screens.Count - 1);
             }
 
-            Analytics.SendScreenViewEventAsync(TopScreen.GetType().Name, AnalyticsComponentType.Screen).AsyncCall();
+            if (TopScreen != null) Analytics.SendScreenViewEventAsync(TopScreen.GetType().Name, AnalyticsComponentType.Screen).AsyncCall();
         }
     }
 }

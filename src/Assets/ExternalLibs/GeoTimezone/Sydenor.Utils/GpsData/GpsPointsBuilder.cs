@@ -4,7 +4,7 @@ using System.Linq;
 using NLog;
 using SydenorLib.Logging;
 using Sydenor.Backend.Project.DataImport;
-using FourCC;
+using Sydenor.Utils.GpsData.FourCC;
 using Sydenor.Utils.GpsData;
 using SydenorLib.Utils.Parsers;
 using UnityEngine;

@@ -84,6 +84,7 @@ namespace Sydenor.UI.Screens.Summary
             {
                 AdminView.ClearThumbnail -= ClearThumbnails;  
             }
+            base.OnDisable();
         }
 
         public void LoadProject(string projectId, bool forceReload)

@@ -176,7 +176,7 @@ namespace Sydenor.Backend.AR.Controller
 
 			chunks?.ForEach(AddChunk);
 			await LoadSceneAsync(sceneData, ct);
-			SetTargetDistance(GetDistance(StartFrame) - CursorOffset, instantly: true); // Set distance so its at the current frame at start
+			SetTargetDistance(GetDistance(StartFrame) - CursorOffset, jump: true); // Set distance so its at the current frame at start
 			SetRiderHelperActive(helpersController.GetHelperVisibility(ARSceneHelpersControllerEditor.HelperType.Rider));
 			SetSplitHelpersActive(splitsController.HelpersActive);
 			SetTrajectoryVisualizationActive(trajectoryLines: false, spotHeightLabels: false, fixedColor: true, outline: true, width: 0.1f);
@@ -572,7 +572,7 @@ namespace Sydenor.Backend.AR.Controller
 
 		public ARLightingData GetLightData(float frame) => lightingController.GetLightData(frame);
 
-		public ARShadingData GetShadeData(float frame) => lightingController.GetShadeData(frame).data;
+		public ARShadingData GetShadeData(float frame) => lightingController.GetShadeData(frame).Item1;
 
 		public (float height, float azimuth) GetCurrentLightDirection() => lightingController.CurrentDirection;
 
@@ -1336,10 +1336,10 @@ namespace Sydenor.Backend.AR.Controller
 			if(dataPoints == null || dataPoints.Length == 0)
 				return;
 			
-			var distances = dataPoints.Select(p => p.RelativeDistance).ToList();
-			var altitudes = dataPoints.Select(p => p.Altitude).ToList();
+			var distances = dataPoints.Select(p => (double)p.RelativeDistance).ToList();
+			var altitudes = dataPoints.Select(p => (double)p.Altitude).ToList();
 			
-			climbs = ClimbDetector.DetectClimbs(distances, altitudes, startDistance: StartDistance, finishDistance: FinishDistance);
+			climbs = ClimbDetector.DetectClimbs(distances, altitudes, startDistance: StartDistance, endDistance: FinishDistance);
 		}
 	}
 }

@@ -10,7 +10,6 @@ using SydenorLib.Utils.Threading;
 using SydenorLib.Video.SXPlayer;
 using Sydenor.Backend.Settings;
 using Sydenor.Backend.Video;
-using SydenorLib.Video.FFmpeg;
 using Sydenor.UI.Analytics;
 using Debug = UnityEngine.Debug;
 

@@ -110,7 +110,7 @@ namespace Sydenor.UI.Screens.Submit
                 case ProjectsManager.SubmitResult.TooManyProjects:
                 {
                     var dialog = SimpleDialog.Create(
-                        I18n.Ugc.Get("submitScreenOnlyOneProjectAllowed"),
+                        I18n.Ugc.Get("submitScreenOnlyOneProjectAllowed"), null,
                         buttons: new SimpleDialog.ButtonDefinition(SimpleDialog.ButtonStyle.Neutral, "OK",
                             screen.HideDialog)
                     );

@@ -101,7 +101,7 @@ namespace Sydenor.Backend.AR.Controller
 
         public GameObject GetModel(ARModelType type, Transform parent)
         {
-            return Object.Instantiate(GetPrefab(type), parent);
+            return UnityEngine.Object.Instantiate(GetPrefab(type), parent);
         }
     }
 }

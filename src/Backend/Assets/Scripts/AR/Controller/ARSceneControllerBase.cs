@@ -143,7 +143,7 @@ namespace Sydenor.Backend.AR.Controller
             return (frame, xOffset, yOffset);
         }
 
-        public Vector3 GetWorldPosition(float frame, float xOffset, float yOffset)
+        public Vector3 GetWorldPosition(float frame, float xOffset = 0, float yOffset = 0)
         {
             var rotation = route.GetTrajectoryOrientation(frame);
             var trajectoryPosition = route.GetCameraPosition(frame);

@@ -385,22 +385,22 @@ namespace Sydenor.UI.Screens.LaneWidth
 			base.GlobalKeyHandling();
 			var shortcutController = ShortcutController.Instance;
 
-			shortcutController.CheckInput(ShortcutActionType.VideoPlayToggle, () => controller.ScenePositionController.TogglePlay(), checkPrecise: false);
+			shortcutController.CheckInput(ShortcutActionType.VideoPlayToggle, () => controller.ScenePositionController.TogglePlay(), burst: false);
 
-			shortcutController.CheckInput(ShortcutActionType.VideoForward, precise => controller.ScenePositionController.JumpDistance(precise ? 1 : 10), checkPrecise: false);
-			shortcutController.CheckInput(ShortcutActionType.VideoBackward, precise => controller.ScenePositionController.JumpDistance(precise ? -1 : -10), checkPrecise: false);
+			shortcutController.CheckInput(ShortcutActionType.VideoForward, precise => controller.ScenePositionController.JumpDistance(precise ? 1 : 10), burst: false);
+			shortcutController.CheckInput(ShortcutActionType.VideoBackward, precise => controller.ScenePositionController.JumpDistance(precise ? -1 : -10), burst: false);
 
-			shortcutController.CheckInput(ShortcutActionType.HistoryUndo, controller.Undo, checkPrecise: false);
-			shortcutController.CheckInput(ShortcutActionType.HistoryRedo, controller.Redo, checkPrecise: false);
+			shortcutController.CheckInput(ShortcutActionType.HistoryUndo, controller.Undo, burst: false);
+			shortcutController.CheckInput(ShortcutActionType.HistoryRedo, controller.Redo, burst: false);
 
-			shortcutController.CheckInput(ShortcutActionType.LanePreviousKey, () => controller.LaneWidthController.AllPoints.JumpToPoint(controller.LaneWidthController.WidthPoints.GetPreviousPoint()), checkPrecise: false);
-			shortcutController.CheckInput(ShortcutActionType.LaneNextKey, () => controller.LaneWidthController.AllPoints.JumpToPoint(controller.LaneWidthController.WidthPoints.GetNextPoint()), checkPrecise: false);
+			shortcutController.CheckInput(ShortcutActionType.LanePreviousKey, () => controller.LaneWidthController.AllPoints.JumpToPoint(controller.LaneWidthController.WidthPoints.GetPreviousPoint()), burst: false);
+			shortcutController.CheckInput(ShortcutActionType.LaneNextKey, () => controller.LaneWidthController.AllPoints.JumpToPoint(controller.LaneWidthController.WidthPoints.GetNextPoint()), burst: false);
 
 			shortcutController.CheckInput(ShortcutActionType.LaneKeyMoveLeft, () => MoveWidthRelative(0.1f, -0.1f));
 			shortcutController.CheckInput(ShortcutActionType.LaneKeyMoveRight, () => MoveWidthRelative(-0.1f, 0.1f));
 			shortcutController.CheckInput(ShortcutActionType.LaneKeyScale, () => MoveWidthRelative(0.1f, 0.1f));
 			shortcutController.CheckInput(ShortcutActionType.LaneKeyDescale, () => MoveWidthRelative(-0.1f, -0.1f));
-			shortcutController.CheckInput(ShortcutActionType.LaneKeyCreate, () => ToggleWidthKeyFrame(controller.TimelineCursorDistance), checkPrecise: false);
+			shortcutController.CheckInput(ShortcutActionType.LaneKeyCreate, () => ToggleWidthKeyFrame(controller.TimelineCursorDistance), burst: false);
 
 
 			if (ScreenInput.GetKeyDown(KeyCode.Delete) || ScreenInput.GetKeyDown(KeyCode.Backspace))

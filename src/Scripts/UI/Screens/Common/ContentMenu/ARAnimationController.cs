@@ -85,7 +85,7 @@ namespace Sydenor.UI.Screens.Common.ContentMenu
             PositionController = FindFirstObjectByType<ARScenePositionController>();
             modelsControl = gameObject.GetComponent<ARModelsControls>();
             sceneController = ModelsController.SceneController;
-            history = new History<ARAnimationController>(this);
+            history = new History<ARAnimationController>(this, null);
             history.HistoryChanged += OnHistoryChanged;
         }
 

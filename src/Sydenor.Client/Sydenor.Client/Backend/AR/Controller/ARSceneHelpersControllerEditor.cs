@@ -202,6 +202,7 @@ namespace Sydenor.Backend.AR.Controller
             switch (helper)
             {
                 case ARModelEditor model:
+                {
                     Quaternion orientation = route.GetTrajectoryOrientation(model.Frame);
                     Vector3 cameraPos = route.GetCameraPosition(model.Frame);
                     Vector3 offset = orientation * model.PositionOffset;
@@ -209,6 +210,7 @@ namespace Sydenor.Backend.AR.Controller
                     model.SetRotation(orientation * model.RotationOffset);
                     model.SetLocalScale(model.Scale);
                     model.NeedsUpdateTransform = false;
+                }
                     break;
                 case ARVisibilityBarrierHelperModel visHelper:
                     {

@@ -160,7 +160,7 @@ namespace Sydenor.UI.Screens.Common
         {
             if (ScreensManager.Instance.PushScreen<T>() is IRemoteProjectScreen screen)
             {
-                screen.LoadProject(ProjectId);
+                screen.LoadProject(ProjectId, false);
             }
         }
 

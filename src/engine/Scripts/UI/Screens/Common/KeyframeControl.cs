@@ -37,7 +37,7 @@ namespace Sydenor.UI.Screens.Common
         
         public void HideToggleButton()
         {
-            current.style.visibility = Visibility.Hidden;
+            current.style.visibility = UnityEngine.UIElements.Visibility.Hidden;
         }
         
         public void SetPreviousEnabled(bool enabled)

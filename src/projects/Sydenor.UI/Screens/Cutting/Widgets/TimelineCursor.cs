@@ -7,8 +7,8 @@ namespace Sydenor.UI.Screens.Cutting.Widgets
     {
         public bool Hidden
         {
-            get { return body.style.visibility == Visibility.Hidden; }
-            set { body.style.visibility = value ? Visibility.Hidden : Visibility.Visible; }
+            get { return body.style.visibility == UnityEngine.UIElements.Visibility.Hidden; }
+            set { body.style.visibility = value ? UnityEngine.UIElements.Visibility.Hidden : UnityEngine.UIElements.Visibility.Visible; }
         }
 
         private TimelineRuler ruler;

@@ -6,7 +6,7 @@ using SydenorLib.Maths;
 using SydenorLib.Utils.Drawing;
 using UnityEngine;
 using UnityEngine.UIElements;
-using ColorsLegacy.Design3.NonContextual;
+using static Sydenor.UI.ColorsLegacy.Design3.NonContextual;
 using Sydenor.Backend.AR.Model;
 using Sydenor.UI.Elements.Utils;
 using Color = UnityEngine.Color;
@@ -303,7 +303,7 @@ namespace Sydenor.UI.Screens.Summary.Widgets
 
     public class RouteTile : TemplateManagementScript
     {
-        private const string DefaultImagePath = "Images/Backgrounds/image-route-placeholder.png";
+        private const string DefaultImagePath = "Images/Backgrounds/image-route-placeholder";
 
         private Size size;
 

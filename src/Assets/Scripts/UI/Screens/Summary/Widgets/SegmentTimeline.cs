@@ -56,8 +56,8 @@ namespace Sydenor.UI.Screens.Summary.Widgets
 
         public void Redraw(TimelineDistanceRuler timelineRuler, float height, bool validate = true)
         {
-            var startX = timelineRuler.LocalPositionFromDistance(StartDistance, isClamped: true);
-            var endX = timelineRuler.LocalPositionFromDistance(EndDistance, isClamped: true);
+            var startX = timelineRuler.LocalPositionFromDistance(StartDistance, clamp: true);
+            var endX = timelineRuler.LocalPositionFromDistance(EndDistance, clamp: true);
             
             if (StartDistance > timelineRuler.DistanceRight || EndDistance < timelineRuler.DistanceLeft || TempHide)
             {
@@ -70,8 +70,8 @@ namespace Sydenor.UI.Screens.Summary.Widgets
 
             // Add a class when segment is too small
             var isZoomedOut = 
-                    timelineRuler.LocalPositionFromDistance(EndDistance, isClamped: false) -
-                    timelineRuler.LocalPositionFromDistance(StartDistance, isClamped: false) < 20f;
+                    timelineRuler.LocalPositionFromDistance(EndDistance, clamp: false) -
+                    timelineRuler.LocalPositionFromDistance(StartDistance, clamp: false) < 20f;
             this.SetClass("zoomed-out", isZoomedOut);
             // Cancel the y-coordinates offset in zoomed-out mode to fully cover scalebar
             if (isZoomedOut)

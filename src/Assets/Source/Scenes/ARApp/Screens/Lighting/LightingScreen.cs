@@ -9,7 +9,7 @@ namespace Sydenor.UI.Screens.Lighting
     using Backend.AR.Object;
     using Backend.AR;
     using Common;
-    using SydenorLib.Utils;
+    using global::SydenorLib.Utils;
     using UnityEngine;
     using UnityEngine.UIElements;
     using BaseCapturingPointerManipulator = Elements.Utils.BaseCapturingPointerManipulator;

@@ -387,7 +387,7 @@ namespace Sydenor.UI.Screens.Cutting
                     return;
                 }
             }
-            else if (PlaybackController.Instance.GetSafeMargins().start > frame && !warningShownStart)
+            else if (PlaybackController.Instance.GetSafeMargins().startFrame > frame && !warningShownStart)
             {
                 screen.ShowSafeMarginWarning();
                 warningShownStart = true;
@@ -419,7 +419,7 @@ namespace Sydenor.UI.Screens.Cutting
                 return;
             }
 
-            if (PlaybackController.Instance.GetSafeMargins().end < frame && !warningShownFinish)
+            if (PlaybackController.Instance.GetSafeMargins().endFrame < frame && !warningShownFinish)
             {
                 screen.ShowSafeMarginWarning();
                 warningShownFinish = true;

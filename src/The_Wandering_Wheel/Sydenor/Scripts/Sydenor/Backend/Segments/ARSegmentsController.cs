@@ -104,8 +104,8 @@ namespace Sydenor.Backend.Segments
             heightProfile = new HeightProfileHelper(projectController.ModifiedGpsData.SimplifiedData(), false);
             
             rawHeightProfile = new LinearSpline(
-                projectController.ModifiedGpsData.DataPoints()?.Select(p => p.RelativeDistance).ToList() ?? new List<double>(),
-                projectController.ModifiedGpsData.DataPoints()?.Select(p => p.Altitude).ToList() ?? new List<double>()
+                projectController.ModifiedGpsData.DataPoints()?.Select(p => (double)p.RelativeDistance).ToList() ?? new List<double>(),
+                projectController.ModifiedGpsData.DataPoints()?.Select(p => (double)p.Altitude).ToList() ?? new List<double>()
             );
             
             foreach (SegmentData segment in segments)
@@ -114,6 +114,13 @@ namespace Sydenor.Backend.Segments
             }
         }
         
+        public void UpdateClimbs()
+        {
+            climbingWidgetAreas.Clear();
+            climbingWidgetAreas.AddRange((Climbs ?? new List<Climb>()).Select(climb => new SegmentData(climb)));
+            ClimbWidgetAreasUpdated?.Invoke();
+        }
+
         public List<SegmentData> GetVisibleClimbingWidgetAreas()
         {
             return GetAllClimbingWidgetAreas().Where(climbWidgetArea => GetClimbSegment() != climbWidgetArea).ToList();

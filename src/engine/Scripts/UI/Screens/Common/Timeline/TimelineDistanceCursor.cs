@@ -15,10 +15,10 @@ namespace Sydenor.UI.Screens.Common.Timeline
 
         public bool Hidden
         {
-            get => body.style.visibility == Visibility.Hidden;
+            get => body.style.visibility == UnityEngine.UIElements.Visibility.Hidden;
             set
             {
-                body.style.visibility = value ? Visibility.Hidden : Visibility.Visible;
+                body.style.visibility = value ? UnityEngine.UIElements.Visibility.Hidden : UnityEngine.UIElements.Visibility.Visible;
             }
         }
 

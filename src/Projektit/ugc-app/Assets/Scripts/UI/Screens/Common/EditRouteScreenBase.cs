@@ -39,7 +39,7 @@ namespace Sydenor.UI.Screens.Common
         protected VisualTreeAsset splitKeyframeAsset;
         
         protected EditRouteScreenControllerBase amv;
-        private ContentMenu contentMenu;
+        private ContentMenu.ContentMenu contentMenu;
         private Button continueButton;
         private AspectRatioBox videoAspectRatioBox;
         
@@ -107,7 +107,7 @@ namespace Sydenor.UI.Screens.Common
         public void LoadProject(string projectId, bool forceReload)
         {
             ShowFullScreenLoading();
-            amv.LoadProject(projectId, forceReload, UpdateProgress, updateSummaryData: true);
+            amv.LoadProject(projectId, forceReload, UpdateProgress, true);
         }
 
         public void PlayModeUpdate(bool on)
@@ -181,11 +181,11 @@ namespace Sydenor.UI.Screens.Common
             if (!startVisible && startL > timelineRuler.resolvedStyle.width / 2f ||
                 !finishVisible && finishL < timelineRuler.resolvedStyle.width / 2f)
             {
-                videoSelection.style.visibility = Visibility.Hidden;
+                videoSelection.style.visibility = UnityEngine.UIElements.Visibility.Hidden;
             }
             else
             {
-                videoSelection.style.visibility = Visibility.Visible;
+                videoSelection.style.visibility = UnityEngine.UIElements.Visibility.Visible;
                 if (startVisible)
                 {
                     videoSelection.style.left = startL;
@@ -229,7 +229,7 @@ namespace Sydenor.UI.Screens.Common
         {
             base.LoadViews();
             InitVisibilityMenu();
-            contentMenu = new ContentMenu(root.Q("ContentMenu"), CurrentStep);
+            contentMenu = new ContentMenu.ContentMenu(root.Q("ContentMenu"), CurrentStep);
             
             var playbackBox = root.Q("PlaybackBox") ?? throw new Exception();
             videoAspectRatioBox = playbackBox.Q<AspectRatioBox>() ?? throw new Exception();

@@ -8,6 +8,7 @@ using Sydenor.Backend.Settings;
 using Sydenor.UI.Elements;
 using Sydenor.UI.Elements.Utils;
 using SydenorLib.Logging;
+using SydenorLib.Utils;
 using UnityEngine.UIElements;
 
 namespace Sydenor.UI.Screens.Common.ContentMenu

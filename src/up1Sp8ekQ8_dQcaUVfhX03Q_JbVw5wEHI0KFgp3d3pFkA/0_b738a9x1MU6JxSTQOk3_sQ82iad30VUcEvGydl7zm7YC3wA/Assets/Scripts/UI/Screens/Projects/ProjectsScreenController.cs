@@ -89,7 +89,7 @@ namespace Sydenor.UI.Screens.Login
                 if (!string.IsNullOrEmpty(local.CloudId))
                     project = RemoteManager.GetProject(local.CloudId); // so it removes remote project below
                 
-                uiAnalyticsManager.SendRemoveProjectInteractionEventAsync(local.Id.ToString()).AsyncCall();
+                uiAnalyticsManager.SendRemoveProjectInteractionEventAsync(local.Id.ToString(), false).AsyncCall();
             }
 
             if (project is RemoteProjectData remote)
@@ -149,7 +149,7 @@ namespace Sydenor.UI.Screens.Login
                 ? (EditRouteScreenBase) ScreensManager.Instance.PushScreen<SegmentsScreen>()
                 : ScreensManager.Instance.PushScreen<StartFinishScreen>();
                 
-            screen.LoadProject(project.CloudId, isRemote: true);
+            screen.LoadProject(project.CloudId, forceReload: true);
             RemoteManager.SetUpdateDateToNow(project.CloudId);
         }
 
