@@ -247,7 +247,7 @@ namespace Sydenor.Backend.AR
         private Guid lastClonedModelId = Guid.Empty;
         
         public Action<bool> ReplaceAction;
-        public Action<ARAssetEditor> PlacementModeFinished;
+        public Action<ARModelEditor> PlacementModeFinished;
         public Action ReplacementFinished;
 
         /// <summary>
@@ -808,7 +808,7 @@ namespace Sydenor.Backend.AR
             else if (prevPlaceMode && lastClonedModelId != Guid.Empty)
             {
                 SelectModels(new [] {lastClonedModelId}, false);
-                if (SceneController.GetARObject(lastClonedModelId) is ARAssetEditor model)
+                if (SceneController.GetARObject(lastClonedModelId) is ARModelEditor model)
                 {
                     this.PlacementModeFinished?.Invoke(model);
                 }

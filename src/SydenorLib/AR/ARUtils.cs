@@ -9,7 +9,7 @@ namespace SydenorLib.AR
         /// </summary>
         public const int ARModelLayer = 11;
 
-        public static void SetARModelLayer(GameObject gameObject, bool recursive = true)
+        public static void SetARModelLayer(this GameObject gameObject, bool recursive = true)
         {
             SetLayer(ARModelLayer, gameObject, recursive);
         }

@@ -447,6 +447,14 @@ namespace UnityEngine
     {
     }
 
+    // Nothing is heard.
+    public class AudioSource : Behaviour
+    {
+        public void Play()
+        {
+        }
+    }
+
     public enum CameraClearFlags
     {
         Skybox = 1,

@@ -2,6 +2,7 @@ using System.IO;
 using System.Threading;
 using ArApp.Bff.Client;
 using Caliburn.Micro;
+using Sydenor.Backend.AR;
 using Sydenor.Backend.Auth;
 using Sydenor.Backend.Auth.Analytics;
 using Sydenor.Backend.Auth.AnalyticsNew;
@@ -111,6 +112,7 @@ namespace Sydenor.UI
             container.Singleton<ProjectsManager>();
             container.Singleton<RemoteProjectsManager>();
             container.Singleton<RouteVideoManager>();
+            container.Singleton<ARAssetsManager>();
             IoC.Get<RouteVideoManager>().Init();
 
             var refreshManager = IoC.Get<RefreshManager>();

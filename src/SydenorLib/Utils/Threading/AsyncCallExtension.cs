@@ -6,23 +6,23 @@ using SydenorLib.Logging;
 namespace SydenorLib.Utils.Threading
 {
     /// <summary>
-    /// Fire-and-forget for tasks: the task runs on, and its failure is logged instead of being lost.
+    /// Fire-and-forget for tasks: the task runs on, and its failure is logged instead of being lost; the returned task never fails.
     /// </summary>
     public static class AsyncCallExtension
     {
         private static readonly ILogger Log = SydenorLogger.GetLogger();
 
-        public static void AsyncCall(this Task task, string name)
+        public static Task AsyncCall(this Task task, string name)
         {
-            task.AsyncCall(null, null, name);
+            return task.AsyncCall(null, null, name);
         }
 
-        public static void AsyncCall(this Task task, Action<Exception> onError = null, Action onFinished = null, string name = null, object context = null)
+        public static Task AsyncCall(this Task task, Action<Exception> onError = null, Action onFinished = null, string name = null, object context = null)
         {
-            AwaitAsync(task, onError, onFinished, name, context);
+            return AwaitAsync(task, onError, onFinished, name, context);
         }
 
-        private static async void AwaitAsync(Task task, Action<Exception> onError, Action onFinished, string name, object context)
+        private static async Task AwaitAsync(Task task, Action<Exception> onError, Action onFinished, string name, object context)
         {
             try
             {

@@ -3,6 +3,8 @@ namespace Sydenor.Backend.Project
     public enum ARAssetDataValidationState
     {
         Ok,
-        Duplicity
+        Duplicity,
+        Valid = Ok,
+        Duplicate = Duplicity
     }
 }

@@ -64,7 +64,7 @@ namespace Sydenor.UI.Screens.Models
             return SceneController.GetModels().Where(x => !x.HasTag("mask object")).OrderBy(x => x.Frame);
         }
 
-        private void OnPlacementModeFinished(ARAssetEditor asset)
+        private void OnPlacementModeFinished(ARModelEditor asset)
         {
             if (asset.IsInRideMessage)
                 screen.SwitchToEditAndFocus();

@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using NLog;
 using Sydenor.Backend.AR.Model;
-using Sydenor.Backend.Events;
 using Sydenor.Backend.Storage;
 using SydenorLib.Logging;
 using Sydenor.SydenorLib.ThirdParty.SystemTextJson;
