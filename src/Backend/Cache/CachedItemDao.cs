@@ -51,7 +51,7 @@ namespace Sydenor.Backend.Cache
 
         private bool Exists (string id)
         {
-            string [] subKeys = storage.GetSubKeys (daoRootPath, true);
+            string [] subKeys = storage.GetSubKeys (daoRootPath, true).ToArray();
             bool containsItem = subKeys.Any (i => i == id);
             return containsItem;
         }

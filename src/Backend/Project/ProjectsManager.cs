@@ -2,14 +2,26 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Caliburn.Micro;
 using JetBrains.Annotations;
 using NLog;
+using Sydenor.Backend.Api;
 using Sydenor.Backend.Auth;
+using Sydenor.Backend.Http.RequestManager;
 using Sydenor.Backend.Project.Analytics;
 using Sydenor.Backend.Project.Model;
 using Sydenor.Backend.Project.Remote;
+using Sydenor.Backend.Project.VideoEditing;
+using Sydenor.Backend.Project.VideoStability;
+using Sydenor.Backend.Settings;
+using Sydenor.UI.Analytics;
+using Sydenor.Utils;
 using SydenorLib.Logging;
 using SydenorLib.Utils;
 using SydenorLib.Utils.Threading;
@@ -26,6 +38,8 @@ namespace Sydenor.Backend.Project
         private static readonly ILogger Log = SydenorLogger.GetLogger();
 
         private const string InvalidNameCharacters = "<>:\"/\\|?*";
+        private const string CutFileResourceName = "videocut";
+        private const int UploadBufferSize = 1 << 20;
 
         private readonly ILoginManager loginManager;
         private readonly IProjectAnalyticsEventManager analytics;
@@ -254,6 +268,162 @@ namespace Sydenor.Backend.Project
             Dao.RemoveVideoCutDataFile(projectId);
         }
 
+        public enum SubmitResult
+        {
+            Success,
+            TooManyProjects,
+            UploadFailed
+        }
+
+        public Task<ProjectValidationReport> ValidateProjectAsync(int projectId, VideoStabilityAnalyzer stabilityAnalyzer)
+        {
+            return ProjectSubmitValidator.ValidateProjectAsync(this, projectId, stabilityAnalyzer, IoC.Get<IUiAnalyticsManager>());
+        }
+
+        /// <summary>
+        /// Creates the project's task on the server (once: a project that has its CloudId already resumes) and starts
+        /// uploading its videos, GPX files and cut file in the background; files uploaded before are not sent again.
+        /// Returns when the upload has started; the Projects screen shows its progress. Only one project uploads at a time.
+        /// </summary>
+        public async Task<SubmitResult> TrySubmitProjectAsync(LocalProjectData project, ProjectValidationReport report)
+        {
+            var upload = new UploadState();
+            lock (uploads)
+            {
+                if (uploads.Count > 0)
+                {
+                    Log.Info("Project {ProjectId} not submitted: project {Uploading} is being uploaded", project.Id, uploads.Keys.First());
+                    return SubmitResult.TooManyProjects;
+                }
+
+                uploads.Add(project.Id, upload);
+            }
+
+            try
+            {
+                var requestManager = IoC.Get<HttpRequestManager>();
+                var cutData = LoadCutData(project.Id);
+                if (string.IsNullOrEmpty(project.CloudId))
+                {
+                    var mp4Reader = new MP4MetadataReader(project.VideoFiles[0].VideoFilePath);
+                    project.CloudId = await new CreateProjectApiGatewayOperation(report, project, cutData, mp4Reader, AppConfig.Version,
+                            upload.Cancellation.Token)
+                        .SendAsync(requestManager, QueueId.ServiceRequests);
+                    upload.Cancellation.Token.ThrowIfCancellationRequested();
+                    SaveProject(project);
+                    Log.Info("Project {ProjectId} submitted as task {CloudId}", project.Id, project.CloudId);
+                }
+                else
+                {
+                    Log.Info("Project {ProjectId} resumes its upload to task {CloudId}", project.Id, project.CloudId);
+                }
+
+                var files = GetUploadFiles(project, cutData);
+                lock (uploads)
+                {
+                    upload.Total = files.Sum(f => f.Size);
+                    upload.Uploaded = files.Where(f => f.Status.Completeted).Sum(f => f.Size);
+                }
+
+                UploadFilesAsync(project, files, upload, requestManager).AsyncCall(name: "project upload", context: project.Id);
+                return SubmitResult.Success;
+            }
+            catch (Exception e)
+            {
+                EndUpload(project.Id, upload);
+                if (e is BaseWrongApiResponseException { HttpStatusCode: HttpStatusCode.TooManyRequests })
+                {
+                    Log.Info("Project {ProjectId} not submitted: the server has too many projects of the user", project.Id);
+                    return SubmitResult.TooManyProjects;
+                }
+
+                Log.Error(e, "Project {ProjectId} could not be submitted", project.Id);
+                return SubmitResult.UploadFailed;
+            }
+        }
+
+        private VideoCutData LoadCutData(int projectId)
+        {
+            var analytics = IoC.Get<IUiAnalyticsManager>();
+            var path = GetVideoCutDataFilePath(projectId);
+            return File.Exists(path) ? VideoCutData.Deserialize(File.ReadAllText(path), analytics) : new VideoCutData(analytics);
+        }
+
+        /// <summary>Every video with its GPX (named alike, so the server pairs them), then the cut file.</summary>
+        private List<UploadFile> GetUploadFiles(LocalProjectData project, VideoCutData cutData)
+        {
+            var files = new List<UploadFile>();
+            foreach (var video in project.VideoFiles)
+            {
+                video.VideoUploadStatus ??= new ProjectFileUploadStatus();
+                video.GpsUploadStatus ??= new ProjectFileUploadStatus();
+                files.Add(new UploadFile(Path.ChangeExtension(video.GpsFileName, Path.GetExtension(video.VideoFilePath)),
+                    video.VideoUploadStatus, video.VideoFilePath, null));
+                files.Add(new UploadFile(video.GpsFileName, video.GpsUploadStatus, GetGpsFilePath(project.Id, video.GpsFileName), null));
+            }
+
+            project.CutFileUploadStatus ??= new ProjectFileUploadStatus();
+            files.Add(new UploadFile(CutFileResourceName, project.CutFileUploadStatus, null, Encoding.UTF8.GetBytes(cutData.Serialize())));
+            return files;
+        }
+
+        private async Task UploadFilesAsync(LocalProjectData project, List<UploadFile> files, UploadState upload, HttpRequestManager requestManager)
+        {
+            var ct = upload.Cancellation.Token;
+            try
+            {
+                foreach (var file in files.Where(f => !f.Status.Completeted))
+                {
+                    // a fresh signed URL each time: a stored one may have expired while the upload was paused
+                    file.Status.UploadUrl = await new GetUploadUrlApiGatewayOperation(project.CloudId, file.ResourceName, true, ct)
+                        .SendAsync(requestManager, QueueId.ServiceRequests);
+                    await PutFileAsync(file, upload, requestManager, ct);
+                    ct.ThrowIfCancellationRequested();
+                    file.Status.Completeted = true;
+                    SaveProject(project);
+                    Log.Info("Project {ProjectId}: {File} uploaded", project.Id, file.ResourceName);
+                }
+
+                if (!await new FinishProjectUploadApiGatewayOperation(project.CloudId, ct).SendAsync(requestManager, QueueId.ServiceRequests))
+                {
+                    throw new ApiException($"Finishing the upload of task {project.CloudId} failed");
+                }
+
+                ct.ThrowIfCancellationRequested();
+                project.UploadFinished = true;
+                SaveProject(project);
+                Log.Info("Project {ProjectId} uploaded as task {CloudId}", project.Id, project.CloudId);
+                IoC.Get<RemoteProjectsManager>().UpdateRemoteProjects().AsyncCall();
+            }
+            finally
+            {
+                EndUpload(project.Id, upload);
+            }
+        }
+
+        private static async Task PutFileAsync(UploadFile file, UploadState upload, HttpRequestManager requestManager, CancellationToken ct)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Put, file.Status.UploadUrl) { Content = new UploadContent(file, upload) };
+            using (var response = await requestManager.AddOperation(new HttpRequestOperation(request, HttpCompletionOption.ResponseContentRead, ct), QueueId.Videos))
+            {
+                if (!response.IsSuccessStatusCode)
+                {
+                    throw new ApiWrongResponseException($"Upload of {file.ResourceName} failed", response.StatusCode);
+                }
+            }
+        }
+
+        private void EndUpload(int projectId, UploadState upload)
+        {
+            lock (uploads)
+            {
+                if (uploads.TryGetValue(projectId, out var current) && current == upload)
+                {
+                    uploads.Remove(projectId);
+                }
+            }
+        }
+
         public bool IsProjectUploading(int projectId)
         {
             lock (uploads)
@@ -296,6 +466,77 @@ namespace Sydenor.Backend.Project
             public readonly CancellationTokenSource Cancellation = new CancellationTokenSource();
             public long Uploaded;
             public long Total;
+        }
+
+        /// <summary>One file to upload: from disk (<see cref="FilePath"/>) or from memory (<see cref="Data"/>).</summary>
+        private class UploadFile
+        {
+            public readonly string ResourceName;
+            public readonly ProjectFileUploadStatus Status;
+            public readonly string FilePath;
+            public readonly byte[] Data;
+            public readonly long Size;
+
+            public UploadFile(string resourceName, ProjectFileUploadStatus status, string filePath, byte[] data)
+            {
+                ResourceName = resourceName;
+                Status = status;
+                FilePath = filePath;
+                Data = data;
+                Size = data?.Length ?? new FileInfo(filePath).Length;
+            }
+
+            public Stream Open()
+            {
+                return Data != null ? new MemoryStream(Data, false) : new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.Read, UploadBufferSize);
+            }
+        }
+
+        /// <summary>Streams a file as the request body (a video does not fit in memory), counting the bytes sent.</summary>
+        private class UploadContent : HttpContent
+        {
+            private readonly UploadFile file;
+            private readonly UploadState upload;
+            private long sent;
+
+            public UploadContent(UploadFile file, UploadState upload)
+            {
+                this.file = file;
+                this.upload = upload;
+                Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+            }
+
+            protected override Task SerializeToStreamAsync(Stream stream, TransportContext context)
+            {
+                return SerializeToStreamAsync(stream, context, CancellationToken.None);
+            }
+
+            protected override async Task SerializeToStreamAsync(Stream stream, TransportContext context, CancellationToken ct)
+            {
+                Count(-sent); // a retried send starts again
+                var buffer = new byte[UploadBufferSize];
+                using (var source = file.Open())
+                {
+                    int read;
+                    while ((read = await source.ReadAsync(buffer, 0, buffer.Length, ct).ConfigureAwait(false)) > 0)
+                    {
+                        await stream.WriteAsync(buffer, 0, read, ct).ConfigureAwait(false);
+                        Count(read);
+                    }
+                }
+            }
+
+            protected override bool TryComputeLength(out long length)
+            {
+                length = file.Size;
+                return true;
+            }
+
+            private void Count(long bytes)
+            {
+                sent += bytes;
+                Interlocked.Add(ref upload.Uploaded, bytes);
+            }
         }
     }
 }

@@ -23,5 +23,22 @@ namespace SydenorLib.Utils
                 Directory.Delete(path, recursive);
             }
         }
+
+        /// <summary>The file's text; null when the file is not there.</summary>
+        public static string ReadAllText(string path)
+        {
+            return File.Exists(path) ? File.ReadAllText(path) : null;
+        }
+
+        /// <summary>Writes the text to the file, creating its folder if it is not there.</summary>
+        public static void WriteAllText(string path, string text)
+        {
+            string dir = Path.GetDirectoryName(path);
+            if (!string.IsNullOrEmpty(dir))
+            {
+                Directory.CreateDirectory(dir);
+            }
+            File.WriteAllText(path, text);
+        }
     }
 }

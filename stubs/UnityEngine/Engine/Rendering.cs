@@ -90,6 +90,19 @@ namespace UnityEngine
             loadedFile = null;
         }
 
+        public Color32[] GetPixels32()
+        {
+            return (Color32[])pixels.Clone();
+        }
+
+        // Unity leaves the contents undefined; here they become the grey of a new texture.
+        public bool Reinitialize(int width, int height)
+        {
+            Resize(width, height);
+            loadedFile = null;
+            return true;
+        }
+
         public void SetPixels32(Color32[] colors)
         {
             Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));

@@ -4,6 +4,7 @@ namespace Sydenor.Backend.Segments
     {
         Climb,
         Roll,
-        Sprint
+        Sprint,
+        CleanRoute
     }
 }

@@ -179,7 +179,7 @@ namespace Utils.GpsData
             return Math.Sqrt(numerator / denominator);
         }
         
-        public static (GpsDataPoint nearestPoint, double distance) FindNearestPointInterpolated(GpsDataPoint[] trajectory, GpsDataPoint d, int index = -1)
+        public static (GpsDataPoint nearest, double distance) FindNearestPointInterpolated(GpsDataPoint[] trajectory, GpsDataPoint d, int index = -1)
         {
             var i = index == -1 ? FindNearestPointIndex(trajectory, d, out _) : index;
             var nearestPoint = trajectory[i];

@@ -160,8 +160,8 @@ namespace Sydenor.UI.Screens.Cutting
         {
             currentVideoFps = frameRate;
 
-            FindCorrectStartPointFrame();
             LoadOrCreateVideoCutData();
+            FindCorrectStartPointFrame();
             LookForStandingAreas();
             TestAllCutoutAreas();
             TestStandingAreasCutouts();
@@ -332,7 +332,7 @@ namespace Sydenor.UI.Screens.Cutting
         /// </summary>
         public bool CurrentFrameValid(int frame)
         {
-            return PlaybackController.Instance.VideoCutData.IsFrameEnabled(frame);
+            return PlaybackController.Instance.VideoCutData.IsFrameEnabled(ConvertFrameToHighQuality(frame));
         }
 
         public void Undo()
@@ -387,7 +387,7 @@ namespace Sydenor.UI.Screens.Cutting
                     return;
                 }
             }
-            else if (PlaybackController.Instance.GetSafeMargins().startFrame > frame && !warningShownStart)
+            else if (PlaybackController.Instance.GetSafeMargins().startFrame > ConvertFrameToHighQuality(frame) && !warningShownStart)
             {
                 screen.ShowSafeMarginWarning();
                 warningShownStart = true;
@@ -419,7 +419,7 @@ namespace Sydenor.UI.Screens.Cutting
                 return;
             }
 
-            if (PlaybackController.Instance.GetSafeMargins().endFrame < frame && !warningShownFinish)
+            if (PlaybackController.Instance.GetSafeMargins().endFrame < ConvertFrameToHighQuality(frame) && !warningShownFinish)
             {
                 screen.ShowSafeMarginWarning();
                 warningShownFinish = true;
@@ -498,14 +498,14 @@ namespace Sydenor.UI.Screens.Cutting
         /// </summary>
         public (int, int, bool) PreviewCutIn(int frame)
         {
-            var cut = PlaybackController.Instance.VideoCutData.PreviewCutIn(frame);
+            var cut = PlaybackController.Instance.VideoCutData.PreviewCutIn(ConvertFrameToHighQuality(frame));
 
             if (cut == null)
             {
                 return (-1, -1, false);
             }
 
-            return (cut.StartFrame, cut.EndFrame,
+            return (ConvertFrameToCurrentQuality(cut.StartFrame), ConvertFrameToCurrentQuality(cut.EndFrame),
                 PlaybackController.Instance.VideoCutData.Selected != null);
         }
 
@@ -514,14 +514,14 @@ namespace Sydenor.UI.Screens.Cutting
         /// </summary>
         public (int, int, bool) PreviewCutOut(int frame)
         {
-            var cut = PlaybackController.Instance.VideoCutData.PreviewCutOut(frame);
+            var cut = PlaybackController.Instance.VideoCutData.PreviewCutOut(ConvertFrameToHighQuality(frame));
 
             if (cut == null)
             {
                 return (-1, -1, false);
             }
 
-            return (cut.StartFrame, cut.EndFrame,
+            return (ConvertFrameToCurrentQuality(cut.StartFrame), ConvertFrameToCurrentQuality(cut.EndFrame),
                 PlaybackController.Instance.VideoCutData.Selected != null);
         }
 
@@ -642,7 +642,7 @@ namespace Sydenor.UI.Screens.Cutting
 
                 Log.Info($"Start allowed at {i * gpsInterval / 1000:F1} Seconds with peak {seqMax:F2} (breakpoint: {GreenBufferZonePrecision})");
                 firstFrameAllowedForStart = i;
-                if (PlaybackController.Instance.VideoCutData.StartFrame < firstFrameAllowedForStart &&
+                if (GetStartFrame() < firstFrameAllowedForStart &&
                     !featureManager.GetBool(FeatureFlag.SydenorUgcAdmin, false))
                 {
                     SetStartPoint(firstFrameAllowedForStart);

@@ -314,9 +314,9 @@ namespace Sydenor.UI.Player
             if (!isPlayerReady)
                 return;
             
-            if (!IsPlaying && TargetFrame >= VideoCutData.EndFrame)
+            if (!IsPlaying && TargetFrame >= ConvertFrameToCurrentQuality(VideoCutData.EndFrame))
             {
-                TargetFrame = VideoCutData.StartFrame;
+                TargetFrame = ConvertFrameToCurrentQuality(VideoCutData.StartFrame);
                 playTargetFrame = TargetFrame;
             }
 
@@ -367,7 +367,7 @@ namespace Sydenor.UI.Player
                 playTargetFrame = TargetFrame; // only allow continuous playback
             
             player.SetTargetFrame((int) TargetFrame, jump);
-            CurrentFrameChanged?.Invoke(CurrentRoundedFrame,  ensureValid || VideoCutData.IsFrameEnabled(CurrentRoundedFrame));
+            CurrentFrameChanged?.Invoke(CurrentRoundedFrame,  ensureValid || VideoCutData.IsFrameEnabled((int)ConvertFrameToHighQuality(CurrentRoundedFrame)));
             
             analytics.SendVideoSetFrameInteractionEventAsync((int)TargetFrame);
         }
@@ -407,9 +407,9 @@ namespace Sydenor.UI.Player
                 playTargetFrame = player.CurrentFrame + 1;
             
 
-            if (newFrame > VideoCutData.EndFrame)
+            if (newFrame > ConvertFrameToCurrentQuality(VideoCutData.EndFrame))
             {
-                newFrame = VideoCutData.EndFrame;
+                newFrame = ConvertFrameToCurrentQuality(VideoCutData.EndFrame);
                 playTargetFrame = newFrame;
                 IsPlaying = false;
                 log.Warn("playback stop, end of video");

@@ -57,11 +57,11 @@ namespace Sydenor.Backend.AR
 
             return new GpsData(
                 latitudes: latitude,
-                longitudes: longitude,
-                elevations: optionalColumns[2],
-                timestamps: optionalColumns[3],
-                distances: optionalColumns[4],
-                optionalData: optionalIndices
+                longitude,
+                optionalColumns[2],
+                optionalColumns[3],
+                optionalColumns[4],
+                optionalIndices
                     .Select((x, i) => (additionalColumns[i], x.name))
                     .ToDictionary(x => x.name, x => x.Item1)
             );

@@ -530,10 +530,10 @@ namespace Sydenor.UI.Screens.HeightProfile
 
 			if (csvPoints == null)return GpsImportResult.TooLoosePath;
 
-			var points = HeightProfileMapping(csvPoints, ProjectController.OriginalGpsData.DataPoints(), out analytics);
+			var points = HeightProfileMapping(csvPoints, ProjectController.OriginalGpsData.DataPoints(), out analytics, -10000f);
 			if (points == null || points.Count == 0) return GpsImportResult.TooLoosePath;
 
-			points = GpsUtils.ApplySmaToAltitude(points);
+			points = GpsUtils.ApplySmaToAltitude(points, 5, -10000f);
 			if (points == null || points.Count == 0) return GpsImportResult.TooLoosePath;
 
 			ProjectController.AddCustomHeightProfile(name, points.Select(p => p.Altitude).ToArray());
@@ -709,7 +709,7 @@ namespace Sydenor.UI.Screens.HeightProfile
 
 		public class HistoryPointModifyStep : HistoryStep<HeightProfileHelper>
 		{
-			private readonly (int index, float from, float to)[] change;
+			private (int index, float from, float to)[] change;
 
 			public HistoryPointModifyStep(IEnumerable<(int index, float from, float to)> change)
 			{
@@ -749,6 +749,7 @@ namespace Sydenor.UI.Screens.HeightProfile
 					else
 						channelMap[item.index] = new Tuple<float, float>(item.from, item.to);
 
+				change = channelMap.Select(x => (x.Key, x.Value.Item1, x.Value.Item2)).ToArray();
 				return true;
 			}
 		}

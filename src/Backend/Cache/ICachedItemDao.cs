@@ -1,0 +1,13 @@
+namespace Sydenor.Backend.Cache
+{
+    public interface ICachedItemDao<T>
+    {
+        void SaveOrUpdate(ISydenorCacheKey id, T value);
+
+        T Get(ISydenorCacheKey id);
+
+        bool Exists(ISydenorCacheKey id);
+
+        void Delete(ISydenorCacheKey id);
+    }
+}

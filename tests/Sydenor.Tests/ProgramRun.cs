@@ -1,0 +1,101 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace Sydenor.Tests
+{
+    /// <summary>
+    /// Starts the server stand-in on the port that the shipped sydenor.ini names, with a fresh state folder, and runs
+    /// the Player on scripts, as the README's start command does.
+    /// </summary>
+    public sealed class ProgramRun : IDisposable
+    {
+        public const int Port = 5080;
+        public static readonly string Root = FindRoot();
+        private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+
+        private readonly Process server;
+
+        public string StateDir { get; } = NewFolder("state");
+
+        public ProgramRun()
+        {
+            server = Start(Path.Combine(Root, "stubs", "Server", "bin", Configuration, "net10.0", "Server.dll"),
+                $"--port {Port} --state \"{StateDir}\"");
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (!Listening())
+            {
+                Assert.True(DateTime.UtcNow < until, "server stand-in did not start");
+                Thread.Sleep(100);
+            }
+        }
+
+        public static string NewDataDir()
+        {
+            return NewFolder("data");
+        }
+
+        /// <summary>Runs the Player on a data folder with these commands; returns its exit code and output.</summary>
+        public (int ExitCode, string Output) Player(string dataDir, params string[] commands)
+        {
+            var script = Path.Combine(NewFolder("script"), "script.txt");
+            File.WriteAllLines(script, commands);
+            using var player = Start(Path.Combine(Root, "stubs", "Player", "bin", Configuration, "net10.0", "Player.dll"),
+                $"--data \"{dataDir}\" --script \"{script}\"");
+            var output = player.StandardOutput.ReadToEndAsync();
+            player.StandardError.ReadToEndAsync();
+            Assert.True(player.WaitForExit(180000), "the Player did not end");
+            return (player.ExitCode, output.Result);
+        }
+
+        public void Dispose()
+        {
+            server.Kill(true);
+            server.Dispose();
+        }
+
+        private static Process Start(string dll, string arguments)
+        {
+            var info = new ProcessStartInfo("dotnet", $"\"{dll}\" {arguments}")
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            return Process.Start(info);
+        }
+
+        private static bool Listening()
+        {
+            try
+            {
+                using var client = new TcpClient("127.0.0.1", Port);
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        private static string NewFolder(string name)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "sydenor-tests", name + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        private static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "Sydenor.sln")))
+            {
+                dir = dir.Parent;
+            }
+            return dir.FullName;
+        }
+    }
+}
