@@ -8,23 +8,28 @@ using Xunit;
 namespace Sydenor.Tests
 {
     /// <summary>
-    /// Starts the server stand-in on the port that the shipped sydenor.ini names, with a fresh state folder, and runs
-    /// the Player on scripts, as the README's start command does.
+    /// Starts the server stand-in on a free port with a fresh state folder, and runs the Player on scripts, as the
+    /// README's start command does; the Player reads the shipped sydenor.ini with the port changed.
     /// </summary>
     public sealed class ProgramRun : IDisposable
     {
-        public const int Port = 5080;
         public static readonly string Root = FindRoot();
         private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
 
         private readonly Process server;
+        private readonly int port = FreePort();
+        private readonly string resources = NewFolder("app");
 
         public string StateDir { get; } = NewFolder("state");
 
         public ProgramRun()
         {
+            Directory.CreateSymbolicLink(Path.Combine(resources, "Resources"), Path.Combine(Root, "src", "Resources"));
+            Directory.CreateDirectory(Path.Combine(resources, "StreamingAssets"));
+            File.WriteAllText(Path.Combine(resources, "StreamingAssets", "sydenor.ini"),
+                File.ReadAllText(Path.Combine(Root, "src", "StreamingAssets", "sydenor.ini")).Replace(":5080", ":" + port));
             server = Start(Path.Combine(Root, "stubs", "Server", "bin", Configuration, "net10.0", "Server.dll"),
-                $"--port {Port} --state \"{StateDir}\"");
+                $"--port {port} --state \"{StateDir}\"");
             var until = DateTime.UtcNow.AddSeconds(30);
             while (!Listening())
             {
@@ -44,7 +49,7 @@ namespace Sydenor.Tests
             var script = Path.Combine(NewFolder("script"), "script.txt");
             File.WriteAllLines(script, commands);
             using var player = Start(Path.Combine(Root, "stubs", "Player", "bin", Configuration, "net10.0", "Player.dll"),
-                $"--data \"{dataDir}\" --script \"{script}\"");
+                $"--data \"{dataDir}\" --resources \"{Path.Combine(resources, "Resources")}\" --script \"{script}\"");
             var output = player.StandardOutput.ReadToEndAsync();
             player.StandardError.ReadToEndAsync();
             Assert.True(player.WaitForExit(180000), "the Player did not end");
@@ -68,11 +73,20 @@ namespace Sydenor.Tests
             return Process.Start(info);
         }
 
-        private static bool Listening()
+        private static int FreePort()
+        {
+            var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var free = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return free;
+        }
+
+        private bool Listening()
         {
             try
             {
-                using var client = new TcpClient("127.0.0.1", Port);
+                using var client = new TcpClient("127.0.0.1", port);
                 return true;
             }
             catch (SocketException)
