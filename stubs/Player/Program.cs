@@ -56,6 +56,8 @@ namespace Sydenor.Player
             // The shipped settings (sydenor.ini) sit beside Resources, as Unity's StreamingAssets.
             Application.streamingAssetsPath = Path.Combine(Path.GetDirectoryName(Resources.RootPath), "StreamingAssets");
             UIElementsHost.Init();
+            var otherLoader = Resources.Loader;
+            Resources.Loader = (type, path) => LoadScriptableObject(type, path) ?? otherLoader?.Invoke(type, path);
             program = Assembly.Load("Sydenor");
 
             EngineHost.Init();
@@ -110,6 +112,71 @@ namespace Sydenor.Player
                 }
             }
             return Resources.RootPath;
+        }
+
+        // A ScriptableObject asset is Resources/<path>.json, its serialized fields by name, as Unity's loader fills them.
+        private static Object LoadScriptableObject(Type type, string path)
+        {
+            var file = Path.Combine(Resources.RootPath, path + ".json");
+            if (!typeof(ScriptableObject).IsAssignableFrom(type) || !File.Exists(file))
+            {
+                return null;
+            }
+            var asset = ScriptableObject.CreateInstance(type);
+            using (var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(file)))
+            {
+                return (Object)FromJson(json.RootElement, type, asset);
+            }
+        }
+
+        private static object FromJson(System.Text.Json.JsonElement json, Type type, object target = null)
+        {
+            var text = json.ValueKind == System.Text.Json.JsonValueKind.String ? json.GetString() : json.GetRawText();
+            if (type.IsEnum)
+            {
+                return Enum.Parse(type, text);
+            }
+            if (type == typeof(string) || type.IsPrimitive)
+            {
+                return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+            }
+            var itemType = type.IsArray ? type.GetElementType() : type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? type.GetGenericArguments()[0] : null;
+            if (itemType != null)
+            {
+                var items = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType));
+                foreach (var item in json.EnumerateArray())
+                {
+                    items.Add(FromJson(item, itemType));
+                }
+                if (!type.IsArray)
+                {
+                    return items;
+                }
+                var array = Array.CreateInstance(itemType, items.Count);
+                items.CopyTo(array, 0);
+                return array;
+            }
+            target = target ?? Activator.CreateInstance(type, true);
+            foreach (var property in json.EnumerateObject())
+            {
+                var field = Ancestors(type).Select(t => t.GetField(property.Name, AllInstance))
+                    .FirstOrDefault(f => f != null && (f.IsPublic || f.IsDefined(typeof(SerializeField))));
+                if (field == null)
+                {
+                    Warn(type.Name + "." + property.Name + ": no such serialized field");
+                    continue;
+                }
+                field.SetValue(target, FromJson(property.Value, field.FieldType));
+            }
+            return target;
+        }
+
+        private static IEnumerable<Type> Ancestors(Type type)
+        {
+            for (var t = type; t != null; t = t.BaseType)
+            {
+                yield return t;
+            }
         }
 
         // ---- the scene (ui-map.md §1.1) ----
@@ -424,6 +491,10 @@ namespace Sydenor.Player
                     case "key":
                         Key(arg);
                         break;
+                    case "files":
+                        // The next file dialog's answer (the paths the user picks).
+                        Sydenor.UI.OpenFileDialog.HostAnswers.Enqueue(line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray());
+                        break;
                     case "wait":
                         RunFrames(double.Parse(arg, CultureInfo.InvariantCulture));
                         break;
@@ -455,7 +526,9 @@ namespace Sydenor.Player
             {
                 throw new ArgumentException("an element name is needed");
             }
-            return Find(name) ?? throw new InvalidOperationException("no visible element " + name);
+            // Dialog buttons (SimpleDialog) have no name: an unnamed button is found by its text.
+            return Find(name) ?? Visible().FirstOrDefault(e => e is Button b && string.IsNullOrEmpty(b.name) && b.text == name)
+                ?? throw new InvalidOperationException("no visible element " + name);
         }
 
         private static void Click(VisualElement element, string point)
@@ -490,6 +563,7 @@ namespace Sydenor.Player
                     case "ctrl": modifiers |= EventModifiers.Control; held.Add(KeyCode.LeftControl); break;
                     case "shift": modifiers |= EventModifiers.Shift; held.Add(KeyCode.LeftShift); break;
                     case "alt": modifiers |= EventModifiers.Alt; held.Add(KeyCode.LeftAlt); break;
+                    case "cmd": modifiers |= EventModifiers.Command; held.Add(KeyCode.LeftCommand); break;
                     default: throw new ArgumentException("unknown modifier " + mod);
                 }
             }

@@ -41,7 +41,11 @@ namespace Sydenor.Server
             builder.Logging.ClearProviders();
             builder.Logging.AddSimpleConsole(o => o.SingleLine = true);
             builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
-            builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, port));
+            builder.WebHost.ConfigureKestrel(o =>
+            {
+                o.Listen(IPAddress.Loopback, port);
+                o.Limits.MaxRequestBodySize = null; // uploaded ride videos are large
+            });
 
             var app = builder.Build();
             app.Use(async (context, next) =>

@@ -2,7 +2,7 @@
 // the UGC API gateway (remote projects, "tasks"; base URL AppConfig.UGCApiGatewayUrl) as the operations in
 // src/Assets/Project/Backend/Project/Http/ call it: GET /tasks, GET /tasks/{id}, POST /tasks,
 // GET /tasks/{id}/upload-signed-url, POST /tasks/{id}/upload-completed, POST /tasks/{id}/publish, PUT /tasks/{id}/access,
-// and the PUT to the signed URL (RemoteProjectsManager.UploadOutputFile). Processing of an uploaded project is not done here.
+// and the PUT to the signed URL (RemoteProjectsManager.UploadOutputFile). upload-completed processes the task (TaskProcessing).
 using System;
 using System.IO;
 using System.Linq;
@@ -123,7 +123,19 @@ namespace Sydenor.Server
                     return TaskNotFound(taskId);
                 }
 
-                task["status"] = "ready_for_processing";
+                // processed at once: the outputs are made from the uploaded files (TaskProcessing)
+                try
+                {
+                    TaskProcessing.Process(state, task, $"{context.Request.Scheme}://{context.Request.Host}/ugc-cdn");
+                    task["status"] = "success";
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is FormatException
+                                          || e is System.Xml.XmlException || e is InvalidOperationException)
+                {
+                    Console.Error.WriteLine($"Processing of task {taskId} failed: {e.Message}");
+                    task["status"] = "failed";
+                }
+
                 task["updatedAt"] = ServerState.Now();
                 state.WriteTask(user.Uid, task);
                 return Results.Json(task);

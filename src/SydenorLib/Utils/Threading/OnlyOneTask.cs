@@ -26,7 +26,8 @@ namespace SydenorLib.Utils.Threading
         {
             lock (sync)
             {
-                if (running != null)
+                // a work that completed synchronously cleared `running` before it was assigned: check completion
+                if (running != null && !running.IsCompleted)
                 {
                     return running;
                 }
@@ -39,7 +40,7 @@ namespace SydenorLib.Utils.Threading
         {
             lock (sync)
             {
-                return running;
+                return running != null && !running.IsCompleted ? running : null;
             }
         }
 
