@@ -94,6 +94,9 @@ namespace Sydenor.Player
                 }
             }
 
+            // Quitting unloads the scene, as Unity does: OnDisable/OnDestroy run (the AR editor saves its scene there).
+            sceneRoots.ForEach(Object.Destroy);
+            Frame();
             NLog.LogManager.Shutdown();
             return failed ? 1 : Application.ExitCode;
         }
@@ -234,9 +237,11 @@ namespace Sydenor.Player
             return go;
         }
 
+        private static readonly List<GameObject> sceneRoots = new List<GameObject>();
+
         private static void LoadScene()
         {
-            var scene = new List<GameObject>();
+            var scene = sceneRoots;
 
             SceneObject("UIManager", scene, "Sydenor.UI.UIManager", c =>
             {
@@ -270,6 +275,8 @@ namespace Sydenor.Player
                 }
             });
 
+            ArHelperPrefabs();
+            SceneObject("DebugBar", scene, "Sydenor.UI.DebugBar.DebugBar");
             SceneObject("AR", scene);
             var uiControllerHost = SceneObject("UIController", scene);
 
@@ -288,6 +295,32 @@ namespace Sydenor.Player
             foreach (var go in scene)
             {
                 go.SetActive(true);
+            }
+        }
+
+        // The AR helper prefabs ARModelPrefabLoader loads (Resources/Prefabs/…, RRS/…): art in Unity, here a renderer and
+        // the child parts the code looks up (lane width Left/Right/CenterHandle, the light direction's ground point first,
+        // the visibility value label).
+        private static void ArHelperPrefabs()
+        {
+            var routeMesh = Resources.CreatePrefab("Prefabs/RouteMesh");
+            routeMesh.AddComponent<MeshFilter>();
+            routeMesh.AddComponent<MeshRenderer>();
+            var lane = Resources.CreatePrefab("Prefabs/LaneWidthLimits");
+            foreach (var part in new[] { "Left", "Right", "CenterHandle" })
+            {
+                Child(lane, part).AddComponent<MeshRenderer>();
+            }
+            var light = Resources.CreatePrefab("Prefabs/LightDirection");
+            Child(light, "GroundPoint").AddComponent<MeshRenderer>();
+            Child(Resources.CreatePrefab("Prefabs/visibilityValueHelper"), "Value").AddComponent<TextMeshPro>();
+            foreach (var path in new[] { "Prefabs/StartLine", "Prefabs/FinishLine", "Prefabs/Split", "Prefabs/LightIntensity",
+                         "Prefabs/ShadeLightingInternal", "Prefabs/ShadeLightingStart", "Prefabs/ShadeLightingEnd", "Prefabs/RiderHelper",
+                         "Prefabs/editDistanceHelper", "Prefabs/visibilityHelper", "Prefabs/SoundTriggerManipulator",
+                         "RRS/pref_rrs_sprint_start", "RRS/pref_rrs_sprint_finish", "RRS/pref_rrs_climb_start",
+                         "RRS/pref_rrs_climb_finish", "RRS/pref_rrs_rolling_start", "RRS/pref_rrs_rolling_finish" })
+            {
+                Resources.CreatePrefab(path).AddComponent<MeshRenderer>();
             }
         }
 
@@ -345,8 +378,31 @@ namespace Sydenor.Player
                         field.SetValue(component, asset);
                     }
                 }
+                if (type.Name == "CuttingScreen")
+                {
+                    // the Cutting screen's bar colours: GPS precision (m x 100, start allowed below 600), stability rating 0-5
+                    SetField(component, "precisionColorGradient", Gradient((0, Color.green), (600, Color.yellow), (1000, Color.red)));
+                    SetField(component, "stabilityColorGradient", Gradient((0, Color.red), (2.5, Color.yellow), (5, Color.green)));
+                }
             }
             return prefabs;
+        }
+
+        // A ColorGradient asset (Sydenor.UI.Elements.Utils) with these (threshold, colour) keys.
+        private static ScriptableObject Gradient(params (double Threshold, Color Color)[] stops)
+        {
+            var type = ProgramType("Sydenor.UI.Elements.Utils.ColorGradient");
+            var gradient = ScriptableObject.CreateInstance(type);
+            var keys = (System.Collections.IList)type.GetField("keys", AllInstance).GetValue(gradient);
+            var keyType = keys.GetType().GetGenericArguments()[0];
+            foreach (var stop in stops)
+            {
+                object key = Activator.CreateInstance(keyType);
+                keyType.GetField("Threshold").SetValue(key, stop.Threshold);
+                keyType.GetField("Color").SetValue(key, stop.Color);
+                keys.Add(key);
+            }
+            return gradient;
         }
 
         // ---- frames ----
@@ -450,7 +506,11 @@ namespace Sydenor.Player
 
         private static VisualElement Find(string name, string text = null)
         {
-            return Visible().FirstOrDefault(e => e.name == name && (text == null || (Shown(e) ?? "").Contains(text)));
+            // a button without a name (a dialog's) goes by its text
+            return Visible().FirstOrDefault(e => e.name == name && (text == null || (Shown(e) ?? "").Contains(text)))
+                   ?? (text == null ? Visible().FirstOrDefault(e => e is Button b && string.IsNullOrEmpty(b.name) && b.text == name) : null)
+                   // a list item (a ComboBoxList option, say) by the text of its unnamed label
+                   ?? (text == null ? Visible().FirstOrDefault(e => e is Label l && string.IsNullOrEmpty(l.name) && l.text == name) : null);
         }
 
         // ---- commands ----
@@ -478,6 +538,11 @@ namespace Sydenor.Player
                                 Print(child, 0);
                             }
                         }
+                        // The IMGUI overlay (the debug bar): what the last OnGUI pass laid out.
+                        if (GUILayout.Labels.Any(l => l.Length > 0))
+                        {
+                            Console.WriteLine("IMGUI" + string.Concat(GUILayout.Labels.Where(l => l.Length > 0).Select(l => " \"" + l + "\"")));
+                        }
                         break;
                     case "click":
                         Click(Need(arg), rest);
@@ -491,9 +556,16 @@ namespace Sydenor.Player
                     case "key":
                         Key(arg);
                         break;
+                    case "hover":
+                        Hover(Need(arg));
+                        break;
                     case "files":
                         // The next file dialog's answer (the paths the user picks).
                         Sydenor.UI.OpenFileDialog.HostAnswers.Enqueue(line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray());
+                        break;
+                    case "clipboard":
+                        // What the user copied; "\n" in the text is a new line.
+                        GUIUtility.systemCopyBuffer = line.Substring("clipboard".Length).Trim().Replace("\\n", "\n");
                         break;
                     case "wait":
                         RunFrames(double.Parse(arg, CultureInfo.InvariantCulture));
@@ -544,10 +616,20 @@ namespace Sydenor.Player
             var at = local.HasValue ? new Vector2(wb.x + local.Value.x, wb.y + local.Value.y) : wb.center;
             // Legacy Input has its origin bottom-left.
             EngineHost.SetMouse(new Vector3(at.x, UIElementsHost.PanelSize.y - at.y, 0f), -1, false);
-            if (!UIElementsHost.Click(element, local))
+            // checked before the click: its handler may disable the element (Cutting's Start, say)
+            if (!element.enabledInHierarchy)
             {
                 throw new InvalidOperationException(element.name + " is disabled");
             }
+            UIElementsHost.Click(element, local);
+        }
+
+        // Moves the mouse onto the element's centre without pressing a button (tooltips open on hover).
+        private static void Hover(VisualElement element)
+        {
+            var at = element.worldBound.center;
+            EngineHost.SetMouse(new Vector3(at.x, UIElementsHost.PanelSize.y - at.y, 0f), -1, false);
+            UIElementsHost.PointerMove(element.panel, at, element);
         }
 
         // Presses the key for one frame: Input (EngineHost.SetKey) and a UI key event to the focused element.

@@ -87,6 +87,7 @@ namespace UnityEngine
             Lifecycle.RunCoroutines(false);
             Lifecycle.Broadcast("LateUpdate");
             Lifecycle.Broadcast("OnGUI");
+            GUILayout.EndFrame();
             Lifecycle.RunCoroutines(true);
             Lifecycle.FlushDestroyed();
             Input.EndFrame();

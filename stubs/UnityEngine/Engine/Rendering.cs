@@ -598,6 +598,17 @@ namespace UnityEngine
 
     public class GUILayout
     {
+        private static List<string> frameLabels = new List<string>();
+
+        // The labels the last OnGUI pass laid out (nothing is drawn); the host shows them.
+        public static IReadOnlyList<string> Labels { get; private set; } = new List<string>();
+
+        internal static void EndFrame()
+        {
+            Labels = frameLabels;
+            frameLabels = new List<string>();
+        }
+
         public static GUILayoutOption Width(float width) => new GUILayoutOption(width);
 
         public static void BeginArea(Rect screenRect, GUIStyle style)
@@ -618,6 +629,7 @@ namespace UnityEngine
 
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options)
         {
+            frameLabels.Add(text);
         }
     }
 }

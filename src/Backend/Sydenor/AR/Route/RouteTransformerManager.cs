@@ -46,7 +46,8 @@ namespace Sydenor.Backend.AR.Route
 
         public static void AddUpdateFrameRange(int fromFrame, int toFrame)
         {
-            var last = FrameCount - 1;
+            // before the first SetRouteParams the route is not known yet: the callers' frames are kept as they are
+            var last = FrameCount > 0 ? FrameCount - 1 : int.MaxValue;
             UpdateRanges.AddRange(Mathf.Clamp(fromFrame, 0, last), Mathf.Clamp(toFrame, 0, last));
         }
 
