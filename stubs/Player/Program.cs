@@ -320,7 +320,8 @@ namespace Sydenor.Player
                          "RRS/pref_rrs_sprint_start", "RRS/pref_rrs_sprint_finish", "RRS/pref_rrs_climb_start",
                          "RRS/pref_rrs_climb_finish", "RRS/pref_rrs_rolling_start", "RRS/pref_rrs_rolling_finish" })
             {
-                Resources.CreatePrefab(path).AddComponent<MeshRenderer>();
+                // the lighting helpers tint their material (_EmissionColor)
+                Resources.CreatePrefab(path).AddComponent<MeshRenderer>().material = new Material(Shader.Find("Standard"));
             }
         }
 
@@ -598,9 +599,7 @@ namespace Sydenor.Player
             {
                 throw new ArgumentException("an element name is needed");
             }
-            // Dialog buttons (SimpleDialog) have no name: an unnamed button is found by its text.
-            return Find(name) ?? Visible().FirstOrDefault(e => e is Button b && string.IsNullOrEmpty(b.name) && b.text == name)
-                ?? throw new InvalidOperationException("no visible element " + name);
+            return Find(name) ?? throw new InvalidOperationException("no visible element " + name);
         }
 
         private static void Click(VisualElement element, string point)

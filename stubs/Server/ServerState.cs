@@ -63,6 +63,7 @@ namespace Sydenor.Server
             Directory.CreateDirectory(Path.Combine(CdnDir, "rrc"));
             Directory.CreateDirectory(ReceivedDir);
             CreateDefaults();
+            AssetCatalogue.CreateDefault(this);
             Secret = Convert.FromBase64String(File.ReadAllText(SecretFile).Trim());
         }
 

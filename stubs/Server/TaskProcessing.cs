@@ -3,7 +3,7 @@
 // ARProjectController.Load downloads from the output CDN (RemoteProjectsManager.Get*FileAsync, UGCCdnUrl/<taskId>/…):
 // gps/gps_merge.gps (CSV lat,lon,ele,time,dist of GpsParser, from the uploaded GPX, time in seconds from its first point),
 // arData.zip (SydenorLib.AR.ARData: one entry ar_data.json, version 2, route camera_positions per video frame from the GPS
-// projected to local metres at camera_height, no objects), an empty wrongvisibilityframes, no chunk_segments, and the
+// projected to local metres at camera_height; objects: flat ground chunk segments, see GroundChunks), an empty wrongvisibilityframes, and the
 // uploaded video as the route video out_video/<quality>.mp4, listed as the task's generation-2 "output".
 using System;
 using System.Collections.Generic;
@@ -20,6 +20,8 @@ namespace Sydenor.Server
     public static class TaskProcessing
     {
         public const float CameraHeight = 1.5f;
+        private const int ChunkFrames = 150;
+        private const float GroundHalfWidth = 15f;
         private const double EarthRadius = 6371000;
         private static readonly int[] Qualities = { 1440, 1080, 720, 540 };
 
@@ -48,7 +50,7 @@ namespace Sydenor.Server
             Directory.CreateDirectory(Path.Combine(output, "gps"));
             Directory.CreateDirectory(Path.Combine(output, "out_video"));
             File.WriteAllText(Path.Combine(output, "gps", "gps_merge.gps"), GpsCsv(points));
-            File.WriteAllBytes(Path.Combine(output, "arData.zip"), ArDataZip(points, fps, frameCount));
+            File.WriteAllBytes(Path.Combine(output, "arData.zip"), ArDataZip(points, fps, frameCount, Path.Combine(output, "chunk_segments")));
             File.WriteAllText(Path.Combine(output, "wrongvisibilityframes"), string.Empty);
 
             int quality = Qualities.FirstOrDefault(q => q <= height, Qualities[Qualities.Length - 1]);
@@ -133,7 +135,7 @@ namespace Sydenor.Server
 
         // Camera position of each video frame: the GPS at the frame's time (linear, clamped), east = x, up = y, north = z,
         // in metres from the first point, lifted by the camera height.
-        private static byte[] ArDataZip(List<GpsPoint> points, double fps, int frameCount)
+        private static byte[] ArDataZip(List<GpsPoint> points, double fps, int frameCount, string chunksDir)
         {
             var origin = points[0];
             double metresPerDegree = EarthRadius * Math.PI / 180;
@@ -161,7 +163,7 @@ namespace Sydenor.Server
             {
                 ["version"] = 2,
                 ["route"] = new JsonObject { ["camera_positions"] = positions, ["camera_height"] = CameraHeight },
-                ["objects"] = new JsonArray()
+                ["objects"] = GroundChunks(positions, chunksDir)
             };
             using var memory = new MemoryStream();
             using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
@@ -171,6 +173,49 @@ namespace Sydenor.Server
             }
 
             return memory.ToArray();
+        }
+
+        // The terrain the AR editor places models on (chunk segments, ARObjectData object_type_id 7): a flat ground strip
+        // GroundHalfWidth to each side of the camera path at camera_height below it, one Wavefront OBJ mesh per
+        // ChunkFrames frames in chunk_segments/chunk_<n>_tex (ARProjectController downloads custom_url + "_tex").
+        private static JsonArray GroundChunks(JsonArray positions, string chunksDir)
+        {
+            var path = positions.Select(p => (X: (float)p[0], Y: (float)p[1] - CameraHeight, Z: (float)p[2])).ToList();
+            var objects = new JsonArray();
+            Directory.CreateDirectory(chunksDir);
+            float distance = 0;
+            for (int start = 0, n = 0; start < path.Count - 1; start += ChunkFrames, n++)
+            {
+                int end = Math.Min(start + ChunkFrames, path.Count - 1);
+                var obj = new StringBuilder();
+                for (int f = start; f <= end; f++)
+                {
+                    var (a, b) = f < path.Count - 1 ? (path[f], path[f + 1]) : (path[f - 1], path[f]);
+                    float dx = b.X - a.X, dz = b.Z - a.Z, len = MathF.Max(MathF.Sqrt(dx * dx + dz * dz), 1e-6f);
+                    float rx = dz / len * GroundHalfWidth, rz = -dx / len * GroundHalfWidth;
+                    obj.AppendLine(string.Format(CultureInfo.InvariantCulture, "v {0} {1} {2}", path[f].X - rx, path[f].Y, path[f].Z - rz));
+                    obj.AppendLine(string.Format(CultureInfo.InvariantCulture, "v {0} {1} {2}", path[f].X + rx, path[f].Y, path[f].Z + rz));
+                }
+
+                for (int i = 0; i < end - start; i++)
+                {
+                    int l = 2 * i + 1; // OBJ indices start at 1
+                    obj.AppendLine($"f {l} {l + 2} {l + 1}");
+                    obj.AppendLine($"f {l + 1} {l + 2} {l + 3}");
+                }
+
+                File.WriteAllText(Path.Combine(chunksDir, $"chunk_{n}_tex"), obj.ToString());
+                objects.Add(new JsonObject
+                {
+                    ["object_type_id"] = 7, ["custom_url"] = $"chunk_{n}", ["ar_name"] = $"chunk_{n}", ["frame"] = start, ["distance"] = distance
+                });
+                for (int f = start; f < end; f++)
+                {
+                    distance += MathF.Sqrt(MathF.Pow(path[f + 1].X - path[f].X, 2) + MathF.Pow(path[f + 1].Z - path[f].Z, 2));
+                }
+            }
+
+            return objects;
         }
 
         // Frame rate, frame count and height of the first video track (moov/trak with hdlr 'vide': mdhd timescale, stts, tkhd).

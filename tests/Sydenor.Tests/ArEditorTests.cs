@@ -217,10 +217,7 @@ namespace Sydenor.Tests
             });
             File.WriteAllText(usersFile, users.ToJsonString());
 
-            // the port is in the install URLs the server wrote at start
-            var versions = File.ReadAllText(Path.Combine(run.StateDir, "cdn", "rrc", "rrc-versions.json"));
-            var baseUrl = new Uri((string)JsonNode.Parse(versions)["windows"]["install_url"]).GetLeftPart(UriPartial.Authority);
-            using var http = new HttpClient { BaseAddress = new Uri(baseUrl) };
+            using var http = new HttpClient { BaseAddress = new Uri(run.BaseUrl) };
             var token = Post(http, "/oauth/token",
                 new JsonObject { ["grant_type"] = "password", ["username"] = email, ["password"] = Password })["access_token"];
             http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token);

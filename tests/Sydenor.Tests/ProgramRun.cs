@@ -14,6 +14,7 @@ namespace Sydenor.Tests
     public sealed class ProgramRun : IDisposable
     {
         public static readonly string Root = FindRoot();
+        private static readonly string TempRoot = Path.Combine(Path.GetTempPath(), "sydenor-tests", Guid.NewGuid().ToString("N"));
         private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
 
         private readonly Process server;
@@ -21,6 +22,8 @@ namespace Sydenor.Tests
         private readonly string resources = NewFolder("app");
 
         public string StateDir { get; } = NewFolder("state");
+
+        public string BaseUrl => "http://127.0.0.1:" + port;
 
         public ProgramRun()
         {
@@ -59,7 +62,9 @@ namespace Sydenor.Tests
         public void Dispose()
         {
             server.Kill(true);
+            server.WaitForExit();
             server.Dispose();
+            Directory.Delete(TempRoot, true);
         }
 
         private static Process Start(string dll, string arguments)
@@ -97,7 +102,7 @@ namespace Sydenor.Tests
 
         private static string NewFolder(string name)
         {
-            var dir = Path.Combine(Path.GetTempPath(), "sydenor-tests", name + "-" + Guid.NewGuid().ToString("N"));
+            var dir = Path.Combine(TempRoot, name + "-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
         }

@@ -186,8 +186,9 @@ namespace Sydenor.Tests
             var taskId = Guid.NewGuid().ToString();
             var taskFile = RemoteProject(taskId, "Ranged", 3);
             var source = File.ReadAllBytes(Path.Combine(run.StateDir, "output", taskId, "out_video", "540.mp4"));
-            var url = CdnBase() + "/ugc-cdn/" + taskId + "/out_video/540.mp4";
-            var target = Path.Combine(Directory.CreateTempSubdirectory("sydenor-video").FullName, "video.mp4");
+            var url = run.BaseUrl + "/ugc-cdn/" + taskId + "/out_video/540.mp4";
+            var dir = Directory.CreateTempSubdirectory("sydenor-video").FullName;
+            var target = Path.Combine(dir, "video.mp4");
             var metrics = new OffMetrics();
             var requests = new HttpRequestManager(new HttpClientFactory(), metrics, null);
             var getInstance = IoC.GetInstance;
@@ -205,18 +206,19 @@ namespace Sydenor.Tests
                 pause.Cancel();
                 Assert.True((await running).IsCancelled);
 
-                var kept = Directory.GetFiles(Path.GetDirectoryName(target), "video.mp4.part*").Sum(f => new FileInfo(f).Length);
+                var kept = Directory.GetFiles(dir, "video.mp4.part*").Sum(f => new FileInfo(f).Length);
                 Assert.InRange(kept, 1_500_000, source.Length - 1);
                 var second = new DownloaderToLargeFile(url, target, metrics, partSize: 1 << 20) { KeepTempFile = true };
                 Assert.True((await second.DownloadAsync(QueueId.Videos, kept, CancellationToken.None)).IsSuccess);
                 Assert.Equal(source, File.ReadAllBytes(target));
-                Assert.Single(Directory.GetFiles(Path.GetDirectoryName(target)));
+                Assert.Single(Directory.GetFiles(dir));
             }
             finally
             {
                 IoC.GetInstance = getInstance;
                 requests.Dispose();
                 File.Delete(taskFile);
+                Directory.Delete(dir, true);
             }
         }
 
@@ -253,7 +255,7 @@ namespace Sydenor.Tests
                     ["generation"] = 2, ["opticalFlows"] = new JsonArray(),
                     ["videos"] = new JsonArray(new JsonObject
                     {
-                        ["url"] = $"{CdnBase()}/ugc-cdn/{taskId}/out_video/540.mp4", ["quality"] = 540,
+                        ["url"] = $"{run.BaseUrl}/ugc-cdn/{taskId}/out_video/540.mp4", ["quality"] = 540,
                         ["sizeBytes"] = new FileInfo(video).Length, ["fps"] = "29.97", ["isPreview"] = false
                     })
                 }
@@ -262,14 +264,6 @@ namespace Sydenor.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, task.ToJsonString());
             return file;
-        }
-
-        // The server stand-in's base URL, as its app CDN file names it.
-        private string CdnBase()
-        {
-            var versions = JsonNode.Parse(File.ReadAllText(Path.Combine(run.StateDir, "cdn", "rrc", "rrc-versions.json")));
-            var installUrl = (string)versions["windows"]["install_url"];
-            return installUrl.Substring(0, installUrl.IndexOf("/cdn/", StringComparison.Ordinal));
         }
 
         private static List<string> Names(string show)

@@ -453,14 +453,77 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
 
+        // Ray against the triangles of the enabled mesh colliders of active objects on the mask's layers (a collider without
+        // sharedMesh uses its MeshFilter's mesh, as Unity assigns it on AddComponent); other collider shapes are not hit.
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
-            hitInfo = default;
-            return false;
+            var hits = RaycastAll(ray, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
+            hitInfo = hits.Length > 0 ? hits[0] : default;
+            return hits.Length > 0;
         }
 
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            new RaycastHit[0];
+        // Every hit collider once, at its nearest triangle, nearest first.
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            var hits = new List<RaycastHit>();
+            foreach (var go in Lifecycle.GameObjects.ToList())
+            {
+                if (go.destroyed || !go.activeInHierarchy || (layerMask & (1 << go.layer)) == 0)
+                {
+                    continue;
+                }
+
+                foreach (var collider in go.ComponentList.OfType<MeshCollider>().Where(c => !c.destroyed && c.enabled))
+                {
+                    var mesh = collider.sharedMesh ?? go.GetComponent<MeshFilter>()?.sharedMesh;
+                    if (mesh != null && HitMesh(ray, mesh, go.transform, maxDistance, out var hit))
+                    {
+                        hit.collider = collider;
+                        hits.Add(hit);
+                    }
+                }
+            }
+
+            return hits.OrderBy(h => h.distance).ToArray();
+        }
+
+        // Moller-Trumbore on every triangle, both faces.
+        private static bool HitMesh(Ray ray, Mesh mesh, Transform t, float maxDistance, out RaycastHit best)
+        {
+            best = default;
+            best.distance = float.MaxValue;
+            var v = mesh.vertices.Select(p => t.position + t.rotation * Vector3.Scale(t.lossyScale, p)).ToArray();
+            var tris = mesh.triangles;
+            for (int i = 0; i + 2 < tris.Length; i += 3)
+            {
+                Vector3 a = v[tris[i]], e1 = v[tris[i + 1]] - a, e2 = v[tris[i + 2]] - a;
+                var p = Vector3.Cross(ray.direction, e2);
+                float det = Vector3.Dot(e1, p);
+                if (Mathf.Abs(det) < 1e-8f)
+                {
+                    continue;
+                }
+
+                var s = ray.origin - a;
+                float u = Vector3.Dot(s, p) / det;
+                var q = Vector3.Cross(s, e1);
+                float w = Vector3.Dot(ray.direction, q) / det;
+                float d = Vector3.Dot(e2, q) / det;
+                if (u < 0 || w < 0 || u + w > 1 || d < 0 || d > maxDistance || d >= best.distance)
+                {
+                    continue;
+                }
+
+                var normal = Vector3.Cross(e1, e2).normalized;
+                best.point = ray.origin + ray.direction * d;
+                best.normal = Vector3.Dot(normal, ray.direction) > 0 ? -normal : normal;
+                best.distance = d;
+                best.triangleIndex = i / 3;
+                best.barycentricCoordinate = new Vector3(1 - u - w, u, w);
+            }
+
+            return best.distance < float.MaxValue;
+        }
     }
 
     public static class RenderSettings

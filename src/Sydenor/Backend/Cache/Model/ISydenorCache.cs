@@ -37,31 +37,8 @@ namespace Sydenor.Backend.Cache.Model
         int Count { get; }
     }
 
-    /// <summary>A cache whose items are named by plain strings.</summary>
+    /// <summary>A cache whose items are named by plain strings (nothing in the program uses one yet).</summary>
     public interface ISydenorCache<T>
     {
-        Task<T> GetAsync(string id, CancellationToken ct = default);
-
-        T Get(string id);
-
-        Task<T> GetForceRefreshAsync(string id, CancellationToken ct = default);
-
-        Task DeleteItemAsync(string id, CancellationToken ct = default);
-
-        Task DeleteAllAsync(CancellationToken ct = default);
-
-        Task InvalidateAllAsync(CancellationToken ct = default);
-
-        Task InvalidateAsync(string id, CancellationToken ct = default);
-
-        Task<T> AddOrUpdateAsync(string id, T data, CancellationToken ct = default);
-
-        Task<T> AddOrUpdateAsync(string id, Func<T, Task<T>> updateFnc, CancellationToken ct = default);
-
-        bool Exist(string id);
-
-        Task CleanUpAsync(CancellationToken ct = default);
-
-        int Count { get; }
     }
 }
