@@ -278,6 +278,10 @@ namespace Sydenor.Player
             ArHelperPrefabs();
             SceneObject("DebugBar", scene, "Sydenor.UI.DebugBar.DebugBar");
             SceneObject("AR", scene);
+            // the asset editor's thumbnail stage (AssetEditorScreen finds it by name)
+            var atelier = SceneObject("Atelier", scene);
+            Child(atelier, "Stage");
+            Child(atelier, "AtelierCamera").AddComponent<Camera>();
             var uiControllerHost = SceneObject("UIController", scene);
 
             var preloader = SceneObject("UIControllerPreloader", scene, "Sydenor.UI.UIControllerPreloader", c =>
@@ -507,6 +511,13 @@ namespace Sydenor.Player
 
         private static VisualElement Find(string name, string text = null)
         {
+            // NAME[N]: the N-th visible element so named (Segments' top boxes repeat their names)
+            var nth = System.Text.RegularExpressions.Regex.Match(name, @"^(.+)\[(\d+)\]$");
+            if (nth.Success)
+            {
+                return Visible().Where(e => e.name == nth.Groups[1].Value && (text == null || (Shown(e) ?? "").Contains(text)))
+                    .ElementAtOrDefault(int.Parse(nth.Groups[2].Value) - 1);
+            }
             // a button without a name (a dialog's) goes by its text
             return Visible().FirstOrDefault(e => e.name == name && (text == null || (Shown(e) ?? "").Contains(text)))
                    ?? (text == null ? Visible().FirstOrDefault(e => e is Button b && string.IsNullOrEmpty(b.name) && b.text == name) : null)
@@ -546,6 +557,12 @@ namespace Sydenor.Player
                         }
                         break;
                     case "click":
+                        // a dialog button's text may have spaces ("MAKE PUBLIC"): then it is all the name
+                        if (rest != null && !System.Text.RegularExpressions.Regex.IsMatch(rest, @"^-?[0-9.]+ -?[0-9.]+$"))
+                        {
+                            arg += " " + rest;
+                            rest = null;
+                        }
                         Click(Need(arg), rest);
                         break;
                     case "type":
@@ -558,7 +575,10 @@ namespace Sydenor.Player
                         Key(arg);
                         break;
                     case "hover":
-                        Hover(Need(arg));
+                        Hover(Need(arg), rest);
+                        break;
+                    case "drag":
+                        Drag(Need(arg), rest);
                         break;
                     case "files":
                         // The next file dialog's answer (the paths the user picks).
@@ -623,10 +643,36 @@ namespace Sydenor.Player
             UIElementsHost.Click(element, local);
         }
 
-        // Moves the mouse onto the element's centre without pressing a button (tooltips open on hover).
-        private static void Hover(VisualElement element)
+        // Presses the left button at local X1 Y1 of the element, moves to X2 Y2 in ten steps (a frame each) and releases it there.
+        private static void Drag(VisualElement element, string points)
         {
-            var at = element.worldBound.center;
+            var v = (points ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+            if (v.Length != 4)
+            {
+                throw new ArgumentException("drag needs X1 Y1 X2 Y2");
+            }
+            var wb = element.worldBound;
+            Vector2 from = new Vector2(wb.x + v[0], wb.y + v[1]), to = new Vector2(wb.x + v[2], wb.y + v[3]);
+            var picked = element.panel.Pick(from);
+            UIElementsHost.PointerMove(element.panel, from);
+            UIElementsHost.PointerDown(element.panel, from, target: picked != null && element.Contains(picked) ? picked : element);
+            for (int i = 1; i <= 10; i++)
+            {
+                var at = from + (to - from) * (i / 10f);
+                EngineHost.SetMouse(new Vector3(at.x, UIElementsHost.PanelSize.y - at.y, 0f), 0, true);
+                UIElementsHost.PointerMove(element.panel, at);
+                Frame();
+            }
+            UIElementsHost.PointerUp(element.panel, to);
+            EngineHost.SetMouse(new Vector3(to.x, UIElementsHost.PanelSize.y - to.y, 0f), 0, false);
+            Frame();
+        }
+
+        // Moves the mouse onto the element (at local X Y, default its centre) without pressing a button (tooltips open on hover).
+        private static void Hover(VisualElement element, string point)
+        {
+            var xy = point?.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+            var at = xy != null ? new Vector2(element.worldBound.x + xy[0], element.worldBound.y + xy[1]) : element.worldBound.center;
             EngineHost.SetMouse(new Vector3(at.x, UIElementsHost.PanelSize.y - at.y, 0f), -1, false);
             UIElementsHost.PointerMove(element.panel, at, element);
         }

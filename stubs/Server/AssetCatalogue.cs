@@ -25,6 +25,7 @@ namespace Sydenor.Server
             ("Crowd cheer", new[] { "sound", "fans" }, "sound_cheer", false, false),
             ("In-ride message", new[] { "in-ride message" }, "in_ride_message", false, false),
             ("Km pillar", new[] { "km pillar", "distance marker" }, "km_pillar", true, true),
+            ("Wall mask", new[] { "mask object" }, "mask_wall", false, false),
         };
 
         public static void CreateDefault(ServerState state)

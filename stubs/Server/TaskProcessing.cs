@@ -20,7 +20,7 @@ namespace Sydenor.Server
     public static class TaskProcessing
     {
         public const float CameraHeight = 1.5f;
-        private const int ChunkFrames = 150;
+        private const int ChunkFrames = 900;
         private const float GroundHalfWidth = 15f;
         private const double EarthRadius = 6371000;
         private static readonly int[] Qualities = { 1440, 1080, 720, 540 };

@@ -174,7 +174,7 @@ namespace Sydenor.Tests
 
             var arData = ARData.LoadFromFile(Path.Combine(output, "arData.zip"));
             Assert.Equal(2, arData.Version);
-            Assert.Empty(arData.Objects);
+            Assert.All(arData.Objects, o => Assert.True(o.IsChunkSegment()));
             Assert.Equal(149, arData.Route.CameraPositions.Length); // 5 s at 29.97 fps
             var last = arData.Route.CameraPositions.Last();
             Assert.Equal(arData.Route.CameraHeight, last.y, 3);

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -32,7 +31,7 @@ namespace SydenorLib.AR
             var triangles = new List<int>();
             foreach (var line in File.ReadLines(filePath))
             {
-                var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var parts = line.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length == 4 && parts[0] == "v")
                 {
                     vertices.Add(new Vector3(ParseFloat(parts[1]), ParseFloat(parts[2]), ParseFloat(parts[3])));

@@ -70,7 +70,8 @@ namespace SydenorLib.AR
         {
             var model = Resources.CreatePrefab(filePath);
             model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = Path.GetFileName(filePath) };
-            model.AddComponent<MeshRenderer>();
+            // a loaded model always comes with its material
+            model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             return model;
         }
     }

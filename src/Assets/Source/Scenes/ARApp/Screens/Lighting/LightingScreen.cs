@@ -291,7 +291,7 @@ namespace Sydenor.UI.Screens.Lighting
                 int.TryParse(hourMinute[0], out var hour) && int.TryParse(hourMinute[1], out var minute))
             {
                 return new DateTime(DateTime.Now.Year, month,
-                    day, hour, minute, 0, DateTimeKind.Local);
+                    day, hour, minute, 0, DateTimeKind.Unspecified);
             }
             return null;
         }

@@ -1,0 +1,209 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using Sydenor.Backend.AR;
+using Sydenor.Backend.AR.Model;
+using Sydenor.Backend.AR.Object;
+using Sydenor.Tests.TestData;
+using Sydenor.UI.Analytics;
+using SydenorLib.AR;
+using UnityEngine;
+using Xunit;
+
+namespace Sydenor.Tests
+{
+    /// <summary>
+    /// Jobs J19 (3D models and in-ride messages), J31 (asset editor) and J32 (admin panel) on a processed project, with the
+    /// asset catalogue the server stand-in serves, and the rules they rest on.
+    /// </summary>
+    [Collection("Program")]
+    public class ModelsTests
+    {
+        private const string Password = "models123";
+        private readonly ProgramRun run;
+
+        public ModelsTests(ProgramRun run)
+        {
+            this.run = run;
+        }
+
+        [Fact]
+        public void ModelIsPlacedByClickingTheVideoMovedClonedDeletedAndInRideMessageWritten()
+        {
+            var (exitCode, output) = run.Player(ProgramRun.NewDataDir(), Open(ProcessedProject(false)).Concat(new[]
+            {
+                "click ObjectsButton", "waitfor GalleryList", "wait 2",
+                "click ObjectPreview", "hover Texture 900 800", "wait 1", "click Texture 900 800", "wait 1",
+                "click ObjectPreview", "wait 1", "show",        // placing ends: the placed model is selected
+                "key Keypad8", "key alt+Keypad6", "wait 1", "show",
+                "click CloneButton", "wait 1", "show",
+                "click DeleteButton", "wait 1", "show", "click Undo", "wait 1", "show",
+                "type SearchField message", "wait 1",
+                "click ObjectPreview", "hover Texture 900 800", "wait 1", "click Texture 900 800", "wait 1",
+                "click ObjectPreview", "wait 1",
+                "type InRideMessage Keep left", "wait 1", "show",
+                "type InRideMessage " + new string('x', 301), "wait 1", "show", "quit"
+            }).ToArray());
+
+            Assert.True(exitCode == 0, output);
+            var shows = Shows(output);
+            Assert.Contains("Label #Name \"Arrow sign\"", shows[0]);
+            var placed = Field(shows[0], "DistanceField");
+            Assert.InRange(placed, -8, 100); // on the route ahead of the camera (distances from the start at 8 m)
+            Assert.Equal(placed + 0.1f, Field(shows[1], "DistanceField"), 2); // Keypad8 moves 10 cm forward
+            Assert.Contains("Label #Name \"Arrow sign (clone)\"", shows[2]);
+            Assert.DoesNotContain("(clone)", shows[3]);
+            Assert.Contains("Label #Name \"Arrow sign (clone)\"", shows[4]); // undo brings the deleted clone back
+            Assert.Contains("#InRideMessage \"Keep left\"", shows[5]);
+            Assert.Contains("#CharLimit \"9/300\"", shows[5]);
+            Assert.Contains(".limitReached", shows[6]);
+        }
+
+        [Fact]
+        public void AdminEditsDuplicatesAndExportsAnAsset()
+        {
+            var data = ProgramRun.NewDataDir();
+            var (exitCode, output) = run.Player(data, Open(ProcessedProject(true)).Concat(new[]
+            {
+                "key cmd+shift+E", "waitfor ModelEditorContainer", "wait 2",
+                "click ObjectPreview", "wait 1", // the gallery's add button: a new asset
+                "type AssetName Arrow sign big", "key Return", "type scaleX 2", "key Return",
+                "type AssetUrl ar/models/sign_arrow", "key Return", "wait 1", "show",
+                "click DuplicateButton", "wait 1", "click ExportAssetData", "wait 1", "show", "quit"
+            }).ToArray());
+
+            Assert.True(exitCode == 0, output);
+            var shows = Shows(output);
+            // the URL of an existing asset is flagged
+            Assert.Contains("#AssetUrl .textFieldErrorDuplicity \"ar/models/sign_arrow\"", shows[0]);
+            Assert.Contains("#AssetName \"Arrow sign big 01\"", shows[1]);
+            var exported = ReadCatalogue(Directory.GetFiles(data, "ugc_models_prod", SearchOption.AllDirectories).Single());
+            var copy = exported.Single(a => a.Name == "Arrow sign big 01");
+            Assert.Equal(2f, copy.Scale.x);
+            Assert.Equal("ar/models/sign_arrow", copy.AssetUrl);
+            Assert.Contains(exported, a => a.Name == "Arrow sign big");
+            Assert.Contains(exported, a => a.Name == "Pine tree");
+        }
+
+        [Fact]
+        public void AdminPanelShowsTheCloudIdAndExtractsGpxFromAVideo()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "sydenor-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var video = Path.Combine(folder, "ride.mp4");
+            GoProTestVideo.Write(video, 3, bitRateMbps: 1);
+            var project = ProcessedProject(true);
+            var (exitCode, output) = run.Player(ProgramRun.NewDataDir(), Open(project).Concat(new[]
+            {
+                "key cmd+shift+A", "waitfor CopyCloudId", "click CopyCloudId",
+                "files " + video, "click ExtractGpxButton", "wait 1", "show", "quit"
+            }).ToArray());
+
+            Assert.True(exitCode == 0, output);
+            Assert.Contains($"#CloudIdField \"{project.TaskId}\"", output);
+            Assert.Contains("#TextLabel \"Exported: 1, failed: 0\"", output);
+            Assert.Contains("<trkpt", File.ReadAllText(Path.Combine(folder, "ride.gpx")));
+        }
+
+        [Fact]
+        public void FreeRotationAndScaleFollowTheDragAndRecordAStep()
+        {
+            var helper = new ARModelManipulationHelper(NoAnalytics.Create());
+            var model = new ARModelEditor(new ARAssetData { Name = "Sign", Tags = new() }, "sign") { Scale = Vector3.one };
+            var context = new ARModelManipulationHelper.Context { RelativeDelta = new Vector2(0.125f, 0) };
+
+            Assert.NotNull(helper.SingleModelFreeRotateY(model, context)); // 1/8 of the width = -90 deg about the up axis
+            Assert.Equal(270f, model.RotationOffset.eulerAngles.y, 1);
+            Assert.NotNull(helper.SingleModelFreeScale(model, context));
+            Assert.Equal(1.125f, model.Scale.x, 3);
+
+            // no drag, no step
+            Assert.Null(helper.SingleModelFreeRotateY(model, new ARModelManipulationHelper.Context()));
+        }
+
+        [Fact]
+        public void AssetCatalogueOfTheServerReadsAsTheProgramReadsIt()
+        {
+            var list = ReadCatalogue(Path.Combine(run.StateDir, "cdn", "ar", "ugc_models_prod"));
+            Assert.Contains(list, a => a.Tags.Contains(ARAssetTag.Sign));
+            Assert.Contains(list, a => a.Tags.Contains(ARAssetTag.InRideMessage));
+            Assert.Contains(list, a => a.Tags.Contains(ARAssetTag.Sound));
+            Assert.All(list, a => Assert.True(File.Exists(Path.Combine(run.StateDir, "cdn", a.AssetUrl))));
+            Assert.All(list, a => Assert.Equal(1f, a.Scale.y));
+        }
+
+        // gzip JSON, read as ARDao.LoadAssetsList reads it
+        private static System.Collections.Generic.List<ARAssetData> ReadCatalogue(string path)
+        {
+            using var gzip = new GZipStream(File.OpenRead(path), CompressionMode.Decompress);
+            using var reader = new StreamReader(gzip);
+            return Sydenor.SydenorLib.ThirdParty.SystemTextJson.JsonUtils.ToObject<System.Collections.Generic.List<ARAssetData>>(reader.ReadToEnd());
+        }
+
+        // IUiAnalyticsManager whose every event is sent at once.
+        public class NoAnalytics : DispatchProxy
+        {
+            public static IUiAnalyticsManager Create() => Create<IUiAnalyticsManager, NoAnalytics>();
+
+            protected override object Invoke(MethodInfo targetMethod, object[] args) =>
+                targetMethod.ReturnType == typeof(Task) ? Task.CompletedTask : null;
+        }
+
+        private static string[] Shows(string output) =>
+            output.Split("> show").Skip(1).Select(s => s.Split("\n> ")[0]).ToArray();
+
+        private static float Field(string show, string name)
+        {
+            var line = show.Split('\n').First(l => l.Contains("#" + name));
+            return float.Parse(line.Split('"')[1], System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        private static string[] Open((string Email, string TaskId) project) => new[]
+        {
+            "waitfor LoginButton", "type EmailTextField " + project.Email, "type PasswordTextField " + Password, "click LoginButton",
+            "waitfor NameLabel", "click NameLabel", "waitfor StartField", "wait 2"
+        };
+
+        /// <summary>A new user (admin or not) with one task processed from an uploaded video and GPX.</summary>
+        private (string Email, string TaskId) ProcessedProject(bool admin)
+        {
+            var email = "models-" + Guid.NewGuid().ToString("N") + "@example.com";
+            var usersFile = Path.Combine(run.StateDir, "users.json");
+            var users = JsonNode.Parse(File.ReadAllText(usersFile)).AsArray();
+            users.Add(new JsonObject
+            {
+                ["email"] = email, ["password"] = Password, ["uid"] = "uid-" + email, ["name"] = "Models", ["admin"] = admin,
+                ["featureFlags"] = new JsonObject { ["sydenorUgcAccess"] = true }
+            });
+            File.WriteAllText(usersFile, users.ToJsonString());
+
+            var versions = File.ReadAllText(Path.Combine(run.StateDir, "cdn", "rrc", "rrc-versions.json"));
+            var baseUrl = new Uri((string)JsonNode.Parse(versions)["windows"]["install_url"]).GetLeftPart(UriPartial.Authority);
+            using var http = new HttpClient { BaseAddress = new Uri(baseUrl) };
+            var token = Post(http, "/oauth/token",
+                new JsonObject { ["grant_type"] = "password", ["username"] = email, ["password"] = Password })["access_token"];
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token);
+            var taskId = (string)Post(http, "/tasks", new JsonObject { ["routeName"] = "Models ride" })["taskId"];
+            var input = Path.Combine(run.StateDir, "input", taskId);
+            Directory.CreateDirectory(input);
+            GoProTestVideo.Write(Path.Combine(input, "gps_0.mp4"), 30, bitRateMbps: 1);
+            GoProTestVideo.WriteGpx(Path.Combine(input, "gps_0.gpx"), 30 * GoProTestVideo.GpsPerSecond);
+            Post(http, $"/tasks/{taskId}/upload-completed", new JsonObject());
+            return (email, taskId);
+        }
+
+        private static JsonNode Post(HttpClient http, string path, JsonObject body)
+        {
+            using var response = http.PostAsync(path, new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")).Result;
+            response.EnsureSuccessStatusCode();
+            return JsonNode.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+    }
+}
