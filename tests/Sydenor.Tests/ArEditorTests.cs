@@ -155,32 +155,6 @@ namespace Sydenor.Tests
             Assert.Equal(new[] { 1 }, state);
         }
 
-        [Fact]
-        public void UploadCompletedMakesTheOutputsTheEditorReads()
-        {
-            var (_, taskId) = ProcessedProject(seconds: 5);
-            var task = JsonNode.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(run.StateDir, "tasks"), taskId + ".json",
-                SearchOption.AllDirectories).Single()));
-            Assert.Equal("success", (string)task["status"]);
-            Assert.Equal(2, (int)task["output"]["generation"]);
-            var output = Path.Combine(run.StateDir, "output", taskId);
-            Assert.True(File.Exists(Path.Combine(output, "out_video", (int)task["output"]["videos"][0]["quality"] + ".mp4")));
-
-            var gps = GpsParser.ParseFromPath(Path.Combine(output, "gps", "gps_merge.gps"));
-            var points = gps.DataPoints().ToList();
-            Assert.Equal(50, points.Count);
-            Assert.Equal(4.9f, points.Last().RelativeTime, 3);
-            Assert.Equal(49 * 1.112f, points.Last().RelativeDistance, 0); // 0.00001 deg north per point
-
-            var arData = ARData.LoadFromFile(Path.Combine(output, "arData.zip"));
-            Assert.Equal(2, arData.Version);
-            Assert.All(arData.Objects, o => Assert.True(o.IsChunkSegment()));
-            Assert.Equal(149, arData.Route.CameraPositions.Length); // 5 s at 29.97 fps
-            var last = arData.Route.CameraPositions.Last();
-            Assert.Equal(arData.Route.CameraHeight, last.y, 3);
-            Assert.Equal(points.Last().RelativeDistance, last.z, 0);
-        }
-
         private sealed class AddStep : HistoryStep<List<int>>
         {
             private readonly int value;

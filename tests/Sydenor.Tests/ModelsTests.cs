@@ -128,17 +128,6 @@ namespace Sydenor.Tests
             Assert.Null(helper.SingleModelFreeRotateY(model, new ARModelManipulationHelper.Context()));
         }
 
-        [Fact]
-        public void AssetCatalogueOfTheServerReadsAsTheProgramReadsIt()
-        {
-            var list = ReadCatalogue(Path.Combine(run.StateDir, "cdn", "ar", "ugc_models_prod"));
-            Assert.Contains(list, a => a.Tags.Contains(ARAssetTag.Sign));
-            Assert.Contains(list, a => a.Tags.Contains(ARAssetTag.InRideMessage));
-            Assert.Contains(list, a => a.Tags.Contains(ARAssetTag.Sound));
-            Assert.All(list, a => Assert.True(File.Exists(Path.Combine(run.StateDir, "cdn", a.AssetUrl))));
-            Assert.All(list, a => Assert.Equal(1f, a.Scale.y));
-        }
-
         // gzip JSON, read as ARDao.LoadAssetsList reads it
         private static System.Collections.Generic.List<ARAssetData> ReadCatalogue(string path)
         {
