@@ -146,7 +146,7 @@ namespace Sydenor.Tests
                 "type RouteNameField Saved name", "click SaveButton", "waitfor LastCloudSaveTimestampLabel",
                 "type RouteNameField Local edit", "click BackButton", "waitfor FastUpdateButton",
                 "click FastUpdateButton", "waitfor TitleLabel Update project", "click CONFIRM", "wait 2",
-                "click NameLabel", "waitfor StartField", "click FinalizeButton", "waitfor RouteNameField Saved name", "quit"
+                "click NameLabel", "waitfor StartField", "wait 3", "click FinalizeButton", "waitfor RouteNameField Saved name", "quit"
             }).ToArray());
 
             Assert.True(exitCode == 0, output);
