@@ -152,38 +152,6 @@ namespace Sydenor.Tests
                 "waitfor NameLabel", "click NameLabel", "waitfor StartField", "wait 1", "click " + stepButton, "waitfor " + waitFor
             }.Concat(commands).ToArray();
 
-        /// <summary>A new user with one task processed by the server from an uploaded 20 s video and GPX.</summary>
-        private (string Email, string TaskId) ProcessedProject()
-        {
-            var email = "lane-" + Guid.NewGuid().ToString("N") + "@example.com";
-            var usersFile = Path.Combine(run.StateDir, "users.json");
-            var users = JsonNode.Parse(File.ReadAllText(usersFile)).AsArray();
-            users.Add(new JsonObject
-            {
-                ["email"] = email, ["password"] = Password, ["uid"] = "uid-" + email, ["name"] = "Lane", ["admin"] = false,
-                ["featureFlags"] = new JsonObject { ["sydenorUgcAccess"] = true }
-            });
-            File.WriteAllText(usersFile, users.ToJsonString());
-
-            using var http = new HttpClient { BaseAddress = new Uri(run.BaseUrl) };
-            var token = Post(http, "/oauth/token",
-                new JsonObject { ["grant_type"] = "password", ["username"] = email, ["password"] = Password })["access_token"];
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token);
-            var taskId = (string)Post(http, "/tasks", new JsonObject { ["routeName"] = "Lane ride" })["taskId"];
-
-            var input = Path.Combine(run.StateDir, "input", taskId);
-            Directory.CreateDirectory(input);
-            GoProTestVideo.Write(Path.Combine(input, "gps_0.mp4"), 20, bitRateMbps: 1);
-            GoProTestVideo.WriteGpx(Path.Combine(input, "gps_0.gpx"), 20 * GoProTestVideo.GpsPerSecond);
-            Post(http, $"/tasks/{taskId}/upload-completed", new JsonObject());
-            return (email, taskId);
-        }
-
-        private static JsonNode Post(HttpClient http, string path, JsonObject body)
-        {
-            using var response = http.PostAsync(path, new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")).Result;
-            response.EnsureSuccessStatusCode();
-            return JsonNode.Parse(response.Content.ReadAsStringAsync().Result);
-        }
+        private (string Email, string TaskId) ProcessedProject() => run.ProcessedProject(Password, "Lane ride", 20);
     }
 }

@@ -160,39 +160,6 @@ namespace Sydenor.Tests
             "waitfor NameLabel", "click NameLabel", "waitfor StartField", "wait 2"
         };
 
-        /// <summary>A new user (admin or not) with one task processed from an uploaded video and GPX.</summary>
-        private (string Email, string TaskId) ProcessedProject(bool admin)
-        {
-            var email = "models-" + Guid.NewGuid().ToString("N") + "@example.com";
-            var usersFile = Path.Combine(run.StateDir, "users.json");
-            var users = JsonNode.Parse(File.ReadAllText(usersFile)).AsArray();
-            users.Add(new JsonObject
-            {
-                ["email"] = email, ["password"] = Password, ["uid"] = "uid-" + email, ["name"] = "Models", ["admin"] = admin,
-                ["featureFlags"] = new JsonObject { ["sydenorUgcAccess"] = true }
-            });
-            File.WriteAllText(usersFile, users.ToJsonString());
-
-            var versions = File.ReadAllText(Path.Combine(run.StateDir, "cdn", "rrc", "rrc-versions.json"));
-            var baseUrl = new Uri((string)JsonNode.Parse(versions)["windows"]["install_url"]).GetLeftPart(UriPartial.Authority);
-            using var http = new HttpClient { BaseAddress = new Uri(baseUrl) };
-            var token = Post(http, "/oauth/token",
-                new JsonObject { ["grant_type"] = "password", ["username"] = email, ["password"] = Password })["access_token"];
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token);
-            var taskId = (string)Post(http, "/tasks", new JsonObject { ["routeName"] = "Models ride" })["taskId"];
-            var input = Path.Combine(run.StateDir, "input", taskId);
-            Directory.CreateDirectory(input);
-            GoProTestVideo.Write(Path.Combine(input, "gps_0.mp4"), 30, bitRateMbps: 1);
-            GoProTestVideo.WriteGpx(Path.Combine(input, "gps_0.gpx"), 30 * GoProTestVideo.GpsPerSecond);
-            Post(http, $"/tasks/{taskId}/upload-completed", new JsonObject());
-            return (email, taskId);
-        }
-
-        private static JsonNode Post(HttpClient http, string path, JsonObject body)
-        {
-            using var response = http.PostAsync(path, new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")).Result;
-            response.EnsureSuccessStatusCode();
-            return JsonNode.Parse(response.Content.ReadAsStringAsync().Result);
-        }
+        private (string Email, string TaskId) ProcessedProject(bool admin) => run.ProcessedProject(Password, "Models ride", 30, admin);
     }
 }

@@ -1,8 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
 using System.Threading;
+using Sydenor.Tests.TestData;
 using Xunit;
 
 namespace Sydenor.Tests
@@ -57,6 +62,52 @@ namespace Sydenor.Tests
             player.StandardError.ReadToEndAsync();
             Assert.True(player.WaitForExit(180000), "the Player did not end");
             return (player.ExitCode, output.Result);
+        }
+
+        /// <summary>
+        /// A new user (admin or not) with one task whose video and GPX (written by writeGpx, else a straight track) are
+        /// put into the server's input folder as uploads and processed by POST /tasks/{id}/upload-completed.
+        /// </summary>
+        public (string Email, string TaskId) ProcessedProject(string password, string routeName, int seconds, bool admin = false,
+            Action<string, int> writeGpx = null)
+        {
+            var email = "user-" + Guid.NewGuid().ToString("N") + "@example.com";
+            var usersFile = Path.Combine(StateDir, "users.json");
+            var users = JsonNode.Parse(File.ReadAllText(usersFile)).AsArray();
+            users.Add(new JsonObject
+            {
+                ["email"] = email, ["password"] = password, ["uid"] = "uid-" + email, ["name"] = routeName, ["admin"] = admin,
+                ["featureFlags"] = new JsonObject { ["sydenorUgcAccess"] = true }
+            });
+            File.WriteAllText(usersFile, users.ToJsonString());
+
+            using var http = new HttpClient { BaseAddress = new Uri(BaseUrl) };
+            var token = Post(http, "/oauth/token",
+                new JsonObject { ["grant_type"] = "password", ["username"] = email, ["password"] = password })["access_token"];
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token);
+            var taskId = (string)Post(http, "/tasks", new JsonObject { ["routeName"] = routeName })["taskId"];
+
+            var input = Path.Combine(StateDir, "input", taskId);
+            Directory.CreateDirectory(input);
+            GoProTestVideo.Write(Path.Combine(input, "gps_0.mp4"), seconds, bitRateMbps: 1);
+            var gpx = Path.Combine(input, "gps_0.gpx");
+            if (writeGpx != null)
+            {
+                writeGpx(gpx, seconds);
+            }
+            else
+            {
+                GoProTestVideo.WriteGpx(gpx, seconds * GoProTestVideo.GpsPerSecond);
+            }
+            Post(http, $"/tasks/{taskId}/upload-completed", new JsonObject());
+            return (email, taskId);
+        }
+
+        private static JsonNode Post(HttpClient http, string path, JsonObject body)
+        {
+            using var response = http.PostAsync(path, new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")).Result;
+            response.EnsureSuccessStatusCode();
+            return JsonNode.Parse(response.Content.ReadAsStringAsync().Result);
         }
 
         public void Dispose()

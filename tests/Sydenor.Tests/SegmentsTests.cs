@@ -190,40 +190,6 @@ namespace Sydenor.Tests
                                     "xmlns=\"http://www.topografix.com/GPX/1/1\"><trk><trkseg>" + string.Concat(points) + "</trkseg></trk></gpx>");
         }
 
-        /// <summary>A new user with one task whose video and climb GPX are uploaded and processed (upload-completed).</summary>
-        private (string Email, string TaskId) ProcessedProject()
-        {
-            var email = "seg-" + Guid.NewGuid().ToString("N") + "@example.com";
-            var usersFile = Path.Combine(run.StateDir, "users.json");
-            var users = JsonNode.Parse(File.ReadAllText(usersFile)).AsArray();
-            users.Add(new JsonObject
-            {
-                ["email"] = email, ["password"] = Password, ["uid"] = "uid-" + email, ["name"] = "Seg", ["admin"] = false,
-                ["featureFlags"] = new JsonObject { ["sydenorUgcAccess"] = true }
-            });
-            File.WriteAllText(usersFile, users.ToJsonString());
-
-            var versions = File.ReadAllText(Path.Combine(run.StateDir, "cdn", "rrc", "rrc-versions.json"));
-            var baseUrl = new Uri((string)JsonNode.Parse(versions)["windows"]["install_url"]).GetLeftPart(UriPartial.Authority);
-            using var http = new HttpClient { BaseAddress = new Uri(baseUrl) };
-            var token = Post(http, "/oauth/token",
-                new JsonObject { ["grant_type"] = "password", ["username"] = email, ["password"] = Password })["access_token"];
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token);
-            var taskId = (string)Post(http, "/tasks", new JsonObject { ["routeName"] = "Climbs" })["taskId"];
-
-            var input = Path.Combine(run.StateDir, "input", taskId);
-            Directory.CreateDirectory(input);
-            GoProTestVideo.Write(Path.Combine(input, "gps_0.mp4"), 60, bitRateMbps: 1);
-            WriteClimbGpx(Path.Combine(input, "gps_0.gpx"), 60);
-            Post(http, $"/tasks/{taskId}/upload-completed", new JsonObject());
-            return (email, taskId);
-        }
-
-        private static JsonNode Post(HttpClient http, string path, JsonObject body)
-        {
-            using var response = http.PostAsync(path, new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")).Result;
-            response.EnsureSuccessStatusCode();
-            return JsonNode.Parse(response.Content.ReadAsStringAsync().Result);
-        }
+        private (string Email, string TaskId) ProcessedProject() => run.ProcessedProject(Password, "Climbs", 60, writeGpx: WriteClimbGpx);
     }
 }

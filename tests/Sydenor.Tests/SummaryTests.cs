@@ -255,40 +255,6 @@ namespace Sydenor.Tests
         private static (int, int) PngSize(byte[] png) =>
             ((png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19], (png[20] << 24) | (png[21] << 16) | (png[22] << 8) | png[23]);
 
-        /// <summary>A new user (admin or not) with one task processed from an uploaded GoPro video and GPX.</summary>
-        private (string Email, string TaskId) ProcessedProject(int seconds, bool admin = false)
-        {
-            var email = "sum-" + Guid.NewGuid().ToString("N") + "@example.com";
-            var usersFile = Path.Combine(run.StateDir, "users.json");
-            var users = JsonNode.Parse(File.ReadAllText(usersFile)).AsArray();
-            users.Add(new JsonObject
-            {
-                ["email"] = email, ["password"] = Password, ["uid"] = "uid-" + email, ["name"] = "Sum", ["admin"] = admin,
-                ["featureFlags"] = new JsonObject { ["sydenorUgcAccess"] = true }
-            });
-            File.WriteAllText(usersFile, users.ToJsonString());
-
-            var versions = File.ReadAllText(Path.Combine(run.StateDir, "cdn", "rrc", "rrc-versions.json"));
-            var baseUrl = new Uri((string)JsonNode.Parse(versions)["windows"]["install_url"]).GetLeftPart(UriPartial.Authority);
-            using var http = new HttpClient { BaseAddress = new Uri(baseUrl) };
-            var token = Post(http, "/oauth/token",
-                new JsonObject { ["grant_type"] = "password", ["username"] = email, ["password"] = Password })["access_token"];
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token);
-            var taskId = (string)Post(http, "/tasks", new JsonObject { ["routeName"] = "AR ride" })["taskId"];
-
-            var input = Path.Combine(run.StateDir, "input", taskId);
-            Directory.CreateDirectory(input);
-            GoProTestVideo.Write(Path.Combine(input, "gps_0.mp4"), seconds, bitRateMbps: 1);
-            GoProTestVideo.WriteGpx(Path.Combine(input, "gps_0.gpx"), seconds * GoProTestVideo.GpsPerSecond);
-            Post(http, $"/tasks/{taskId}/upload-completed", new JsonObject());
-            return (email, taskId);
-        }
-
-        private static JsonNode Post(HttpClient http, string path, JsonObject body)
-        {
-            using var response = http.PostAsync(path, new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")).Result;
-            response.EnsureSuccessStatusCode();
-            return JsonNode.Parse(response.Content.ReadAsStringAsync().Result);
-        }
+        private (string Email, string TaskId) ProcessedProject(int seconds, bool admin = false) => run.ProcessedProject(Password, "AR ride", seconds, admin);
     }
 }
