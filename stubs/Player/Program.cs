@@ -337,7 +337,7 @@ namespace Sydenor.Player
         }
 
         // One prefab per non-abstract UIScreen subclass: screenAsset = Views/<Class>.uxml, every other serialized
-        // VisualTreeAsset field fooAsset = Views/Foo.uxml where that file exists.
+        // VisualTreeAsset field fooAsset = Views/Foo.uxml, every serialized ScriptableObject field foo = Resources/<Foo>.json.
         private static Array ScreenPrefabs()
         {
             var baseType = ProgramType("Sydenor.UI.Screens.UIScreen");
@@ -382,32 +382,21 @@ namespace Sydenor.Player
                         }
                         field.SetValue(component, asset);
                     }
-                }
-                if (type.Name == "CuttingScreen")
-                {
-                    // the Cutting screen's bar colours: GPS precision (m x 100, start allowed below 600), stability rating 0-5
-                    SetField(component, "precisionColorGradient", Gradient((0, Color.green), (600, Color.yellow), (1000, Color.red)));
-                    SetField(component, "stabilityColorGradient", Gradient((0, Color.red), (2.5, Color.yellow), (5, Color.green)));
+                    // every serialized ScriptableObject field foo (a ColorGradient, a ColorPalette) = Resources/<Foo>.json
+                    foreach (var field in t.GetFields(AllInstance).Where(f => typeof(ScriptableObject).IsAssignableFrom(f.FieldType)
+                                 && f.FieldType != typeof(VisualTreeAsset) && f.IsDefined(typeof(SerializeField))))
+                    {
+                        var path = char.ToUpperInvariant(field.Name[0]) + field.Name.Substring(1);
+                        var asset = LoadScriptableObject(field.FieldType, path);
+                        if (asset == null)
+                        {
+                            Warn("Resources/" + path + ".json missing: " + type.Name + "." + field.Name + " stays null");
+                        }
+                        field.SetValue(component, asset);
+                    }
                 }
             }
             return prefabs;
-        }
-
-        // A ColorGradient asset (Sydenor.UI.Elements.Utils) with these (threshold, colour) keys.
-        private static ScriptableObject Gradient(params (double Threshold, Color Color)[] stops)
-        {
-            var type = ProgramType("Sydenor.UI.Elements.Utils.ColorGradient");
-            var gradient = ScriptableObject.CreateInstance(type);
-            var keys = (System.Collections.IList)type.GetField("keys", AllInstance).GetValue(gradient);
-            var keyType = keys.GetType().GetGenericArguments()[0];
-            foreach (var stop in stops)
-            {
-                object key = Activator.CreateInstance(keyType);
-                keyType.GetField("Threshold").SetValue(key, stop.Threshold);
-                keyType.GetField("Color").SetValue(key, stop.Color);
-                keys.Add(key);
-            }
-            return gradient;
         }
 
         // ---- frames ----

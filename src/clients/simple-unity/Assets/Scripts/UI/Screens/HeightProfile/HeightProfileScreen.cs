@@ -24,17 +24,7 @@ namespace Sydenor.UI.Screens.HeightProfile
         private const int SmoothWindowSize = 3;
         private const float DragStep = 0.01f;
 
-        private static readonly Color[] ProfileColors =
-        {
-            new Color(0.96f, 0.26f, 0.21f),
-            new Color(0.13f, 0.59f, 0.95f),
-            new Color(0.30f, 0.69f, 0.31f),
-            new Color(1.00f, 0.76f, 0.03f),
-            new Color(0.61f, 0.15f, 0.69f),
-            new Color(0.00f, 0.74f, 0.83f),
-            new Color(1.00f, 0.34f, 0.13f),
-            new Color(0.55f, 0.76f, 0.29f),
-        };
+        [SerializeField] private ColorPalette profileColorPalette;
 
         public class DrawingRangeData
         {
@@ -166,7 +156,8 @@ namespace Sydenor.UI.Screens.HeightProfile
 
         public Color GetProfileColor(int index, float alpha)
         {
-            var color = ProfileColors[(index % ProfileColors.Length + ProfileColors.Length) % ProfileColors.Length];
+            var colors = profileColorPalette.Colors;
+            var color = colors[(index % colors.Length + colors.Length) % colors.Length];
             color.a = alpha;
             return color;
         }
