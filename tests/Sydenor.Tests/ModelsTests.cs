@@ -40,6 +40,10 @@ namespace Sydenor.Tests
             var (exitCode, output) = run.Player(ProgramRun.NewDataDir(), Open(ProcessedProject(false)).Concat(new[]
             {
                 "click ObjectsButton", "waitfor GalleryList", "wait 2",
+                "click AssetFilterButton", "click FilterDropdownItem[2]", "wait 1", "show", // the tag "sign"
+                "click AssetFilterButton", "click FilterDropdownItem[1]", "click ObjectPreview[2]", "click Icon[2]",
+                "click AssetFilterButton", "click FilterDropdownItem[2]", "wait 1", "show", // Favorites: the pine tree
+                "click AssetFilterButton", "click FilterDropdownItem[1]", "wait 1",
                 "click ObjectPreview", "hover Texture 900 800", "wait 1", "click Texture 900 800", "wait 1",
                 "click ObjectPreview", "wait 1", "show",        // placing ends: the placed model is selected
                 "key Keypad8", "key alt+Keypad6", "wait 1", "show",
@@ -54,6 +58,12 @@ namespace Sydenor.Tests
 
             Assert.True(exitCode == 0, output);
             var shows = Shows(output);
+            Assert.Contains("#AssetFilterButton \"sign\"", shows[0]);
+            Assert.Contains("Label #Label \"Arrow sign\"", shows[0]);
+            Assert.DoesNotContain("Label #Label \"Pine tree\"", shows[0]);
+            Assert.Contains("Label #Label \"Pine tree\"", shows[1]);
+            Assert.DoesNotContain("Label #Label \"Arrow sign\"", shows[1]);
+            shows = shows.Skip(2).ToArray();
             Assert.Contains("Label #Name \"Arrow sign\"", shows[0]);
             var placed = Field(shows[0], "DistanceField");
             Assert.InRange(placed, -8, 100); // on the route ahead of the camera (distances from the start at 8 m)
@@ -73,6 +83,8 @@ namespace Sydenor.Tests
             var (exitCode, output) = run.Player(data, Open(ProcessedProject(true)).Concat(new[]
             {
                 "key cmd+shift+E", "waitfor ModelEditorContainer", "wait 2",
+                "click AssetFilterButton", "click FilterDropdownItem[3]", "wait 1", "show", // the tag "deco"
+                "click AssetFilterButton", "click FilterDropdownItem[1]", "wait 1",
                 "click ObjectPreview", "wait 1", // the gallery's add button: a new asset
                 "type AssetName Arrow sign big", "key Return", "type scaleX 2", "key Return",
                 "type AssetUrl ar/models/sign_arrow", "key Return", "wait 1", "show",
@@ -81,6 +93,9 @@ namespace Sydenor.Tests
 
             Assert.True(exitCode == 0, output);
             var shows = Shows(output);
+            Assert.Contains("Label #Label \"Pine tree\"", shows[0]);
+            Assert.DoesNotContain("Label #Label \"Arrow sign\"", shows[0]);
+            shows = shows.Skip(1).ToArray();
             // the URL of an existing asset is flagged
             Assert.Contains("#AssetUrl .textFieldErrorDuplicity \"ar/models/sign_arrow\"", shows[0]);
             Assert.Contains("#AssetName \"Arrow sign big 01\"", shows[1]);

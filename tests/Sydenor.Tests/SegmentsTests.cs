@@ -68,6 +68,7 @@ namespace Sydenor.Tests
             var project = ProcessedProject();
             var profile = Path.Combine(data, "other.gpx");
             WriteClimbGpx(profile, 60);
+            File.WriteAllText(profile, Regex.Replace(File.ReadAllText(profile), "<ele>[^<]*</ele>", "<ele>300</ele>"));
             // x 400 is about 670 m (on the first climb), x 1450 about 2600 m (top of the second climb)
             var edit = run.Player(data, Open(project).Concat(new[]
             {
@@ -90,10 +91,15 @@ namespace Sydenor.Tests
                 "waitfor NameLabel", "click NameLabel", "waitfor StartField", "wait 1", "click HeightProfileButton", "waitfor FlattenButton", "wait 1",
                 "click HeightProfileGraph 400 20", "wait 1", "show", "click HeightProfileGraph 1450 20", "wait 1", "show",
                 "click ResetButton", "wait 1", "click HeightProfileGraph 400 20", "wait 1", "show",
-                "click HeightProfileGraph 1450 20", "wait 1", "show", "quit"
+                "click HeightProfileGraph 1450 20", "wait 1", "show",
+                // clamp around 670 m towards the imported profile, flat at 300 m, chosen in the Clamp button's pop-up
+                "drag HeightProfileGraph 300 20 500 20", "click ClampButton", "click ClampButton", "click name[4]",
+                "drag HeightProfileGraph 400 600 400 400", "click HeightProfileGraph 400 20", "wait 1", "show", "quit"
             });
             Assert.True(restart.ExitCode == 0, restart.Output);
-            Assert.Equal(heights.Skip(2).Concat(new[] { 278.2f, 364f }), Heights(restart.Output));
+            var restartHeights = Heights(restart.Output);
+            Assert.Equal(heights.Skip(2).Concat(new[] { 278.2f, 364f }), restartHeights.Take(4));
+            Assert.InRange(restartHeights[4], 290f, 300f);
             Assert.Contains("Label #name \"other.gpx\"", restart.Output);
         }
 
