@@ -7,11 +7,6 @@ namespace Caliburn.Micro
     /// <summary>Runs actions on the UI thread through <see cref="PlatformProvider.Current"/>.</summary>
     public static class Execute
     {
-        public static bool InDesignMode
-        {
-            get { return PlatformProvider.Current.InDesignMode; }
-        }
-
         /// <summary>Queues the action on the UI thread and returns at once.</summary>
         public static void BeginOnUIThread(this Action action)
         {

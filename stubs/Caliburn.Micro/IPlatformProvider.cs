@@ -4,11 +4,9 @@ using System;
 
 namespace Caliburn.Micro
 {
-    /// <summary>Platform services: the UI thread and the design mode flag.</summary>
+    /// <summary>Platform services: the UI thread.</summary>
     public interface IPlatformProvider
     {
-        bool InDesignMode { get; }
-
         /// <summary>Queues the action on the UI thread and returns at once.</summary>
         void BeginOnUIThread(Action action);
 

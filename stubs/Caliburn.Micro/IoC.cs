@@ -2,7 +2,6 @@
 // plus what a bootstrapper needs; written from its callers.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Caliburn.Micro
 {
@@ -31,12 +30,6 @@ namespace Caliburn.Micro
         {
             UIContext.TryCapture();
             return (T)GetInstance(typeof(T), key);
-        }
-
-        public static IEnumerable<T> GetAll<T>()
-        {
-            UIContext.TryCapture();
-            return GetAllInstances(typeof(T)).Cast<T>();
         }
     }
 }

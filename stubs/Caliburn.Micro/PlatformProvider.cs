@@ -51,11 +51,6 @@ namespace Caliburn.Micro
             fixedThreadId = Thread.CurrentThread.ManagedThreadId;
         }
 
-        public bool InDesignMode
-        {
-            get { return false; }
-        }
-
         private SynchronizationContext Context
         {
             get { return fixedContext ?? UIContext.Captured; }

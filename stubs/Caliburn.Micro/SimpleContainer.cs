@@ -28,11 +28,6 @@ namespace Caliburn.Micro
             RegisterHandler(service, key, container => implementation);
         }
 
-        public void RegisterPerRequest(Type service, string key, Type implementation)
-        {
-            RegisterHandler(service, key, container => container.BuildInstance(implementation));
-        }
-
         public void RegisterSingleton(Type service, string key, Type implementation)
         {
             object singleton = null;
@@ -75,14 +70,6 @@ namespace Caliburn.Micro
                 }
 
                 entry.Handlers.Add(handler);
-            }
-        }
-
-        public void UnregisterHandler(Type service, string key)
-        {
-            lock (syncRoot)
-            {
-                entries.RemoveAll(x => x.Service == service && x.Key == key);
             }
         }
 
@@ -301,19 +288,6 @@ namespace Caliburn.Micro
             return container;
         }
 
-        public static SimpleContainer PerRequest<TImplementation>(this SimpleContainer container, string key = null)
-        {
-            container.RegisterPerRequest(typeof(TImplementation), key, typeof(TImplementation));
-            return container;
-        }
-
-        public static SimpleContainer PerRequest<TService, TImplementation>(this SimpleContainer container, string key = null)
-            where TImplementation : TService
-        {
-            container.RegisterPerRequest(typeof(TService), key, typeof(TImplementation));
-            return container;
-        }
-
         public static SimpleContainer Instance<TService>(this SimpleContainer container, TService instance)
         {
             container.RegisterInstance(typeof(TService), null, instance);
@@ -329,11 +303,6 @@ namespace Caliburn.Micro
         public static TService GetInstance<TService>(this SimpleContainer container, string key = null)
         {
             return (TService)container.GetInstance(typeof(TService), key);
-        }
-
-        public static bool HasHandler<TService>(this SimpleContainer container, string key = null)
-        {
-            return container.HasHandler(typeof(TService), key);
         }
     }
 }

@@ -129,8 +129,8 @@ namespace Sydenor.Server
                     TaskProcessing.Process(state, task, $"{context.Request.Scheme}://{context.Request.Host}/ugc-cdn");
                     task["status"] = "success";
                 }
-                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is FormatException
-                                          || e is System.Xml.XmlException || e is InvalidOperationException)
+                catch (Exception e) when (e is IOException || e is InvalidDataException || e is UnauthorizedAccessException
+                                          || e is FormatException || e is System.Xml.XmlException || e is InvalidOperationException)
                 {
                     Console.Error.WriteLine($"Processing of task {taskId} failed: {e.Message}");
                     task["status"] = "failed";

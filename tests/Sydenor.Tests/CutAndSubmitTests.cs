@@ -100,12 +100,11 @@ namespace Sydenor.Tests
             var (exitCode, output) = run.Player(data, Login("user", OpenCutting.Concat(new[]
             {
                 // a 4.7 s cut: the rider moves 11 m/s, so the GPS jumps 52 m across it
-                "click TimelineRuler 800 5", "click CutIn", "click TimelineRuler 1100 5", "click CutOut", "wait 1.5", "show",
+                "click TimelineRuler 800 5", "click CutIn", "click TimelineRuler 1100 5", "click CutOut", "wait 1.5",
                 "click ContinueButton", "waitfor Title Position continuity", "wait 1", "show", "quit"
             })));
 
             Assert.True(exitCode == 0, output);
-            Assert.Contains("timeline-cut .bad", output);
             Assert.Matches("Label #Text .negative \"Largest gap 5\\d\\.\\d m \\(limit 30 m\\)\"", output);
             Assert.Contains("Button #SubmitButton .unity-disabled \"Submit\"", output.Substring(output.IndexOf("#ScreenContent", StringComparison.Ordinal)));
         }

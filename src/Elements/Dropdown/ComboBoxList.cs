@@ -1,8 +1,8 @@
-using SydenorLib.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Sydenor.UI.Elements.Utils;
+using SydenorLib.Utils;
 using UnityEngine;
 using UnityEngine.UIElements;
 

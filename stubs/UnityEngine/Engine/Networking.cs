@@ -21,8 +21,6 @@ namespace UnityEngine.Networking
     {
         internal byte[] Data;
 
-        public string contentType { get; set; } = "application/octet-stream";
-
         public void Dispose()
         {
         }
@@ -82,7 +80,7 @@ namespace UnityEngine.Networking
                     if (uploadHandler != null)
                     {
                         request.Content = new ByteArrayContent(uploadHandler.Data ?? new byte[0]);
-                        request.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(uploadHandler.contentType);
+                        request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
                     }
 
                     using (var response = await Client.SendAsync(request).ConfigureAwait(false))

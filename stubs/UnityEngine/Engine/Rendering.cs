@@ -147,17 +147,14 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
-        public bool IsCreated { get; private set; }
 
         public bool Create()
         {
-            IsCreated = true;
             return true;
         }
 
         public void Release()
         {
-            IsCreated = false;
         }
     }
 

@@ -1,6 +1,6 @@
 // Part of the stand-in for the Unity engine (UnityEngine.dll), because Unity cannot run here.
 // Engine services: Application, Debug, Input, Screen, Cursor, clipboard, PlayerPrefs, SystemInfo,
-// Resources, Physics (no colliders are hit) and the attributes src/ uses.
+// Resources, Physics (rays hit mesh colliders only) and the attributes src/ uses.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -61,13 +61,10 @@ namespace UnityEngine
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Sydenor");
         public static string version { get; set; } = "1.0.0";
 
-        // Every URL the program asked to open, in order (nothing is opened).
-        public static List<string> OpenedUrls { get; } = new List<string>();
         public static int ExitCode { get; private set; }
 
         public static void OpenURL(string url)
         {
-            OpenedUrls.Add(url);
             Console.Error.WriteLine("[Application.OpenURL] " + url);
         }
 
@@ -448,7 +445,7 @@ namespace UnityEngine
         Collide
     }
 
-    // Nothing is simulated: rays hit no collider.
+    // Nothing is simulated: rays are cast against the triangles of mesh colliders; other collider shapes are not hit.
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;

@@ -704,17 +704,13 @@ namespace UnityEngine.UIElements
             content.AddToClassList(contentUssClassName);
             contentViewport.HierarchyInsert(0, content);
             HierarchyInsert(0, contentViewport);
-            horizontalScroller = new Scroller { name = "unity-horizontal-scroller" };
             verticalScroller = new Scroller { name = "unity-vertical-scroller" };
             verticalScroller.slider.direction = SliderDirection.Vertical;
-            horizontalScroller.style.display = DisplayStyle.None;
             verticalScroller.style.display = DisplayStyle.None;
-            HierarchyInsert(1, horizontalScroller);
-            HierarchyInsert(2, verticalScroller);
+            HierarchyInsert(1, verticalScroller);
         }
 
         public override VisualElement contentContainer => content;
-        public Scroller horizontalScroller { get; }
         public Scroller verticalScroller { get; }
         public float mouseWheelScrollSize { get; set; } = 18f;
         public Vector2 scrollOffset { get; set; }

@@ -178,7 +178,6 @@ namespace UnityEngine.UIElements
 
     public sealed class MouseDownEvent : MouseEventBase<MouseDownEvent> { }
     public sealed class MouseUpEvent : MouseEventBase<MouseUpEvent> { }
-    public sealed class MouseMoveEvent : MouseEventBase<MouseMoveEvent> { }
 
     public sealed class MouseEnterEvent : MouseEventBase<MouseEnterEvent>
     {
@@ -221,16 +220,6 @@ namespace UnityEngine.UIElements
 
     public sealed class FocusInEvent : FocusEventBase<FocusInEvent> { }
     public sealed class FocusOutEvent : FocusEventBase<FocusOutEvent> { }
-
-    public sealed class FocusEvent : FocusEventBase<FocusEvent>
-    {
-        internal override bool Bubbles => false;
-    }
-
-    public sealed class BlurEvent : FocusEventBase<BlurEvent>
-    {
-        internal override bool Bubbles => false;
-    }
 
     // Sent to an element (no trickle, no bubble) once it is laid out after joining a panel, and whenever its
     // layout rect changes afterwards (checked every frame).

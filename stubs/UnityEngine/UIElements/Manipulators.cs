@@ -1,6 +1,6 @@
 // Part of the stand-in for the Unity engine's UI Toolkit (UnityEngine.UIElements), written because Unity
 // cannot run here. Manipulators and mouse/pointer capture. While an element holds the capture, the host's
-// pointer and mouse events (UIElementsHost.PointerMove/Down/Up, Wheel) go to it instead of the element
+// pointer and mouse events (UIElementsHost.PointerMove/Down/Up) go to it instead of the element
 // under the pointer.
 using System;
 using System.Collections.Generic;

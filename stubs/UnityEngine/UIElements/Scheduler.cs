@@ -25,9 +25,7 @@ namespace UnityEngine.UIElements
         void Resume();
         void Pause();
         void ExecuteLater(long delayMs);
-        IVisualElementScheduledItem StartingIn(long delayMs);
         IVisualElementScheduledItem Every(long intervalMs);
-        IVisualElementScheduledItem Until(Func<bool> stopCondition);
     }
 
     public interface IVisualElementScheduler
@@ -68,7 +66,6 @@ namespace UnityEngine.UIElements
         private bool repeats;
         private long nextRunMs;
         private long lastRunMs = -1;
-        private Func<bool> stopCondition;
 
         internal ScheduledItem(VisualElement element, Action<TimerState> action)
         {
@@ -101,23 +98,10 @@ namespace UnityEngine.UIElements
             Resume();
         }
 
-        public IVisualElementScheduledItem StartingIn(long delay)
-        {
-            delayMs = delay;
-            nextRunMs = UIElementsHost.NowMs + delay;
-            return this;
-        }
-
         public IVisualElementScheduledItem Every(long interval)
         {
             intervalMs = interval;
             repeats = true;
-            return this;
-        }
-
-        public IVisualElementScheduledItem Until(Func<bool> condition)
-        {
-            stopCondition = condition;
             return this;
         }
 
@@ -126,11 +110,6 @@ namespace UnityEngine.UIElements
         {
             if (element.panel == null || now < nextRunMs)
             {
-                return;
-            }
-            if (stopCondition != null && stopCondition())
-            {
-                Pause();
                 return;
             }
             var state = new TimerState { start = lastRunMs < 0 ? nextRunMs - delayMs : lastRunMs, now = now };

@@ -18,7 +18,7 @@
 //  * Key(keyCode, modifiers, character) - KeyDownEvent then KeyUpEvent to the focused element (for a text
 //    field its inner text element; they bubble to the field), or to the top panel's root if none.
 //    Legacy Input (Input.GetKeyDown) is separate: set it with EngineHost.SetKey.
-//  * PointerMove/PointerDown/PointerUp/Wheel for drags; while an element holds the mouse capture it gets them.
+//  * PointerMove/PointerDown/PointerUp for drags; while an element holds the mouse capture it gets them.
 // Visibility for `show`: IsShown(element).
 using System;
 using System.Collections.Generic;
@@ -72,9 +72,6 @@ namespace UnityEngine.UIElements
             sheet.contentHash = VisualTreeAsset.StableHash(Path.GetFullPath(file));
             return sheet;
         }
-
-        // The panels (one per PanelSettings in use); their visualTree holds the UIDocument roots.
-        public static IEnumerable<IPanel> Panels => Panel.All;
 
         public static void Update()
         {
@@ -187,7 +184,6 @@ namespace UnityEngine.UIElements
             UpdateHover(under, position);
             var to = MouseCaptureController.captured as VisualElement ?? under;
             to.SendEvent(new PointerMoveEvent { position = position, deltaPosition = delta, button = -1 });
-            to.SendEvent(new MouseMoveEvent { mousePosition = position, button = -1 });
         }
 
         public static void PointerDown(IPanel panel, Vector2 position, int button = 0, EventModifiers modifiers = EventModifiers.None, VisualElement target = null)
@@ -229,12 +225,6 @@ namespace UnityEngine.UIElements
                 under.SendEvent(new ClickEvent { position = position, button = button, clickCount = 1, modifiers = modifiers });
             }
             pressed = null;
-        }
-
-        public static void Wheel(IPanel panel, Vector2 position, Vector3 delta)
-        {
-            var to = MouseCaptureController.captured as VisualElement ?? panel.Pick(position) ?? panel.visualTree;
-            to.SendEvent(new WheelEvent { mousePosition = position, delta = delta });
         }
 
         private static void UpdateHover(VisualElement under, Vector2 position)
@@ -301,8 +291,5 @@ namespace UnityEngine.UIElements
             }
             return false;
         }
-
-        // The element that has focus in any panel (a text field, not its inner text element), or null.
-        public static Focusable FocusedElement => Panel.All.Select(p => p.focusController.focusedElement).FirstOrDefault(f => f != null);
     }
 }

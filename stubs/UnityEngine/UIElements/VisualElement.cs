@@ -143,12 +143,10 @@ namespace UnityEngine.UIElements
             if (previous is VisualElement p && p.panel != null)
             {
                 p.SendEvent(new FocusOutEvent { relatedTarget = next });
-                p.SendEvent(new BlurEvent { relatedTarget = next });
             }
             if (next is VisualElement n)
             {
                 n.SendEvent(new FocusInEvent { relatedTarget = previous });
-                n.SendEvent(new FocusEvent { relatedTarget = previous });
             }
         }
     }
@@ -333,11 +331,6 @@ namespace UnityEngine.UIElements
         public void RemoveFromClassList(string className)
         {
             classList.Remove(className);
-        }
-
-        public void ToggleInClassList(string className)
-        {
-            EnableInClassList(className, !ClassListContains(className));
         }
 
         public void EnableInClassList(string className, bool enable)
@@ -601,8 +594,6 @@ namespace UnityEngine.UIElements
                 return world;
             }
         }
-
-        public Rect localBound => layout;
 
         public Rect contentRect
         {

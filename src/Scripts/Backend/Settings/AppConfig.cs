@@ -209,8 +209,8 @@ namespace Sydenor.Backend.Settings
                 : ConfigParser.GetIntValue(nameof(DiagnosticsLevel), 0));
 
         public static string DatadogApiKey => ConfigParser.GetValue(nameof(DatadogApiKey));
-        /// <summary>Datadog site ("datadoghq.eu") or a base URL ("http://127.0.0.1:5080"); no monitoring without it.</summary>
-        public static string DatadogHost => ConfigParser.GetValue(nameof(DatadogHost));
+        /// <summary>Datadog site or a base URL ("http://127.0.0.1:5080"); unset, DataDogTarget's default "datadoghq.eu".</summary>
+        public static string DatadogHost => ConfigParser.GetValue(nameof(DatadogHost), "datadoghq.eu");
         public static bool LogHttpRequests => BuildConfig.IsDebug && ConfigParser.GetBoolValue(nameof(LogHttpRequests));
         public static PlatformType? EditorPlatformType => ConfigParser.GetEnum<PlatformType>(nameof(EditorPlatformType), default(PlatformType?));
 

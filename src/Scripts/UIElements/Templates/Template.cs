@@ -1,5 +1,5 @@
-using SydenorLib.Utils;
 using System.Reflection;
+using SydenorLib.Utils;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -15,6 +15,12 @@ using UnityEngine;
 
 namespace Sydenor.UI.Player
 {
+    public enum VideoQuality
+    {
+        High,
+        Preview
+    }
+    
     public class PlaybackController : MonoBehaviourWithLog
     {
         public event Action<bool> PlayStateChanged;
