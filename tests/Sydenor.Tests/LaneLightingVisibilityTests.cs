@@ -78,12 +78,12 @@ namespace Sydenor.Tests
             var edit = run.Player(data, Open((email, taskId), "ObjectsButton", "GalleryScrollView", new[]
             {
                 // a pine tree 30 m on, then the Visibility screen
-                "click JumpFF2", "click JumpFF2", "click JumpFF2", "wait 1", "waitfor Label Pine tree", "click Label[3]",
+                "click JumpFF2", "click JumpFF2", "click JumpFF2", "wait 1", "waitfor Label Pine tree", "click Label[2]",
                 "hover Texture 900 800", "click Texture 900 800", "wait 1",
                 "click VisibilityButton", "waitfor VisibilitySlider", "type VisibilitySlider 120", "wait 1",
                 "click ObjectsVisibilityToggle", "drag TimelineView 0 0 1900 1070", "type ObjectVisibilityField 20", "wait 1", "show",
                 // a wall mask animated: a key here, one 10 m on at 12 m from the camera
-                "click Masking", "waitfor Label Wall mask", "click Label[2]", "hover Texture 900 800", "click Texture 900 800", "wait 1",
+                "click Masking", "waitfor Label Wall mask", "click Label[1]", "hover Texture 900 800", "click Texture 900 800", "wait 1",
                 "drag TimelineView 0 0 1900 1070", "click AnimationToggle", "click JumpFF2", "wait 1",
                 "click InsertCurrentDistanceButton", "type DistanceField 12", "key Return", "wait 1", "show", "quit"
             }));

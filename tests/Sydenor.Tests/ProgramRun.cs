@@ -81,10 +81,7 @@ namespace Sydenor.Tests
             });
             File.WriteAllText(usersFile, users.ToJsonString());
 
-            using var http = new HttpClient { BaseAddress = new Uri(BaseUrl) };
-            var token = Post(http, "/oauth/token",
-                new JsonObject { ["grant_type"] = "password", ["username"] = email, ["password"] = password })["access_token"];
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token);
+            using var http = SignedIn(email, password);
             var taskId = (string)Post(http, "/tasks", new JsonObject { ["routeName"] = routeName })["taskId"];
 
             var input = Path.Combine(StateDir, "input", taskId);
@@ -103,7 +100,17 @@ namespace Sydenor.Tests
             return (email, taskId);
         }
 
-        private static JsonNode Post(HttpClient http, string path, JsonObject body)
+        /// <summary>A client of the server stand-in with that user's access token.</summary>
+        public HttpClient SignedIn(string email, string password)
+        {
+            var http = new HttpClient { BaseAddress = new Uri(BaseUrl) };
+            var token = Post(http, "/oauth/token",
+                new JsonObject { ["grant_type"] = "password", ["username"] = email, ["password"] = password })["access_token"];
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token);
+            return http;
+        }
+
+        public static JsonNode Post(HttpClient http, string path, JsonObject body)
         {
             using var response = http.PostAsync(path, new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")).Result;
             response.EnsureSuccessStatusCode();

@@ -165,6 +165,24 @@ namespace Sydenor.Tests
         }
 
         [Fact]
+        public void RemoteRowsOfAUserWhoIsNotAdminHaveNoFastUpdateNorRemoveButton()
+        {
+            var taskFile = RemoteProject(Guid.NewGuid().ToString(), "Alpine climb", 1);
+            try
+            {
+                var (exitCode, output) = LoggedIn(ProgramRun.NewDataDir(), "waitfor StatusLabel Ready to open", "show", "quit");
+
+                Assert.True(exitCode == 0, output);
+                Assert.DoesNotContain("#FastUpdateButton", output);
+                Assert.DoesNotContain("#ControlButton", output);
+            }
+            finally
+            {
+                File.Delete(taskFile);
+            }
+        }
+
+        [Fact]
         public void PastedDummyProjectsAppear()
         {
             string first = Guid.NewGuid().ToString(), second = Guid.NewGuid().ToString();

@@ -118,6 +118,23 @@ namespace Sydenor.Tests
         }
 
         [Fact]
+        public void PublishedThumbnailCannotBeChangedByItsOwner()
+        {
+            var (email, taskId) = ProcessedProject(10);
+            using (var http = run.SignedIn(email, Password))
+            {
+                ProgramRun.Post(http, $"/tasks/{taskId}/publish", new JsonObject());
+            }
+            var (exitCode, output) = run.Player(ProgramRun.NewDataDir(), Login(email).Concat(new[]
+            {
+                "waitfor NameLabel", "click NameLabel", "waitfor ToolBox", "wait 3", "click FinalizeButton", "waitfor ValueLabel Private", "show", "quit"
+            }).ToArray());
+
+            Assert.True(exitCode == 0, output);
+            Assert.DoesNotContain("#UploadImageButton", output);
+        }
+
+        [Fact]
         public void CloudSaveIsLoadedOnAnotherComputer()
         {
             var (email, taskId) = ProcessedProject(10);
@@ -199,11 +216,15 @@ namespace Sydenor.Tests
             return list;
         }
 
-        private static IEnumerable<string> Summary(string email) => new[]
+        private static IEnumerable<string> Login(string email) => new[]
         {
-            "waitfor LoginButton", "type EmailTextField " + email, "type PasswordTextField " + Password, "click LoginButton",
-            "waitfor NameLabel", "click NameLabel", "waitfor StartField 8", "click FinalizeButton", "waitfor ProjectNameLabel AR ride", "wait 1"
+            "waitfor LoginButton", "type EmailTextField " + email, "type PasswordTextField " + Password, "click LoginButton"
         };
+
+        private static IEnumerable<string> Summary(string email) => Login(email).Concat(new[]
+        {
+            "waitfor NameLabel", "click NameLabel", "waitfor StartField 8", "click FinalizeButton", "waitfor ProjectNameLabel AR ride", "wait 1"
+        });
 
         private static string ProjectDir(string data, string taskId) =>
             Directory.GetDirectories(data, taskId, SearchOption.AllDirectories).Single(d => File.Exists(Path.Combine(d, "summary.json")));

@@ -1,6 +1,7 @@
 // Part of the stand-in for the Unity engine's UI Toolkit (UnityEngine.UIElements), written because Unity
 // cannot run here. Style values: inline `style` (IStyle) keeps what is set; `resolvedStyle` reads the
-// stand-in layout (see VisualElement.Layout.cs). Nothing is drawn.
+// stand-in layout (VisualElement.cs), and display from the inline style or else the style sheets
+// (StyleSheet.cs). Nothing is drawn.
 using System;
 using System.Globalization;
 
@@ -478,7 +479,8 @@ namespace UnityEngine.UIElements
         Visibility visibility { get; }
     }
 
-    // resolvedStyle: sizes and offsets from the stand-in layout, display/visibility from the inline style.
+    // resolvedStyle: sizes and offsets from the stand-in layout; display from the inline style, else from the
+    // element's style sheets (StyleSheet.SheetDisplay), else flex; visibility from the inline styles.
     internal sealed class ResolvedStyle : IResolvedStyle
     {
         private readonly VisualElement element;
@@ -493,7 +495,8 @@ namespace UnityEngine.UIElements
         public float left => element.layout.x;
         public float top => element.layout.y;
         public float width => element.layout.width;
-        public DisplayStyle display => element.style.display.keyword == StyleKeyword.Undefined ? element.style.display.value : DisplayStyle.Flex;
+        public DisplayStyle display => element.style.display.keyword == StyleKeyword.Undefined ? element.style.display.value
+            : StyleSheet.SheetDisplay(element) ?? DisplayStyle.Flex;
         public Visibility visibility => element.IsVisibleInHierarchy ? Visibility.Visible : Visibility.Hidden;
     }
 }

@@ -119,13 +119,4 @@ namespace UnityEngine.UIElements
     {
         public ThemeStyleSheet themeStyleSheet { get; set; }
     }
-
-    public class StyleSheet : ScriptableObject
-    {
-        public int contentHash { get; set; }
-    }
-
-    public class ThemeStyleSheet : StyleSheet
-    {
-    }
 }

@@ -2,8 +2,9 @@
 // cannot run here. What the host (the Player) calls to run and drive the UI.
 //
 // Registration: Init() registers the Resources loaders (VisualTreeAsset <- RootPath/path.uxml,
-// StyleSheet <- path.uss, ThemeStyleSheet <- path.tss) and hooks Update into EngineHost.BeforeUpdate. It
-// runs by itself when this assembly is loaded (module initializer) and may be called again (no effect).
+// StyleSheet <- path.uss, ThemeStyleSheet <- path.tss, both read by StyleSheet.Load) and hooks Update into
+// EngineHost.BeforeUpdate. It runs by itself when this assembly is loaded (module initializer) and may be
+// called again (no effect).
 // Each frame Update runs the schedule items, then walks every panel: sends GeometryChangedEvent to elements
 // whose layout changed (or that have just joined), and calls generateVisualContent where a repaint is due.
 //
@@ -19,7 +20,8 @@
 //    field its inner text element; they bubble to the field), or to the top panel's root if none.
 //    Legacy Input (Input.GetKeyDown) is separate: set it with EngineHost.SetKey.
 //  * PointerMove/PointerDown/PointerUp/Wheel for drags; while an element holds the mouse capture it gets them.
-// Visibility for `show`: IsShown(element).
+// Visibility for `show`, `click`, `hover` and `type`: IsShown(element) (display resolved as resolvedStyle does:
+// inline style, else style sheets).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -55,8 +57,8 @@ namespace UnityEngine.UIElements
             }
             initialized = true;
             Resources.RegisterLoader(typeof(VisualTreeAsset), path => LoadFile(path, ".uxml", VisualTreeAsset.LoadFromFile));
-            Resources.RegisterLoader(typeof(StyleSheet), path => LoadFile(path, ".uss", file => NewSheet<StyleSheet>(file)));
-            Resources.RegisterLoader(typeof(ThemeStyleSheet), path => LoadFile(path, ".tss", file => NewSheet<ThemeStyleSheet>(file)));
+            Resources.RegisterLoader(typeof(StyleSheet), path => LoadFile(path, ".uss", StyleSheet.Load<StyleSheet>));
+            Resources.RegisterLoader(typeof(ThemeStyleSheet), path => LoadFile(path, ".tss", StyleSheet.Load<ThemeStyleSheet>));
             EngineHost.BeforeUpdate += Update;
         }
 
@@ -64,13 +66,6 @@ namespace UnityEngine.UIElements
         {
             var file = Path.Combine(Resources.RootPath, path + extension);
             return File.Exists(file) ? load(file) : null;
-        }
-
-        private static T NewSheet<T>(string file) where T : StyleSheet
-        {
-            var sheet = ScriptableObject.CreateInstance<T>();
-            sheet.contentHash = VisualTreeAsset.StableHash(Path.GetFullPath(file));
-            return sheet;
         }
 
         // The panels (one per PanelSettings in use); their visualTree holds the UIDocument roots.

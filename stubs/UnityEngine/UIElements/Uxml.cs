@@ -7,9 +7,10 @@
 // property of that name without dashes (picking-mode -> pickingMode, binding-path -> bindingPath,
 // low-value -> lowValue, ...), converting the text to the property's type; `value` is set last.
 // <Template name src> + <Instance template> (src relative to the UXML file, or found under
-// Resources.RootPath by file name) with <AttributeOverrides element-name ...>; <Style src> only adds an
-// empty StyleSheet (USS is not applied). Resources.Load<VisualTreeAsset>(path) reads RootPath/path.uxml
-// (UIElementsHost.Init registers the loader).
+// Resources.RootPath by file name) with <AttributeOverrides element-name ...>; <Style src> (found as a
+// template's src is) loads that USS file's StyleSheet (StyleSheet.cs): at the top of the file it goes to
+// the element the tree is cloned into, inside an element to that element. Resources.Load<VisualTreeAsset>(path)
+// reads RootPath/path.uxml (UIElementsHost.Init registers the loader).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -201,11 +202,8 @@ namespace UnityEngine.UIElements
 
         private StyleSheet LoadStyle(XElement x)
         {
-            var path = ResolvePath((string)x.Attribute("src") ?? (string)x.Attribute("path")) ?? "";
-            var sheet = CreateInstance<StyleSheet>();
-            sheet.name = Path.GetFileNameWithoutExtension(path);
-            sheet.contentHash = StableHash(Path.GetFullPath(string.IsNullOrEmpty(path) ? sourceFile : path));
-            return sheet;
+            var path = ResolvePath((string)x.Attribute("src") ?? (string)x.Attribute("path"));
+            return path != null ? StyleSheet.Load<StyleSheet>(path) : CreateInstance<StyleSheet>();
         }
 
         internal static int StableHash(string text)
