@@ -38,6 +38,9 @@ namespace Sydenor.Tests
                 File.ReadAllText(Path.Combine(Root, "src", "StreamingAssets", "sydenor.ini")).Replace(":5080", ":" + port));
             server = Start(Path.Combine(Root, "stubs", "Server", "bin", Configuration, "net10.0", "Server.dll"),
                 $"--port {port} --state \"{StateDir}\"");
+            // read and dropped: a full pipe would stop the server in its request log
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
             var until = DateTime.UtcNow.AddSeconds(30);
             while (!Listening())
             {
@@ -60,7 +63,13 @@ namespace Sydenor.Tests
                 $"--data \"{dataDir}\" --resources \"{Path.Combine(resources, "Resources")}\" --script \"{script}\"");
             var output = player.StandardOutput.ReadToEndAsync();
             player.StandardError.ReadToEndAsync();
-            Assert.True(player.WaitForExit(180000), "the Player did not end");
+            var ended = player.WaitForExit(180000);
+            if (!ended)
+            {
+                player.Kill(true);
+            }
+            Assert.True(output.Wait(10000), "the Player's output did not end");
+            Assert.True(ended, "the Player did not end in 3 minutes:\n" + output.Result);
             return (player.ExitCode, output.Result);
         }
 
@@ -113,7 +122,7 @@ namespace Sydenor.Tests
         public void Dispose()
         {
             server.Kill(true);
-            server.WaitForExit();
+            server.WaitForExit(10000);
             server.Dispose();
             Directory.Delete(TempRoot, true);
         }

@@ -176,7 +176,7 @@ namespace Sydenor.Tests
             }
 
             var to = ProgramRun.NewDataDir();
-            ((Task)helper.GetMethod("ApplyCloudSaveFile").Invoke(null, new[] { FileList(helper, to), data })).Wait();
+            Assert.True(((Task)helper.GetMethod("ApplyCloudSaveFile").Invoke(null, new[] { FileList(helper, to), data })).Wait(60000));
             foreach (var file in new[] { "gps.json", "scene.json", "summary.json", "images/thumbnail.png" })
             {
                 Assert.Equal(File.ReadAllBytes(Path.Combine(from, file)), File.ReadAllBytes(Path.Combine(to, file)));
