@@ -516,7 +516,7 @@ namespace Sydenor.Player
 
         // ---- commands ----
 
-        // Runs one command; false to stop (quit, or a failed command: the Player then exits, as the README says).
+        // Runs one command; false to stop (quit).
         private static bool Run(string line)
         {
             if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal))
@@ -599,7 +599,7 @@ namespace Sydenor.Player
                 Console.WriteLine("error: " + e.Message);
             }
             Console.Out.Flush();
-            return !failed;
+            return true;
         }
 
         private static VisualElement Need(string name)
