@@ -131,6 +131,17 @@ namespace Sydenor.Tests
         }
 
         [Fact]
+        public void ImportedProfileIsSmoothedOverItsMappedPointsOnly()
+        {
+            // an imported track maps no height (-10000) to the route points it does not cover
+            var sma = typeof(HeightProfileScreenController).Assembly.GetType("Utils.GpsData.GpsUtils").GetMethod("ApplySmaToAltitude");
+            var points = new[] { -10001f, -10001f, 100f, 110f, 120f, 130f }
+                .Select((a, i) => new SimplifiedGpsDataPoint { Distance = i * 10, Altitude = a }).ToList();
+            var smoothed = (List<SimplifiedGpsDataPoint>)sma.Invoke(null, new object[] { points, 3, -10000f });
+            Assert.Equal(new[] { -10001f, -10001f, 105f, 110f, 120f, 125f }, smoothed.Select(p => p.Altitude));
+        }
+
+        [Fact]
         public void HeightProfileHelperFindsPointsAndTheRangeFlattensToAStraightLine()
         {
             var profile = new HeightProfileHelper(new[] { (0f, 100f), (10f, 110f), (20f, 100f), (30f, 130f) }

@@ -351,12 +351,13 @@ namespace Utils.GpsData
                     altitudes.Add(point.Altitude);
             }
             
-            for (var i = 0; i < points.Count; i++)
+            for (int i = 0, k = -1; i < points.Count; i++)
             {
                 if(points[i].Altitude <= altitudeThreshold)
                     continue;
-                var start = Math.Max(0, i - windowSize / 2);
-                var end = Math.Min(altitudes.Count - 1, i + windowSize / 2);
+                k++;
+                var start = Math.Max(0, k - windowSize / 2);
+                var end = Math.Min(altitudes.Count - 1, k + windowSize / 2);
 
                 float sum = 0;
                 var count = 0;
