@@ -169,11 +169,7 @@ namespace Sydenor.Tests
             public override void Redo(List<int> ctrl) => ctrl.Add(value);
         }
 
-        private static IEnumerable<string> Open((string Email, string TaskId) project) => new[]
-        {
-            "waitfor LoginButton", "type EmailTextField " + project.Email, "type PasswordTextField " + Password, "click LoginButton",
-            "waitfor NameLabel", "click NameLabel", "waitfor StartField", "wait 1"
-        };
+        private static IEnumerable<string> Open((string Email, string TaskId) project) => ProgramRun.Open(project.Email, Password);
 
         private (string Email, string TaskId) ProcessedProject(int seconds = 60) => run.ProcessedProject(Password, "AR ride", seconds);
     }

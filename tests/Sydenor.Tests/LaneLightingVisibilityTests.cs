@@ -146,11 +146,7 @@ namespace Sydenor.Tests
         }
 
         private static string[] Open((string Email, string TaskId) project, string stepButton, string waitFor, IEnumerable<string> commands) =>
-            new[]
-            {
-                "waitfor LoginButton", "type EmailTextField " + project.Email, "type PasswordTextField " + Password, "click LoginButton",
-                "waitfor NameLabel", "click NameLabel", "waitfor StartField", "wait 1", "click " + stepButton, "waitfor " + waitFor
-            }.Concat(commands).ToArray();
+            ProgramRun.Open(project.Email, Password).Concat(new[] { "click " + stepButton, "waitfor " + waitFor }).Concat(commands).ToArray();
 
         private (string Email, string TaskId) ProcessedProject() => run.ProcessedProject(Password, "Lane ride", 20);
     }

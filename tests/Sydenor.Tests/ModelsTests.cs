@@ -169,11 +169,7 @@ namespace Sydenor.Tests
             return float.Parse(line.Split('"')[1], System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        private static string[] Open((string Email, string TaskId) project) => new[]
-        {
-            "waitfor LoginButton", "type EmailTextField " + project.Email, "type PasswordTextField " + Password, "click LoginButton",
-            "waitfor NameLabel", "click NameLabel", "waitfor StartField", "wait 2"
-        };
+        private static string[] Open((string Email, string TaskId) project) => ProgramRun.Open(project.Email, Password, 2);
 
         private (string Email, string TaskId) ProcessedProject(bool admin) => run.ProcessedProject(Password, "Models ride", 30, admin);
     }

@@ -54,6 +54,13 @@ namespace Sydenor.Tests
             return NewFolder("data");
         }
 
+        /// <summary>Commands that log in and open the project list's first project in the AR editor, then wait.</summary>
+        public static string[] Open(string email, string password, int seconds = 1) => new[]
+        {
+            "waitfor LoginButton", "type EmailTextField " + email, "type PasswordTextField " + password, "click LoginButton",
+            "waitfor NameLabel", "click NameLabel", "waitfor StartField", "wait " + seconds
+        };
+
         /// <summary>Runs the Player on a data folder with these commands; returns its exit code and output.</summary>
         public (int ExitCode, string Output) Player(string dataDir, params string[] commands)
         {

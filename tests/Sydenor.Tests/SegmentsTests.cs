@@ -185,11 +185,7 @@ namespace Sydenor.Tests
                 .ToList();
         }
 
-        private static IEnumerable<string> Open((string Email, string TaskId) project) => new[]
-        {
-            "waitfor LoginButton", "type EmailTextField " + project.Email, "type PasswordTextField " + Password, "click LoginButton",
-            "waitfor NameLabel", "click NameLabel", "waitfor StartField", "wait 1"
-        };
+        private static IEnumerable<string> Open((string Email, string TaskId) project) => ProgramRun.Open(project.Email, Password);
 
         // A point every 10 m north; the times spread over the video.
         private static void WriteClimbGpx(string path, int seconds)
