@@ -611,13 +611,18 @@ namespace Sydenor.Player
             return Find(name) ?? throw new InvalidOperationException("no visible element " + name);
         }
 
+        // The numbers of a command's "X Y ..." (none for null).
+        private static float[] Numbers(string text)
+        {
+            return (text ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+        }
+
         private static void Click(VisualElement element, string point)
         {
             Vector2? local = null;
             if (point != null)
             {
-                var xy = point.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                    .Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+                var xy = Numbers(point);
                 local = new Vector2(xy[0], xy[1]);
             }
             var wb = element.worldBound;
@@ -635,7 +640,7 @@ namespace Sydenor.Player
         // Presses the left button at local X1 Y1 of the element, moves to X2 Y2 in ten steps (a frame each) and releases it there.
         private static void Drag(VisualElement element, string points)
         {
-            var v = (points ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+            var v = Numbers(points);
             if (v.Length != 4)
             {
                 throw new ArgumentException("drag needs X1 Y1 X2 Y2");
@@ -660,7 +665,7 @@ namespace Sydenor.Player
         // Moves the mouse onto the element (at local X Y, default its centre) without pressing a button (tooltips open on hover).
         private static void Hover(VisualElement element, string point)
         {
-            var xy = point?.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+            var xy = point != null ? Numbers(point) : null;
             var at = xy != null ? new Vector2(element.worldBound.x + xy[0], element.worldBound.y + xy[1]) : element.worldBound.center;
             EngineHost.SetMouse(new Vector3(at.x, UIElementsHost.PanelSize.y - at.y, 0f), -1, false);
             UIElementsHost.PointerMove(element.panel, at, element);
