@@ -39,25 +39,30 @@ namespace Sydenor.Tests
         {
             var (exitCode, output) = run.Player(ProgramRun.NewDataDir(), Open(ProcessedProject(false)).Concat(new[]
             {
-                "click ObjectsButton", "waitfor GalleryList", "wait 2",
+                "click ObjectsButton", "waitfor GalleryList", "wait 2", "show", // only the Gallery tab's contents
+                "click List", "wait 1", "show", "click Edit", "wait 1", "show", "click Gallery", "wait 1",
                 "click AssetFilterButton", "click FilterDropdownItem[2]", "wait 1", "show", // the tag "sign"
                 "click AssetFilterButton", "click FilterDropdownItem[1]", "click ObjectPreview[2]", "click Icon[2]",
                 "click AssetFilterButton", "click FilterDropdownItem[2]", "wait 1", "show", // Favorites: the pine tree
                 "click AssetFilterButton", "click FilterDropdownItem[1]", "wait 1",
                 "click ObjectPreview", "hover Texture 900 800", "wait 1", "click Texture 900 800", "wait 1",
-                "click ObjectPreview", "wait 1", "show",        // placing ends: the placed model is selected
+                "click ObjectPreview", "click Edit", "wait 1", "show", // placing ends: the placed model is selected
                 "key Keypad8", "key alt+Keypad6", "wait 1", "show",
                 "click CloneButton", "wait 1", "show",
-                "click DeleteButton", "wait 1", "show", "click Undo", "wait 1", "show",
-                "type SearchField message", "wait 1",
+                "click DeleteButton", "click List", "wait 1", "show", "click Undo", "wait 1", "show",
+                "click Gallery", "type SearchField message", "wait 1",
                 "click ObjectPreview", "hover Texture 900 800", "wait 1", "click Texture 900 800", "wait 1",
-                "click ObjectPreview", "wait 1",
+                "click ObjectPreview", "wait 1", // an in-ride message: Edit comes up by itself
                 "type InRideMessage Keep left", "wait 1", "show",
                 "type InRideMessage " + new string('x', 301), "wait 1", "show", "quit"
             }).ToArray());
 
             Assert.True(exitCode == 0, output);
             var shows = Shows(output);
+            string[] tabs = { "#GalleryTab", "#ListTab", "#EditTab" };
+            for (var i = 0; i < 3; i++)
+                Assert.Equal(tabs.Where((_, j) => j == i), tabs.Where(shows[i].Contains));
+            shows = shows.Skip(3).ToArray();
             Assert.Contains("#AssetFilterButton \"sign\"", shows[0]);
             Assert.Contains("Label #Label \"Arrow sign\"", shows[0]);
             Assert.DoesNotContain("Label #Label \"Pine tree\"", shows[0]);
@@ -71,6 +76,7 @@ namespace Sydenor.Tests
             Assert.Contains("Label #Name \"Arrow sign (clone)\"", shows[2]);
             Assert.DoesNotContain("(clone)", shows[3]);
             Assert.Contains("Label #Name \"Arrow sign (clone)\"", shows[4]); // undo brings the deleted clone back
+            Assert.DoesNotContain("#GalleryTab", shows[5]);
             Assert.Contains("#InRideMessage \"Keep left\"", shows[5]);
             Assert.Contains("#CharLimit \"9/300\"", shows[5]);
             Assert.Contains(".limitReached", shows[6]);
