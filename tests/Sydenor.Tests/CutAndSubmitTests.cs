@@ -174,10 +174,7 @@ namespace Sydenor.Tests
 
         private static string[] Login(string who, System.Collections.Generic.IEnumerable<string> then)
         {
-            return new[]
-            {
-                "waitfor LoginButton", $"type EmailTextField {who}@example.com", $"type PasswordTextField {who}123", "click LoginButton"
-            }.Concat(then).ToArray();
+            return ProgramRun.Login($"{who}@example.com", $"{who}123").Concat(then).ToArray();
         }
 
         private static string ProjectFile(string data, string uid, string name)

@@ -61,7 +61,7 @@ namespace Sydenor.Tests
             var shows = Shows(output);
             string[] tabs = { "#GalleryTab", "#ListTab", "#EditTab" };
             for (var i = 0; i < 3; i++)
-                Assert.Equal(tabs.Where((_, j) => j == i), tabs.Where(shows[i].Contains));
+                Assert.Equal(new[] { tabs[i] }, tabs.Where(shows[i].Contains));
             shows = shows.Skip(3).ToArray();
             Assert.Contains("#AssetFilterButton \"sign\"", shows[0]);
             Assert.Contains("Label #Label \"Arrow sign\"", shows[0]);

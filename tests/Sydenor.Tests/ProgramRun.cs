@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
@@ -54,12 +55,17 @@ namespace Sydenor.Tests
             return NewFolder("data");
         }
 
-        /// <summary>Commands that log in and open the project list's first project in the AR editor, then wait.</summary>
-        public static string[] Open(string email, string password, int seconds = 1) => new[]
+        /// <summary>Commands that log in on the login screen.</summary>
+        public static string[] Login(string email, string password) => new[]
         {
-            "waitfor LoginButton", "type EmailTextField " + email, "type PasswordTextField " + password, "click LoginButton",
-            "waitfor NameLabel", "click NameLabel", "waitfor StartField", "wait " + seconds
+            "waitfor LoginButton", "type EmailTextField " + email, "type PasswordTextField " + password, "click LoginButton"
         };
+
+        /// <summary>Commands that log in and open the project list's first project in the AR editor, then wait.</summary>
+        public static string[] Open(string email, string password, int seconds = 1) => Login(email, password).Concat(new[]
+        {
+            "waitfor NameLabel", "click NameLabel", "waitfor StartField", "wait " + seconds
+        }).ToArray();
 
         /// <summary>Runs the Player on a data folder with these commands; returns its exit code and output.</summary>
         public (int ExitCode, string Output) Player(string dataDir, params string[] commands)

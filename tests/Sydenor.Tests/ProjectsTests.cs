@@ -242,8 +242,7 @@ namespace Sydenor.Tests
 
         private (int ExitCode, string Output) LoggedIn(string data, params string[] commands)
         {
-            var login = new[] { "waitfor LoginButton", "type EmailTextField " + Email, "type PasswordTextField projects123", "click LoginButton", "waitfor LogoutButton" };
-            return run.Player(data, login.Concat(commands).ToArray());
+            return run.Player(data, ProgramRun.Login(Email, "projects123").Append("waitfor LogoutButton").Concat(commands).ToArray());
         }
 
         // Creates the projects through the New project dialog, going back from the Import screen after each.

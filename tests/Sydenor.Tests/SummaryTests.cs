@@ -216,10 +216,7 @@ namespace Sydenor.Tests
             return list;
         }
 
-        private static IEnumerable<string> Login(string email) => new[]
-        {
-            "waitfor LoginButton", "type EmailTextField " + email, "type PasswordTextField " + Password, "click LoginButton"
-        };
+        private static IEnumerable<string> Login(string email) => ProgramRun.Login(email, Password);
 
         private static IEnumerable<string> Summary(string email) => Login(email).Concat(new[]
         {
