@@ -28,7 +28,7 @@ namespace Sydenor.Backend.AR.Model
 			{
 				Altitude = point.Altitude,
 				Distance = point.RelativeDistance,
-				Visible = point.Altitude >= -10000,
+				Visible = point.Altitude > GpsData.EmptyHeightPlaceholder,
 			};
 	}
 
@@ -115,7 +115,7 @@ namespace Sydenor.Backend.AR.Model
 			{
 				Distance = relativeDistances[i],
 				Altitude = selectedAltitudes[i],
-				Visible = true,
+				Visible = selectedAltitudes[i] > EmptyHeightPlaceholder,
 			}).ToArray();
 		}
 
