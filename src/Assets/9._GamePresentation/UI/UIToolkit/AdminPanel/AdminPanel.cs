@@ -190,21 +190,21 @@ namespace Sydenor.UI.Screens.Common.AdminPanel
                 if (string.IsNullOrEmpty(testerFirebaseId))
                     return;
 
-                Screen.ShowFullScreenLoading(I18n.Ugc.Get("summaryScreenRouteLoadingFromCloud"));
+                Screen?.ShowFullScreenLoading(I18n.Ugc.Get("summaryScreenRouteLoadingFromCloud"));
                 var result = await controller.TesterIdChangedAsync(testerFirebaseId,
                     progress =>
                     {
                         var p = VTMath.RoundToInt(100f * Mathf.Clamp01(progress));
-                        Screen.ShowFullScreenLoadingProgress($"{p} %");
+                        Screen?.ShowFullScreenLoadingProgress($"{p} %");
                     });
 
-                Screen.HideFullScreenLoading();
+                Screen?.HideFullScreenLoading();
                 switch (result)
                 {
                     case TesterIdResultState.Success:
                         // Refresh the current screen
-                        Screen.gameObject.SetActive(false);
-                        Screen.gameObject.SetActive(true);
+                        Screen?.gameObject.SetActive(false);
+                        Screen?.gameObject.SetActive(true);
                         break;
                     case TesterIdResultState.LoadFromCloudFailed:
                         ShowLoadProjectFailureDialog(I18n.Ugc.Get("summaryScreenLoadFromCloudFailDialog"));
@@ -216,7 +216,7 @@ namespace Sydenor.UI.Screens.Common.AdminPanel
             }
             catch (Exception e)
             {
-                Screen.HideFullScreenLoading();
+                Screen?.HideFullScreenLoading();
                 Debug.LogError(e);
                 Log.Error(e.Message);
             }
@@ -241,7 +241,7 @@ namespace Sydenor.UI.Screens.Common.AdminPanel
         private void ShowLoadProjectFailureDialog(string message)
         {
             var simpleDialog = SimpleDialog.Create(message, null, new SimpleDialog.ButtonDefinition(SimpleDialog.ButtonStyle.Neutral, I18n.Ugc.Get("importDialogProjectErrorButton"), UIController.Instance.ShowProjectsScreen));
-            Screen.ShowDialog(simpleDialog);
+            Screen?.ShowDialog(simpleDialog);
         }
 
         private void EnableAutoClose()
