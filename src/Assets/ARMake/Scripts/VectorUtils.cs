@@ -248,9 +248,9 @@ namespace Utils
         {
             var mesh = go.GetComponent<MeshFilter>().sharedMesh;
             var bounds = mesh.bounds;
-            var scale = go.transform.localScale;
+            var scale = go.transform.lossyScale;
             var scaledExtents = Vector3.Scale(bounds.extents, scale);
-            var center = bounds.center;
+            var center = Vector3.Scale(bounds.center, scale);
             var maxZ = center.y + scaledExtents.y;
             var minZ = center.y - scaledExtents.y;
 
