@@ -19,8 +19,8 @@ namespace Sydenor.Backend.AR.Update
 
         private static string ReadClearJsonSummaryData(string s)
         {
-            var strArrayTemp = s.Split('}');
-            return s.Replace(strArrayTemp[strArrayTemp.Length - 1], "");
+            var lastBraceIndex = s.LastIndexOf('}');
+            return s.Substring(0, lastBraceIndex + 1);
         }
 
         private static bool IsInsideDirectory(string directoryPath, string filePath)
