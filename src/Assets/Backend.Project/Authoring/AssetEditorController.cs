@@ -183,7 +183,7 @@ namespace Sydenor.Backend.Project
                 {
                     Tags = string.IsNullOrEmpty(mainTag) ? new List<string>() :  new List<string>(){mainTag}
                 },
-                Index = adminAssets.Max(d => d.Index) + 1,
+                Index = adminAssets.Select(d => d.Index).DefaultIfEmpty(-1).Max() + 1,
                 IsNew = true
             };
             adminAssets.Add(empty);
