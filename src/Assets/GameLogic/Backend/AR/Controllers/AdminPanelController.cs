@@ -68,7 +68,8 @@ namespace Sydenor.UI.Screens.Common.AdminPanel
                 loadCts.Cancel();
                 loadCts.Dispose();
             }
-            loadCts = new CancellationTokenSource();
+            var cts = new CancellationTokenSource();
+            loadCts = cts;
             try
             {
                 await projectController.Load(CloudId, false, progressCallback, loadCts.Token);
@@ -85,8 +86,9 @@ namespace Sydenor.UI.Screens.Common.AdminPanel
             }
             finally
             {
-                loadCts.Dispose();
-                loadCts = null;
+                cts.Dispose();
+                if (loadCts == cts)
+                    loadCts = null;
             }
 
             return false;
