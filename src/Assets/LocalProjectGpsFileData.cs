@@ -148,6 +148,7 @@ public class LocalProjectGpsFileData
                     throw new ProjectSubmitException("Missing cmt element.",
                         ProjectSubmitErrorCode.InvalidGpxFormat);
                 }
+                ContainsCmt = false;
                 gpsPoint.Fix = 3;
                 gpsPoint.Precision = 500;
             }
