@@ -758,7 +758,7 @@ namespace Sydenor.Backend.AR.Controller
 
 		public float CompensateAzimuthAt(float azimuth, float distance)
 		{
-			return azimuth - Mathf.DeltaAngle(GetUnityTrajectoryAzimuthAt(TargetFrame), GetSmoothGpsBearingAt(distance));
+			return azimuth - Mathf.DeltaAngle(GetUnityTrajectoryAzimuthAt(GetFrame(distance)), GetSmoothGpsBearingAt(distance));
 		}
 
 		#endregion
