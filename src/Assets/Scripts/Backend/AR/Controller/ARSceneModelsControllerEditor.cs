@@ -149,7 +149,7 @@ namespace Sydenor.Backend.AR.Controller
 
         public List<ARAssetData> GetBackupAssets()
         {
-            return models.Values.DistinctBy(item => item.Data.AssetUrl).Select(item => item.Data).ToList();
+            return models.Values.Where(item => item.Data != null).DistinctBy(item => item.Data.AssetUrl).Select(item => item.Data).ToList();
         }
 
         public void AlignsToReferenceObject(ARModelEditor objectToBeAligned, ARModelEditor referenceModel, bool fixReferenceRotation, bool reverse = false)
@@ -302,7 +302,7 @@ namespace Sydenor.Backend.AR.Controller
                 wasDisabled = (value) && !model.Instance.Active;
                 model.Instance.Active = value;
 
-                if (!model.IsMaskObject && overrideVisibility && model.Instance.Active)
+                if (!model.IsMaskObject && overrideVisibility && model.Instance.Active && (isCustomVisibility || frameVisibilityRange != null))
                 {
                     if (model.Frame - Epsilon > (isCustomVisibility ? sceneController.CurrentFrame + model.Visibility : frameVisibilityRange.Value.endFrame))
                         AddCrossHatch(model);
@@ -404,7 +404,7 @@ namespace Sydenor.Backend.AR.Controller
                 return false;
             }
 
-            var sortedAnimation = animation.OrderBy(k => k.Frame);
+            var sortedAnimation = animation = animation.OrderBy(k => k.Frame).ToList();
 
             int index = 0;
             foreach (var item in sortedAnimation)
