@@ -257,7 +257,7 @@ namespace Sydenor.Backend.AR.Controller
                     }
                     else
                     {
-                        Log.Error($"SXPlayer video open failed. Quality {VideoQualityNames.ElementAtOrDefault(currentVideoQuality)}, video URL: {parameters.VideoUrl}, HW acceleration: {parameters.UseHardwareAcceleration}, reason: {ex.Message}");
+                        Log.Error($"SXPlayer video open failed. Quality {VideoQualityNames.ElementAtOrDefault(currentVideoQuality)}, video URL: {parameters?.VideoUrl}, HW acceleration: {parameters?.UseHardwareAcceleration}, reason: {ex.Message}");
 
                         loadingTask?.TrySetException(new Exception("SXPlayer video open failed"));
                         loadingTask = null;
