@@ -269,7 +269,6 @@ namespace Sydenor.Backend.Auth.AuthService
             }
             catch (OperationCanceledException)
             {
-                SetUserToken(null);
                 return false;
             }
             catch (Exception e)
