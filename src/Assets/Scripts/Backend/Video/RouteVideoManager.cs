@@ -105,6 +105,7 @@ namespace Sydenor.Backend.Video
 			{
 				if (ContainsTempVideoFile(videoInfo.ProjectId))
 				{
+					videoData.Remove(videoInfo.ProjectId);
 					dao.Delete(videoInfo.ProjectId);
 					Log.Info("Video temp files for project {ProjectId} were deleted.", videoInfo.ProjectId);
 				}
