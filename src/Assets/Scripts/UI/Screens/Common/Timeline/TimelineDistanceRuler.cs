@@ -433,6 +433,9 @@ namespace Sydenor.UI.Screens.Common.Timeline
 				localPos += span / onePixelDistance;
 			}
 
+			if (marks.Count == 0)
+				return marks;
+
 			// Last mark with width to end
 			if (marks.Last().Item1 < DisplayDistance && DistanceRight == Distance)
 			{
