@@ -172,6 +172,7 @@ namespace Sydenor.UI.Screens.Models
             catch (Exception ex)
             {
                 ScreenController.Log.Error(ex);
+                assets ??= new List<(ARAssetData data, string path)>();
             }
         }
 
