@@ -332,6 +332,7 @@ namespace Sydenor.UI.Screens.Visibility
             }
             catch (Exception e)
             {
+                assets ??= new List<(ARAssetData asset, string file)>();
                 ScreenController.Log.Error(e);
             }
         }
