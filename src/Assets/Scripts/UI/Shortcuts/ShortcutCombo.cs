@@ -27,7 +27,7 @@ namespace Sydenor.UI.Shortcuts
                 Add(Optional, true);
             }
 
-            parts.Add(Key.ToString());
+            parts.Add(ToReadableString(Key));
 
             return parts.Count > 0 ? string.Join(" + ", parts) : "";
 
