@@ -106,7 +106,11 @@ namespace Sydenor.UI.Elements.Utils
             float difference = resolvedStyle.width / resolvedStyle.height - targetAspectRatio;
 
             if (Mathf.Abs(difference) < 0.01f)
+            {
+                content.style.marginLeft = content.style.marginRight = 0;
+                content.style.marginTop = content.style.marginBottom = 0;
                 return;
+            }
 
             if (difference > 0)
             {
