@@ -50,7 +50,7 @@ namespace Sydenor.UI.Elements.Utils
             {
                 await Awaitable.NextFrameAsync();
                 if (Root == null || ct.IsCancellationRequested) return;
-                if (!Root.visible) return;
+                if (!Root.visible) continue;
 
                 Update();
             }
