@@ -446,7 +446,7 @@ namespace Sydenor.UI.Screens.Lighting
                 {
                     var endingShadePoint = controller.LightingController.GetEndingToTheShadingPoint(x);
                     var cloneArea = CreateKeyframeArea(x, endingShadePoint);
-                    timelineView.Add(cloneArea);
+                    if (cloneArea != null) timelineView.Add(cloneArea);
                     keyframeAreas.Add(x.Id, cloneArea);
                 }
                 var clone2 = CreateKeyframe(x);
