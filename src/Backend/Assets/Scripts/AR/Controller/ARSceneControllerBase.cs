@@ -63,7 +63,7 @@ namespace Sydenor.Backend.AR.Controller
         }
 
         public float CurrentFrame => videoController.CurrentFrame;
-        public float LastVideoFrame => videoSync.LastDistance;
+        public float LastVideoFrame => videoSync.LastVideoFrame;
         public float CurrentDistance => GetDistance(CurrentFrame);
         public IVideoSync VideoSync => videoSync;
 
@@ -75,6 +75,7 @@ namespace Sydenor.Backend.AR.Controller
             {
                 if (leftHanded != value)
                 {
+                    leftHanded = value;
                     LeftHandChanged?.Invoke();
                 }
 
