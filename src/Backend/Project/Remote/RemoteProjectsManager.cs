@@ -456,6 +456,10 @@ namespace Sydenor.Backend.Project.Remote
 			currentRequest.Dispose();
 			currentRequest = null;
 			Log.Info($"Upload of file {fileName} completed with result:{responseCode}");
+			if (responseCode < 200 || responseCode >= 300)
+			{
+				throw new ApplicationException("Upload file " + fileName + " has failed with result " + responseCode);
+			}
 		}
 		
 		public bool SceneDataExistsAndAreNotEmpty(string projectID)
