@@ -423,7 +423,7 @@ namespace Sydenor.Backend.AR.Route
                     hole.layer = 9;
                     hole.transform.parent = chunks[chunkLevels[i]].model.Instance.transform;
                     hole.transform.localPosition = Vector3.zero;
-                    Pathholes.Add((from0, hole));
+                    Pathholes.Add((holeStart[i], hole));
                 }
             }
         }
