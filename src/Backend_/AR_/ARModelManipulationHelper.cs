@@ -558,7 +558,7 @@ namespace Sydenor.Backend.AR
 
         private static float GetIsolatedRotationSharpAngle(Vector3 editAxis, Context context)
         {
-            var right = Vector3.Cross(context.TrajectoryOrientation * Vector3.right, context.Camera.transform.position).normalized;
+            var right = context.Camera.transform.forward.normalized;
             var editPlane = new Plane(right, context.Position);
 
             if (!editPlane.Raycast(context.RayAfter, out var enterAfter) ||
