@@ -29,7 +29,7 @@ namespace Sydenor.Utils
         {
             foreach (var key in htmlEntities.Keys)
             {
-                htmlString = htmlString.Replace(key, htmlEntities[key]);
+                htmlString = htmlString.Replace(key + ";", htmlEntities[key]).Replace(key, htmlEntities[key]);
             }
             return htmlString;
         }
