@@ -343,7 +343,8 @@ namespace Sydenor.UI.Screens.LaneWidth
 				controller.LaneWidthController.AllPoints.SelectPoints(id);
 			}
 
-			var localPos = timelineView.WorldToLocal(keyframes[id].LocalToWorld(pos));
+			var element = tempKeyframes.TryGetValue(id, out var tempElement) && tempElement != null && tempElement.Contains(old.target) ? tempElement : keyframes[id];
+			var localPos = timelineView.WorldToLocal(element.LocalToWorld(pos));
 			timelineViewManipulator.StealDragTracking(localPos, old);
 		}
 
