@@ -56,7 +56,7 @@ namespace Sydenor.Backend.Http.Streams
         {
             hasData = true;
             failed = false;
-            if (!loadedBuffers.IsEmpty)
+            if (!loadedBuffers.IsEmpty || freeBuffers.Count < bufferCount)
             {
                 loadedBuffers.Clear();
                 // Make sure free buffers is full if we previously failed
