@@ -133,7 +133,7 @@ namespace Sydenor.Backend.Project.VideoEditing
                 {
                     var neighbourPoint = data[j];
 
-                    if (neighbourPoint.Fix < 3 && neighbourPoint.Precision > 500) continue;
+                    if (neighbourPoint.Fix < 3 || neighbourPoint.Precision > 500) continue;
 
                     sumLatitude += neighbourPoint.Latitude;
                     sumLongitude += neighbourPoint.Longitude;
