@@ -232,7 +232,7 @@ namespace Sydenor.UI.Player
             else if (frame >= frameCount)
                 frame = frameCount - 1;
 
-            if (currentPlayerStartFrame <= frame &&
+            if (currentPlayerIndex != -1 && currentPlayerStartFrame <= frame &&
                 frame < currentPlayerStartFrame + currentPlayerFrameCount)
             {
                 players[currentPlayerIndex].SetTargetFrame(frame - currentPlayerStartFrame,
@@ -348,7 +348,9 @@ namespace Sydenor.UI.Player
                                 players[index].CurrentFrame != UNSET)
                             {
                                 // All non-current players are ready to switch.
-                                if (index == players.Count - 1)
+                                if (index == (currentPlayerIndex == players.Count - 1
+                                        ? players.Count - 2
+                                        : players.Count - 1))
                                 {
                                     warmUpState = WarmUpState.WarmingUpCurrentPlayer;
 
