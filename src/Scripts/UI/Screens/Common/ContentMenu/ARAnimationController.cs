@@ -210,7 +210,7 @@ namespace Sydenor.UI.Screens.Common.ContentMenu
             if (ActiveModel is
                 {
                     IsHiddenOutsideAnimationRange: true
-                })
+                } && HasAnimation)
             {
                 JumpToKey(ActiveModel.Animation.First());
             }
@@ -766,7 +766,7 @@ namespace Sydenor.UI.Screens.Common.ContentMenu
             }
 
             dragAnchorKey = guid;
-            timelineDragBefore = selectedKeyframes.ToArray();
+            timelineDragBefore = selectedKeyframes.Select(k => GetKey(k.Guid) ?? k).ToArray();
         }
 
         public void OnKeyframesTimelineDrag(float getFrame)
@@ -798,14 +798,13 @@ namespace Sydenor.UI.Screens.Common.ContentMenu
         public void OnKeyframesTimelineDragEnd()
         {
             var steps = new List<(ARAnimationKey before, ARAnimationKey after)>();
-            var keysAfter = selectedKeyframes
-                .Select(arAnimationKey => GetKey(arAnimationKey.Guid))
-                .Where(guid => guid != null)
-                .Select(guid => guid.Value)
-                .ToList();
-            for (int i = 0; i < selectedKeyframes.Count; i++)
+            foreach (var before in timelineDragBefore)
             {
-                steps.Add((timelineDragBefore[i], keysAfter[i]));
+                var after = GetKey(before.Guid);
+                if (after != null)
+                {
+                    steps.Add((before, after.Value));
+                }
             }
 
             history.Record(new HistoryUpdateAnimationKeyStep(steps.ToArray()));
