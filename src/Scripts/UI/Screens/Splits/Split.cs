@@ -48,7 +48,7 @@ namespace Sydenor.UI.Screens.Splits {
                 textField.SetValueWithoutNotify(model.Text);
             }
             
-            if (distanceField.value != model.DistanceOnRoute) {
+            if (distanceField.value != model.DistanceOnRoute - startDistance) {
                 distanceField.SetValueWithoutNotify(model.DistanceOnRoute - startDistance);
             }
             
