@@ -8,21 +8,28 @@ namespace Sydenor.UI.Elements.TextFields
     {
         public static void RegisterSubmitCallback<T>(this BaseField<T> field, Action<ChangeEvent<T>> callback)
         {
+            var submittedOnKey = false;
             field.Q("unity-text-input")?.Q<TextElement>()?.RegisterCallback<KeyDownEvent>(evt =>
             {
                 if (evt.keyCode != KeyCode.KeypadEnter && evt.keyCode != KeyCode.Return)
                 {
                     return;
                 }
+                field.ApplyMinMax();
                 var changeEvent = ChangeEvent<T>.GetPooled(field.value, field.value);
                 changeEvent.target = field;
-                field.ApplyMinMax();
                 callback?.Invoke(changeEvent);
+                submittedOnKey = true;
                 field.Blur();
                 evt.StopPropagation();
             });
             field.RegisterCallback<FocusOutEvent>(_ =>
             {
+                if (submittedOnKey)
+                {
+                    submittedOnKey = false;
+                    return;
+                }
                 field.ApplyMinMax();
                 var changeEvent = ChangeEvent<T>.GetPooled(field.value, field.value);
                 changeEvent.target = field;
@@ -102,6 +109,7 @@ namespace Sydenor.UI.Elements.TextFields
                     {
                         textField.SetValueWithoutNotify(previousValue);
                         selectIndex = cursorPosition = Math.Clamp(cursorPosition - (newValue.Length - previousValue.Length), 0 , previousValue.Length - 1);
+                        newValue = previousValue;
                     }
                     else
                     {
