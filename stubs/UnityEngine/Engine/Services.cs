@@ -173,6 +173,21 @@ namespace UnityEngine
         Command = 8
     }
 
+    public enum EventType
+    {
+        MouseDown = 0,
+        MouseUp = 1
+    }
+
+    // The IMGUI event that a UI Toolkit pointer event can be made from.
+    public class Event
+    {
+        public EventType type { get; set; }
+        public Vector2 mousePosition { get; set; }
+        public int button { get; set; }
+        public int clickCount { get; set; }
+    }
+
     // Legacy input, fed by the host through EngineHost.SetKey/SetMouse.
     public static class Input
     {

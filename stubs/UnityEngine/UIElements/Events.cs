@@ -140,6 +140,15 @@ namespace UnityEngine.UIElements
         public EventModifiers modifiers { get; set; }
         public Vector3 localPosition => Local.ToLocal(position, currentTarget);
         internal override bool IsInput => true;
+
+        public static T GetPooled(Event systemEvent)
+        {
+            var e = GetPooled();
+            e.position = systemEvent.mousePosition;
+            e.button = systemEvent.button;
+            e.clickCount = systemEvent.clickCount;
+            return e;
+        }
     }
 
     public sealed class PointerDownEvent : PointerEventBase<PointerDownEvent> { }

@@ -25,11 +25,26 @@ namespace Sydenor.UI.Elements.TextFields
                 clickCount = 1
             };
             
-            var pointerDown = PointerDownEvent.GetPooled();
+            var systemEvent = new Event
+            {
+                type = EventType.MouseDown,
+                mousePosition = pointerEvent.position,
+                button = (int)pointerEvent.button,
+                clickCount = pointerEvent.clickCount
+            };
+            
+            var pointerDown = PointerDownEvent.GetPooled(systemEvent);
             pointerDown.target = hit;
             
             hit.SendEvent(pointerDown);
             pointerDown.Dispose();
+            
+            systemEvent.type = EventType.MouseUp;
+            var pointerUp = PointerUpEvent.GetPooled(systemEvent);
+            pointerUp.target = hit;
+            
+            hit.SendEvent(pointerUp);
+            pointerUp.Dispose();
         }
     }
 }
