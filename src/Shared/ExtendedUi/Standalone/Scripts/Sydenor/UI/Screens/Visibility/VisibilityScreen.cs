@@ -1296,7 +1296,9 @@ namespace Sydenor.UI.Screens.Visibility
                 controller.VisibilityController.AllPoints.SelectPoints(new[] {id});
             }
 
-            var localPos = timelineView.WorldToLocal(keyframes[id].LocalToWorld(pos));
+            var target = old.target;
+            var keyframe = tempKeyframes.TryGetValue(id, out var tempKeyframe) && tempKeyframe != null && tempKeyframe.Contains(target) ? tempKeyframe : keyframes[id];
+            var localPos = timelineView.WorldToLocal(keyframe.LocalToWorld(pos));
             timelineViewManipulator.StealDragTracking(localPos, old);
         }
 
