@@ -68,7 +68,7 @@ namespace Sydenor.Backend.Jwt
 				var dataMemberAttributes = propertyAttributes.OfType<DataMemberAttribute>().ToList();
 				if (dataMemberAttributes.Any())
 				{
-					result.Add(dataMemberAttributes.First().Name, prop.GetValue(source));
+					result.Add(dataMemberAttributes.First().Name ?? prop.Name, prop.GetValue(source));
 				}
 				else
 				{
@@ -88,7 +88,7 @@ namespace Sydenor.Backend.Jwt
 				var dataMemberAttributes = propertyAttributes.OfType<DataMemberAttribute>().ToList();
 				if (dataMemberAttributes.Any())
 				{
-					result.Add(dataMemberAttributes.First().Name, prop.GetValue(source));
+					result.Add(dataMemberAttributes.First().Name ?? prop.Name, prop.GetValue(source));
 				}
 				else
 				{
