@@ -73,7 +73,7 @@ namespace Sydenor.SydenorLib.ThirdParty.SystemTextJson
                 case JsonValueKind.String:
                     return element.GetString();
                 case JsonValueKind.Number:
-                    return element.TryGetInt64(out long integer) ? integer : element.GetDouble();
+                    return element.TryGetInt64(out long integer) ? (object)integer : element.GetDouble();
                 case JsonValueKind.True:
                     return true;
                 case JsonValueKind.False:
