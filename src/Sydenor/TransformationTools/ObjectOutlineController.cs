@@ -92,10 +92,10 @@ namespace Sydenor.TransformationTools
         {
             foreach (var renderer in gameObject.GetComponentsInChildren<Renderer>(true))
             {
-                foreach (var material in renderer.sharedMaterials.Where(m => m != null))
-                {
-                    material.SetColor(OutlineColorProperty, color);
-                }
+                var block = new MaterialPropertyBlock();
+                renderer.GetPropertyBlock(block);
+                block.SetColor(OutlineColorProperty, color);
+                renderer.SetPropertyBlock(block);
             }
         }
     }

@@ -409,9 +409,21 @@ namespace UnityEngine
         }
     }
 
+    // Per-renderer property values over the shared materials.
+    public class MaterialPropertyBlock
+    {
+        private Dictionary<string, object> properties = new Dictionary<string, object>();
+
+        public void SetColor(string name, Color value) => properties[name] = value;
+
+        internal void CopyFrom(MaterialPropertyBlock other) =>
+            properties = other == null ? new Dictionary<string, object>() : new Dictionary<string, object>(other.properties);
+    }
+
     public class Renderer : Component
     {
         private Material[] m_Materials = new Material[0];
+        private MaterialPropertyBlock m_PropertyBlock;
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -438,6 +450,14 @@ namespace UnityEngine
         {
             get => sharedMaterial;
             set => sharedMaterial = value;
+        }
+
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(m_PropertyBlock);
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties)
+        {
+            m_PropertyBlock = new MaterialPropertyBlock();
+            m_PropertyBlock.CopyFrom(properties);
         }
 
         // World bounds of the mesh on this object (its transform's position and scale).
