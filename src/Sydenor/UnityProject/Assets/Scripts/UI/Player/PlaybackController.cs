@@ -244,6 +244,8 @@ namespace Sydenor.UI.Player
 
                 player.StartWarmUp(1, tmpVideoTexture, () =>
                 {
+                    if (VideoTexture != null && VideoTexture != tmpVideoTexture)
+                        VideoTexture.Release();
                     VideoTexture = tmpVideoTexture;
                     if (VideoQuality == VideoQuality.Preview) lowResFrameRate = (float)player.FrameRate;
 
