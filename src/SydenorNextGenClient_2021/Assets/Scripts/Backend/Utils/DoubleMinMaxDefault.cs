@@ -16,12 +16,16 @@ namespace Sydenor.Backend.Utils
 
         public override double GetMin(UnitSystem unitSystem = UnitSystem.Metric)
         {
-            return Math.Round(base.GetMin(unitSystem) + 0.5 / Math.Pow(10, decimalPlaces), decimalPlaces);
+            var min = base.GetMin(unitSystem);
+            var roundedMin = Math.Round(min, decimalPlaces);
+            return roundedMin < min ? Math.Round(roundedMin + 1 / Math.Pow(10, decimalPlaces), decimalPlaces) : roundedMin;
         }
 
         public override double GetMax(UnitSystem unitSystem = UnitSystem.Metric)
         {
-            return Math.Round(base.GetMax(unitSystem) - 0.5 / Math.Pow(10, decimalPlaces), decimalPlaces);
+            var max = base.GetMax(unitSystem);
+            var roundedMax = Math.Round(max, decimalPlaces);
+            return roundedMax > max ? Math.Round(roundedMax - 1 / Math.Pow(10, decimalPlaces), decimalPlaces) : roundedMax;
         }
 
         public override double GetDefault(UnitSystem unitSystem = UnitSystem.Metric)
