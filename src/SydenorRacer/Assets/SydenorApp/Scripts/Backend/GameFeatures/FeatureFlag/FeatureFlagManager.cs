@@ -40,6 +40,7 @@ namespace Sydenor.Backend.FeatureFlags
         private readonly SortedSet<FeatureFlag> appConfigFlags;
 
         private CancellationTokenSource delayCancellationToken;
+        private readonly HashSet<string> pendingFlagUpdates = new();
 
         private bool IsInitialized { get; set; }
 
@@ -366,6 +367,11 @@ namespace Sydenor.Backend.FeatureFlags
         {
             try
             {
+                lock (pendingFlagUpdates)
+                {
+                    pendingFlagUpdates.Add(flag);
+                }
+
                 if (delayCancellationToken != null)
                 {
                     delayCancellationToken.Cancel();
@@ -374,10 +380,27 @@ namespace Sydenor.Backend.FeatureFlags
                 
                 delayCancellationToken = new CancellationTokenSource();
                 var delayCancellationTokenRef = delayCancellationToken;
+                var delayToken = delayCancellationTokenRef.Token;
                 try
                 {
-                    await Task.Delay(notificationUpdateDelay, delayCancellationToken.Token).ConfigureAwait(false);
-                    await TryRefreshFlag(flag, delayCancellationToken.Token).ConfigureAwait(false);
+                    await Task.Delay(notificationUpdateDelay, delayToken).ConfigureAwait(false);
+                    string[] flagsToRefresh;
+                    lock (pendingFlagUpdates)
+                    {
+                        flagsToRefresh = pendingFlagUpdates.ToArray();
+                    }
+
+                    foreach (var pendingFlag in flagsToRefresh)
+                    {
+                        await TryRefreshFlag(pendingFlag, delayToken).ConfigureAwait(false);
+                        lock (pendingFlagUpdates)
+                        {
+                            if (!delayToken.IsCancellationRequested)
+                            {
+                                pendingFlagUpdates.Remove(pendingFlag);
+                            }
+                        }
+                    }
                 }
                 catch (Exception e) when (e is OperationCanceledException)
                 {
