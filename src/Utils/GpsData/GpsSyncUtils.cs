@@ -102,7 +102,7 @@ namespace Utils.GpsData
                         {
                             for (int k = 0; k < accumulatedIndicesCount; k++)
                             {
-                                discrepancyIndices.Add(i - k - 1);
+                                discrepancyIndices.Add(i - accumulatedIndicesCount + k);
                                 finalPoints.RemoveAt(finalPoints.Count - 1);
                             }
                         }
@@ -146,7 +146,7 @@ namespace Utils.GpsData
                 if (discrepancyIndices.Count > 0)
                 {
                     // Expand the range symmetrically if possible
-                    if (discrepancyIndices[0] > 0)
+                    if (discrepancyIndices[0] > startIndex)
                         discrepancyIndices.Insert(0, discrepancyIndices[0] - 1);
 
                     if (discrepancyIndices[^1] < originalPoints.Length - 1)
@@ -174,7 +174,15 @@ namespace Utils.GpsData
                                 Visible = true
                             }).ToArray(), discrepancyIndices.Select(j => originalPoints[j].RelativeDistance).ToArray());
 
-                            finalPoints.AddRange(profile.Skip(0).Take(profile.Count - 2));
+                            int firstMissing = finalPoints.Count;
+                            for (int j = 0; j < profile.Count; j++)
+                            {
+                                if (discrepancyIndices[j] < firstMissing || discrepancyIndices[j] >= i)
+                                    continue;
+                                var patched = profile[j];
+                                patched.Distance = originalPoints[discrepancyIndices[j]].RelativeDistance;
+                                finalPoints.Add(patched);
+                            }
                             analytics.DistanceDivergencePatches++;
                         }
                     }
@@ -193,7 +201,7 @@ namespace Utils.GpsData
                         float t = (k + 1) / (float)(i - finalPointsCount + 1);
                         finalPoints.Add(new SimplifiedGpsDataPoint
                         {
-                            Altitude = Mathf.Lerp(finalPoints[^1].Altitude, importNearestPoint.Altitude, t),
+                            Altitude = Mathf.Lerp(finalPoints.Count > 0 ? finalPoints[^1].Altitude : importNearestPoint.Altitude, importNearestPoint.Altitude, t),
                             Distance = originalPoints[finalPointsCount + k].RelativeDistance,
                             Visible = true
                         });
