@@ -6,7 +6,7 @@ namespace Sydenor.Backend.Storage.RemoteStorage.Model
     {
         public RemoteStorageImageItem(Texture2D image)
         {
-            Binary = image.EncodeToTGA();
+            Binary = image.EncodeToPNG();
             Width = image.width;
             Height = image.height;
         }
