@@ -326,7 +326,9 @@ namespace Sydenor.Backend.AR.Controller
 
                         if (nextShadeKeyPoint != null && !nextShadeKeyPoint.InShadow.HasValue)
                         {
+                            var oldPoint = nextShadeKeyPoint.Backup();
                             nextShadeKeyPoint.InShadow = true;
+                            PushModifyHistoryAction?.Invoke(oldPoint, nextShadeKeyPoint);
                         }
                     }
                     else
