@@ -240,13 +240,13 @@ namespace Sydenor.UI.Screens.HeightProfile
 							var newAltitude = count != 0 ? total / count : p.Altitude;
 							if (interval.Indices[0] == 0)
 							{
-								var relIndex = j / pointCountThreshold;
+								var relIndex = (float)j / pointCountThreshold;
 								if (relIndex <= 1)
 									newAltitude = Mathf.Lerp(p.Altitude, newAltitude, relIndex);
 							}
 							else if (interval.Indices[interval.Indices.Length - 1] == points.Count() - 1)
 							{
-								var relIndex = (interval.Indices.Length - j) / pointCountThreshold;
+								var relIndex = (float)(interval.Indices.Length - j) / pointCountThreshold;
 								if (relIndex <= 1)
 									newAltitude = Mathf.Lerp(p.Altitude, newAltitude, relIndex);
 							}
