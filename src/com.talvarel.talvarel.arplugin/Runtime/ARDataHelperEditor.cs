@@ -101,7 +101,7 @@ namespace Sydenor.Backend.AR
         bool inShadow = false;
         for (int j = 0; j < shadings.Count; j++)
         {
-          if (shadings[j].Frame < lightingKeyPoint.Frame)
+          if (shadings[j].Frame > lightingKeyPoint.Frame)
             break;
 
           inShadow = shadings[j].InShadow ?? inShadow;
@@ -134,8 +134,8 @@ namespace Sydenor.Backend.AR
               // previous frame for light will correspond with next 
               // frame for shadow
               var shadowLightStrengthFrom = j > 0 ? lightings[j - 1] : lightings[j];
-              var lightLightStrengthFrom = j > 0 ? lightings[j - 1] : lightings[j];
-              var delta = lightLightStrengthFrom.Frame - interpolationFrame.Frame;
+              var lightLightStrengthFrom = lightings[j];
+              var delta = interpolationFrame.Frame - shadowLightStrengthFrom.Frame;
               var interpolationScale = lightLightStrengthFrom.Frame - shadowLightStrengthFrom.Frame;
               var interpolationT = shadowLightStrengthFrom.Frame != lightLightStrengthFrom.Frame ? delta / interpolationScale : 0;
               interpolationFrame.Intensity = Mathf.Lerp(shadowLightStrengthFrom.Intensity, lightLightStrengthFrom.Intensity, interpolationT);
@@ -151,7 +151,7 @@ namespace Sydenor.Backend.AR
           {
             // interpolation ignored
             // Copy values from the last lighting key point
-            var lastLightFrame = lightings.Last();
+            var lastLightFrame = lightings.Count > 0 ? CreateLighting(lightings.Last()) : ARLightingData.Default;
             interpolationFrame.Intensity = lastLightFrame.Intensity;
             interpolationFrame.ShadowStrength = lastLightFrame.ShadowStrength;
             interpolationFrame.Ambient = lastLightFrame.Ambient;
