@@ -105,16 +105,18 @@ namespace Sydenor.UI.Screens.Common
                 loadCts.Dispose();
             }
             loadCts = new CancellationTokenSource();
+            var cts = loadCts;
+            var ct = cts.Token;
             try
             {
                 // Load the project assets for the current screen.
                 if (loadAssets)
                 {
-                    await LoadProjectExtras(loadCts.Token);
+                    await LoadProjectExtras(ct);
                 }
 
                 // Load the remote project.
-                await ProjectController.Load(ProjectId, forceReload, progressCallback, loadCts.Token);
+                await ProjectController.Load(ProjectId, forceReload, progressCallback, ct);
 
                 // Once the project data has been loaded, initialize the screen and register any callback relying on project data.
                 InitScreen();
@@ -134,8 +136,11 @@ namespace Sydenor.UI.Screens.Common
             }
             finally
             {
-                loadCts.Dispose();
-                loadCts = null;
+                if (loadCts == cts)
+                {
+                    loadCts.Dispose();
+                    loadCts = null;
+                }
             }
         }
 
