@@ -33,12 +33,15 @@ namespace Utils
                     return hit1.distance.CompareTo(hit2.distance);
                 });
 
+                float startDistance = currentDistance;
+                float startRemainingDistance = remainingDistance;
+
                 // Add all hits along the ray to the list
                 foreach (var hit in hitsInSingleRaycast)
                 {
-                    currentDistance += hit.distance;
+                    currentDistance = startDistance + hit.distance;
                     hits.Add((hit, currentDistance));
-                    remainingDistance -= hit.distance;
+                    remainingDistance = startRemainingDistance - hit.distance;
                     ray.origin = hit.point + ray.direction * 0.01f; // Continue the ray from just after the last hit point
                 }
             }
