@@ -412,7 +412,14 @@ namespace Scripts.Utils
 
             Vector3 size = transform.lossyScale;
             Vector3 transformedCenter = transform.position + transform.rotation * Vector3.Scale(bounds.center, size);
-            Vector3 transformedExtents = Vector3.Scale(bounds.extents, size);
+            Vector3 scaledExtents = Vector3.Scale(bounds.extents, size);
+            Vector3 axisX = transform.rotation * new Vector3(scaledExtents.x, 0, 0);
+            Vector3 axisY = transform.rotation * new Vector3(0, scaledExtents.y, 0);
+            Vector3 axisZ = transform.rotation * new Vector3(0, 0, scaledExtents.z);
+            Vector3 transformedExtents = new Vector3(
+                Mathf.Abs(axisX.x) + Mathf.Abs(axisY.x) + Mathf.Abs(axisZ.x),
+                Mathf.Abs(axisX.y) + Mathf.Abs(axisY.y) + Mathf.Abs(axisZ.y),
+                Mathf.Abs(axisX.z) + Mathf.Abs(axisY.z) + Mathf.Abs(axisZ.z));
 
             return new Bounds(transformedCenter, transformedExtents * 2);
         }
