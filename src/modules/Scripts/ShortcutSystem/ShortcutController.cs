@@ -83,9 +83,14 @@ namespace Sydenor.UI.Shortcuts {
         }
         
         public bool CheckInput(ShortcutActionType type, out bool optional, bool burst = false) {
-            var shortcut = shortcuts.GetShortcuts().Find(item => item.ActionType == type);
-            optional = shortcut != null && CheckModifier(shortcut.Action.Optional);
-            return CheckInput(shortcut, burst);
+            optional = false;
+            foreach (var shortcut in shortcuts.GetShortcuts().FindAll(item => item.ActionType == type)) {
+                if (CheckInput(shortcut, burst)) {
+                    optional = CheckModifier(shortcut.Action.Optional);
+                    return true;
+                }
+            }
+            return false;
         }
 
         public ShortcutCombo GetShortcutCombo(ShortcutActionType type) {
