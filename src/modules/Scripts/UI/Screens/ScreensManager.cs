@@ -120,12 +120,12 @@ namespace Sydenor.UI.Screens
         }
         
         public bool TryPopToScreen<TScreen>(out TScreen screen) where TScreen : UIScreen {
-            screen = screens.OfType<TScreen>().FirstOrDefault();
+            screen = screens.OfType<TScreen>().LastOrDefault();
             if (screen == null) {
                 return false;
             }
 
-            while(TopScreen.GetType() != typeof(TScreen)) {
+            while(TopScreen != screen) {
                 DestroyTopScreen();
             }
                 
