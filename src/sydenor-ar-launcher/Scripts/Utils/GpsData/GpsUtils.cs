@@ -30,7 +30,7 @@ namespace Utils.GpsData
 
                 if (b.RelativeDistance <= startDist) continue;
 
-                if (a.RelativeDistance < startDist)
+                if (a.RelativeDistance <= startDist)
                 {
                     float t = Mathf.InverseLerp(a.RelativeDistance, b.RelativeDistance, startDist);
                     GpsDataPoint dataPoint = new GpsDataPoint
@@ -137,18 +137,22 @@ namespace Utils.GpsData
         {
             smallestDistance = 0;
             var nearestPointIndex = 0;
+            var originalIndices = Enumerable.Range(0, trajectory.Length).ToArray();
+            var originalIndex = 0;
             var maxRepeats = 100;
             while (maxRepeats-- > 0)
             {
                 nearestPointIndex = FindNearestPointIndex(trajectory, neighbour, out smallestDistance);
+                originalIndex = originalIndices[nearestPointIndex];
                 float dist = (float) PythagoreanDistance(trajectory[nearestPointIndex], previousPoint);
                 if (Mathf.Abs(trajectory[nearestPointIndex].Altitude - previousPoint.Altitude) / dist > 0.3f)
                 {
                     trajectory = trajectory.Where((_, i) => i != nearestPointIndex).ToArray();
+                    originalIndices = originalIndices.Where((_, i) => i != nearestPointIndex).ToArray();
                 }
             }
             
-            return nearestPointIndex;
+            return originalIndex;
         }
         
         public static double HaversineDistance(GpsDataPoint a, GpsDataPoint b) => HaversineDistance(a.Latitude, a.Longitude, b.Latitude, b.Longitude);
