@@ -869,7 +869,8 @@ namespace Sydenor.UI.Screens.Lighting
         {
             if (!controller.LightingController.AllPoints.SelectedPoints.Contains(id))
                 controller.LightingController.AllPoints.SelectPoints(id);
-            var localPosition = timelineView.WorldToLocal(keyframes[id].LocalToWorld(pos));
+            var element = tempKeyframes.TryGetValue(id, out var tempElement) && tempElement != null && tempElement.Contains(old.target) ? tempElement : keyframes[id];
+            var localPosition = timelineView.WorldToLocal(element.LocalToWorld(pos));
             timelineViewManipulator.StealDragTracking(localPosition, old);
         }
 
