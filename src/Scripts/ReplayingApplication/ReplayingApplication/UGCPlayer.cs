@@ -423,7 +423,7 @@ namespace Sydenor.UI.Player
                 var parameters = sxPlayer.VideoOpenParameters;
 
                 // Let's try once more without HW acceleration.
-                if (parameters.UseHardwareAcceleration)
+                if (parameters != null && parameters.UseHardwareAcceleration)
                 {
                     Log.Warn(
                         $"UGCPlayer video open failed. Video URL: {parameters.VideoUrl}, HW acceleration: {parameters.UseHardwareAcceleration}, reason: {ex.Message}");
@@ -435,7 +435,7 @@ namespace Sydenor.UI.Player
                 {
                     videoOpenFailed = true;
                     Log.Error(
-                        $"UGCPlayer video open failed. Video URL: {parameters.VideoUrl}, HW acceleration: {parameters.UseHardwareAcceleration}, reason: {ex.Message}");
+                        $"UGCPlayer video open failed. Video URL: {parameters?.VideoUrl}, HW acceleration: {parameters?.UseHardwareAcceleration}, reason: {ex.Message}");
 
                     VideoOpenCompleted?.Invoke(this, ex);
                 }
