@@ -10,8 +10,11 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Sydenor.Backend.AR.Model;
 using Sydenor.Tests.TestData;
+using Sydenor.UI.Elements.TextFields;
 using Sydenor.UI.Screens.HeightProfile;
 using Sydenor.Utils;
+using UnityEngine.UIElements;
+using Utils.GpsData;
 using Xunit;
 
 namespace Sydenor.Tests
@@ -59,6 +62,20 @@ namespace Sydenor.Tests
             Assert.DoesNotContain("tooltip--error", Box(shows[4], "Sprint"));
             Assert.Matches("#Distance \"3000\"", Box(shows[4], "Sprint"));
             Assert.Matches("#Distance .*\"0\"", Box(shows[5], "Sprint"));
+        }
+
+        [Fact]
+        public void SubmittingAFieldByReturnReportsTheValueClampedToItsRange()
+        {
+            // the segment distance fields submit through this callback
+            var field = new FloatField();
+            field.SetMinMax(0, 60);
+            var submitted = new List<float>();
+            field.RegisterSubmitCallback<float>(e => submitted.Add(e.newValue));
+            field.value = 100;
+            field.Q("unity-text-input").Q<TextElement>().SendEvent(new KeyDownEvent { keyCode = UnityEngine.KeyCode.Return });
+            Assert.Equal(new[] { 60f }, submitted);
+            Assert.Equal(60f, field.value);
         }
 
         [Fact]
@@ -139,6 +156,19 @@ namespace Sydenor.Tests
                 .Select((a, i) => new SimplifiedGpsDataPoint { Distance = i * 10, Altitude = a }).ToList();
             var smoothed = (List<SimplifiedGpsDataPoint>)sma.Invoke(null, new object[] { points, 3, -10000f });
             Assert.Equal(new[] { -10001f, -10001f, 105f, 110f, 120f, 125f }, smoothed.Select(p => p.Altitude));
+
+            // a track that starts 90 m (10 x 0.000126° east) beside the route at 300 m and joins it at 500 m maps no height before 300 m,
+            // then its heights (here the route's, 250 m + 1 m per point) at each route point's own distance
+            var route = Enumerable.Range(0, 101).Select(i => new GpsDataPoint { Latitude = 50 + i * 10 / 111195.0, Longitude = 14.4, RelativeDistance = i * 10, Altitude = 250 + i }).ToArray();
+            var track = route.Skip(30).Select((p, i) => new GpsDataPoint { Latitude = p.Latitude, Longitude = 14.4 + Math.Clamp(20 - i, 0, 10) * 0.000126, Altitude = p.Altitude }).ToArray();
+            for (var i = 1; i < track.Length; i++)
+            {
+                track[i].RelativeDistance = track[i - 1].RelativeDistance + (i > 10 && i <= 20 ? 13.5f : 10);
+            }
+            var mapped = GpsSyncUtils.HeightProfileMapping(track, route, out _, -10000f);
+            Assert.Equal(route.Select(p => p.RelativeDistance), mapped.Select(p => p.Distance));
+            Assert.All(mapped.Take(30), p => Assert.Equal(-10000f, p.Altitude));
+            Assert.All(mapped.Skip(30), (p, i) => Assert.InRange(p.Altitude, 277f + i, 283f + i));
         }
 
         [Fact]
