@@ -8,6 +8,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using Sydenor.Backend.AR.Model;
 using Sydenor.Backend.AR.Serialization;
 using Sydenor.Tests.TestData;
 using SydenorLib.AR;
@@ -118,6 +119,17 @@ namespace Sydenor.Tests
         }
 
         [Fact]
+        public void TrimmedRouteKeepsItsStartingSample()
+        {
+            // final.gps and the try-in-ride route are the route trimmed to start-finish; a start on a sample keeps that sample
+            var trim = typeof(ARSummaryData).Assembly.GetType("Utils.GpsData.GpsUtils").GetMethod("TrimGpsData");
+            var route = new GpsData(new[] { 0f, 10f, 20f, 30f }.Select(d => new GpsDataPoint { RelativeDistance = d, Altitude = 100 + d }));
+            var trimmed = (GpsData)trim.Invoke(null, new object[] { route, 0f, 25f });
+            Assert.Equal(new[] { 0f, 10f, 20f, 25f }, trimmed.DataPoints().Select(p => p.RelativeDistance));
+            Assert.Equal(100f, trimmed[0].Altitude);
+        }
+
+        [Fact]
         public void PublishedThumbnailCannotBeChangedByItsOwner()
         {
             var (email, taskId) = ProcessedProject(10);
@@ -203,6 +215,11 @@ namespace Sydenor.Tests
             File.WriteAllText(Path.Combine(from, "summary.json"), "{\"image_name\":\"../gps.json\"}\nhash4");
             data = (byte[])helper.GetMethod("GenerateCloudSaveFileData").Invoke(null, new[] { FileList(helper, from) });
             Assert.Equal(0, BitConverter.ToInt32(data, 16));
+
+            // a summary that ends with its closing brace, no text after it, still names the thumbnail
+            File.WriteAllText(Path.Combine(from, "summary.json"), "{\"image_name\":\"thumbnail.png\"}");
+            data = (byte[])helper.GetMethod("GenerateCloudSaveFileData").Invoke(null, new[] { FileList(helper, from) });
+            Assert.Equal(1, BitConverter.ToInt32(data, 16));
         }
 
         private static object FileList(Type helper, string dir)
