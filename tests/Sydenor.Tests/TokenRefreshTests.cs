@@ -42,6 +42,17 @@ namespace Sydenor.Tests
             Assert.Equal("uid-stale", forcedLogout.FirebaseUid);
             Assert.False(forcedLogout.InvalidClient);
             Assert.False(service.HasUserToken);
+
+            // a caller that cancels while a forced refresh runs does not log the user out
+            var pending = new Refresher { Pending = new TaskCompletionSource<OAuth2Token>() };
+            service.Init(Token("live", 3600), pending);
+            using var cts = new CancellationTokenSource();
+            var call = service.GetAccessTokenAsync(cts.Token, force: true);
+            cts.Cancel();
+            pending.Pending.SetResult(Token("late", 3600));
+            await Assert.ThrowsAsync<OperationCanceledException>(() => call);
+            Assert.True(service.HasUserToken);
+            Assert.Equal("uid-live", service.FirebaseUid);
         }
 
         private static OAuth2Token Token(string name, long expiresIn)
@@ -62,12 +73,13 @@ namespace Sydenor.Tests
         {
             public OAuth2Token Next;
             public Exception Error;
+            public TaskCompletionSource<OAuth2Token> Pending;
             public string AskedWith;
 
             public Task<OAuth2Token> Refresh(string refreshToken, CancellationToken ct = default)
             {
                 AskedWith = refreshToken;
-                return Error != null ? Task.FromException<OAuth2Token>(Error) : Task.FromResult(Next);
+                return Pending != null ? Pending.Task : Error != null ? Task.FromException<OAuth2Token>(Error) : Task.FromResult(Next);
             }
         }
     }
