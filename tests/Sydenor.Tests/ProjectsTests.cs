@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Caliburn.Micro;
 using Sydenor.Backend.Http;
 using Sydenor.Backend.Http.RequestManager;
+using Sydenor.Backend.Http.Streams;
 using Sydenor.Backend.Logging.Metrics;
 using Sydenor.Backend.Logging.Metrics.Common;
 using Sydenor.Tests.TestData;
@@ -230,6 +231,17 @@ namespace Sydenor.Tests
                 Assert.True((await second.DownloadAsync(QueueId.Videos, kept, CancellationToken.None)).IsSuccess);
                 Assert.Equal(source, File.ReadAllBytes(target));
                 Assert.Single(Directory.GetFiles(dir));
+
+                // a copier reused after a copy whose source failed while holding its only buffer still copies the next part
+                var copier = new AdvancedStreamCopier(16, 1, 1);
+                var broken = new MemoryStream();
+                broken.Dispose();
+                await Assert.ThrowsAsync<ObjectDisposedException>(() => copier.CopyAsync(broken, Stream.Null, _ => { }, CancellationToken.None));
+                var part = new MemoryStream();
+                var copy = copier.CopyAsync(new MemoryStream(new byte[100]), part, _ => { }, CancellationToken.None);
+                Assert.Same(copy, await Task.WhenAny(copy, Task.Delay(5000)));
+                await copy;
+                Assert.Equal(100, part.Length);
             }
             finally
             {
