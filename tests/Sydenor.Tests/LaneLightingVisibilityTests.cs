@@ -4,11 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using GeoTimeZone;
+using Sydenor.Backend.AR;
 using Sydenor.Backend.AR.Controller;
 using Sydenor.Backend.AR.Object;
+using Sydenor.Backend.AR.Serialization;
 using Sydenor.Tests.TestData;
 using Sydenor.Utils.Utils;
 using TimeZoneConverter;
@@ -71,6 +74,27 @@ namespace Sydenor.Tests
         }
 
         [Fact]
+        public void PublishedShadowEdgesBlendTheLightingKeysAround()
+        {
+            var merge = typeof(ARDataHelperEditor).GetMethod("GenerateMergedLightingAndShading", BindingFlags.NonPublic | BindingFlags.Static);
+            var scene = new ARSceneData
+            {
+                Lightings = new List<ARLightingKeyPointData>(),
+                Shadings = new List<ARShadingKeyPointData> { new() { Frame = 50, InShadow = true }, new() { Frame = 80, InShadow = false } }
+            };
+            // shadows without lighting keys: the shadow edges (5 frames outside) take the default light
+            var merged = (List<ARLightingKeyPointData>)merge.Invoke(null, new object[] { scene });
+            var edge = merged.Single(k => k.Frame == 45);
+            Assert.Equal((1f, 1f, 0.5f, 1f), (edge.Intensity, edge.ShadowStrength, edge.Temperature, edge.Ambient));
+
+            // lighting 0 at frame 0 and 1 at frame 100: the edges at 45 and 85 blend forward between the two keys
+            scene.Lightings = new List<ARLightingKeyPointData> { new() { Frame = 0 }, new() { Frame = 100, Intensity = 1 } };
+            merged = (List<ARLightingKeyPointData>)merge.Invoke(null, new object[] { scene });
+            Assert.Equal(0.45f, merged.Single(k => k.Frame == 45).Intensity, 3);
+            Assert.Equal(0.85f, merged.Single(k => k.Frame == 85).Intensity, 3);
+        }
+
+        [Fact]
         public void VisibilityKeyframesObjectOverrideAndAnimationSurviveRestart()
         {
             var data = ProgramRun.NewDataDir();
@@ -102,6 +126,15 @@ namespace Sydenor.Tests
             var keys = mask["animation"].AsArray();
             Assert.Equal(2, keys.Count);
             Assert.Equal(12f, (float)keys[1]["distance"]);
+        }
+
+        [Fact]
+        public void ModelAnimationInterpolatesBetweenKeysInFrameOrder()
+        {
+            var models = new ARSceneModelsControllerEditor(null, new GameObject("models"));
+            var keys = new List<ARAnimationKey> { new(300, 7, null), new(0, 0, null), new(100, 1, null), new(200, 3, null) };
+            Assert.True(models.TryGetAnimationKey(keys, 50, out var key));
+            Assert.Equal(0.5f, key.Distance, 3);
         }
 
         [Fact]
