@@ -26,7 +26,7 @@ namespace Caliburn.Micro
         }
 
         /// <summary>
-        /// Not in Caliburn.Micro 3: the project's own extension (src/Assets/Scripts/UI/Screens/UIScreen.cs:80, whose
+        /// Not in Caliburn.Micro 3: the project's own extension (src/Sydenor/UI/Screens/UIScreen.cs:80, whose
         /// only matching import is Caliburn.Micro). Subscribes so that every delivery to this subscriber is queued
         /// on the UI thread, whatever thread publishes.
         /// </summary>
