@@ -161,10 +161,10 @@ namespace Utils.GpsData
         {
             double radius = CalculateRadiusAtLatitude(lat2);
             double radLat1 = lat1 * Math.PI / 180;
-            double radLng1 = lat2 * Math.PI / 180;
-            double sinLat = (lat2 - lat1) * Math.PI / 180;
-            double sinLng = (lng2 - lng1) * Math.PI / 180;
-            double a = Math.Pow(Math.Sin(sinLat / 2), 2) + Math.Cos(radLat1) * Math.Cos(radLng1) * Math.Pow(Math.Sin(sinLng / 2), 2);
+            double radLat2 = lat2 * Math.PI / 180;
+            double deltaLat = (lat2 - lat1) * Math.PI / 180;
+            double deltaLng = (lng2 - lng1) * Math.PI / 180;
+            double a = Math.Pow(Math.Sin(deltaLat / 2), 2) + Math.Cos(radLat1) * Math.Cos(radLat2) * Math.Pow(Math.Sin(deltaLng / 2), 2);
     
             double c = 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
             return radius * c;

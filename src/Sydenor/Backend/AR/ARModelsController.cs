@@ -459,10 +459,10 @@ namespace Sydenor.Backend.AR
                 var obj = SceneController.GetModel(id);
 
                 var isBarrier = obj.HasTag("barrier");
-                (ARModelEditor clone, HistoryAddStep setp) = CloneModelInternal(obj, null, true, isBarrier, reverse);
+                (ARModelEditor clone, HistoryAddStep step) = CloneModelInternal(obj, null, true, isBarrier, reverse);
                 if (clone != null)
                 {
-                    steps.Add(setp);
+                    steps.Add(step);
                     cloneModel.Add(clone);
                     if (clone.Data.Tags.Count > 0)
                     {
@@ -1524,8 +1524,8 @@ namespace Sydenor.Backend.AR
                 var deltaDistance = frameDistance - cameraDistance;
                 selectedSoundHelper.Frame = SceneController.GetFrame(cameraDistance + deltaDistance * scaleMult);
                 
-                var historySetp = new HistoryModifyStep(backup, selectedSoundHelper.Sound);
-                History.Record(historySetp);
+                var historyStep = new HistoryModifyStep(backup, selectedSoundHelper.Sound);
+                History.Record(historyStep);
 
                 return;
             }

@@ -3,7 +3,7 @@ using Sydenor.Backend.Cache.Provider;
 
 namespace Sydenor.Backend.Cache
 {
-    public class SydenorCacheMetaDataFileProvider : BaseSydenorCacheMedaDataFileProvider
+    public class SydenorCacheMetaDataFileProvider : BaseSydenorCacheMetaDataFileProvider
     {
         public SydenorCacheMetaDataFileProvider () : this (string.Empty, new List<ISydenorCacheItem> ()) { }
 

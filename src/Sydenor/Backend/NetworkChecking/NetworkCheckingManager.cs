@@ -176,7 +176,7 @@ namespace Sydenor.Backend.NetworkChecking
 
         private static NetworkCheckingStatus CreateApiCheckingStatus(CheckApiResult pr)
         {
-            if (!(pr.SuccessRation >= ApiCheckingChangeStatusRatio))
+            if (!(pr.SuccessRatio >= ApiCheckingChangeStatusRatio))
             {
                 return new NetworkCheckingStatus(NetworkCheckingStatusType.ReachableNotConnected);
             }

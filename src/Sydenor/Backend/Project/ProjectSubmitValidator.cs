@@ -314,8 +314,8 @@ namespace Sydenor.Backend.Project
             }
 
             allGpsPoints.RemoveAll((x) => x.Precision > MaximumPointPrecision);
-            var averagePointAccuracity = allGpsPoints.Count > 0 ? allGpsPoints.Average(x => x.Precision) : -1;
-            report.AveragePointPrecision.UpdateValue(averagePointAccuracity);
+            var averagePointAccuracy = allGpsPoints.Count > 0 ? allGpsPoints.Average(x => x.Precision) : -1;
+            report.AveragePointPrecision.UpdateValue(averagePointAccuracy);
             var videoResolution = new Vector2(files[0].Item1.VideoWidth, files[0].Item1.VideoHeight);
             if (projectData.CropData.width > 0)
                 videoResolution *= projectData.CropData.width;

@@ -137,22 +137,22 @@ namespace Sydenor.UI.DebugBar
 
             for (var i = 1; i < history.Count; i++)
             {
-                var y1 = i - 1;
-                var y2 = i;
+                var x1 = i - 1;
+                var x2 = i;
 
-                var x1 = useLogScale
+                var y1 = useLogScale
                     ? Mathf.Clamp(height - Mathf.Log10(history[i - 1] - minValue + 1) /
                         Mathf.Log10(maxValue - minValue + 1) * height, 0,
                         height)
                     : Mathf.Clamp(height - (history[i - 1] - minValue) / (maxValue - minValue) * height, 0, height);
 
-                var x2 = useLogScale
+                var y2 = useLogScale
                     ? Mathf.Clamp(height - Mathf.Log10(history[i] - minValue + 1) /
                         Mathf.Log10(maxValue - minValue + 1) * height, 0,
                         height)
                     : Mathf.Clamp(height - (history[i] - minValue) / (maxValue - minValue) * height, 0, height);
 
-                DrawLine(y1, x1, y2, x2, color);
+                DrawLine(x1, y1, x2, y2, color);
             }
         }
 

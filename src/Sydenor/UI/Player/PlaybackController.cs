@@ -192,9 +192,9 @@ namespace Sydenor.UI.Player
         public void SetCropData(Rect rectRelative)
         {
             RectInt cropData = new RectInt();
-            var tmpmp4Checker = new SXPlayerVideoChecker(data.VideoFiles.First().VideoFilePath);
-            tmpmp4Checker.OpenVideo();
-            Vector2Int resolution = tmpmp4Checker.FrameSize;
+            var videoChecker = new SXPlayerVideoChecker(data.VideoFiles.First().VideoFilePath);
+            videoChecker.OpenVideo();
+            Vector2Int resolution = videoChecker.FrameSize;
 
             cropData.x = Mathf.RoundToInt(rectRelative.x * resolution.x);
             cropData.y = Mathf.RoundToInt(rectRelative.y * resolution.y);

@@ -17,7 +17,7 @@ namespace Sydenor.Utils.GpsData
         }
 
         /// <summary>GPX with a &lt;cmt&gt; "GpsAccuracy: n; GpsFix: n" per point, as LocalProjectGpsFileData reads it back.</summary>
-        public static string GenerateGPX2(List<GpsPoint> points, DateTime? startTime, string name)
+        public static string GenerateGPXWithAccuracy(List<GpsPoint> points, DateTime? startTime, string name)
         {
             return Generate(points, startTime, name, true);
         }

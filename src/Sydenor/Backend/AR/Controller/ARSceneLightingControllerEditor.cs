@@ -36,7 +36,7 @@ namespace Sydenor.Backend.AR.Controller
         private bool cameraOffsetChanged;
         private float currentFrame;
         
-        private readonly Vector3 lighDirectionHelperYOffset = 0.15f * Vector3.up;
+        private readonly Vector3 lightDirectionHelperYOffset = 0.15f * Vector3.up;
         
         private List<ARLightingModel> sortedLightingPoints = new();
         private List<ARShadingModel> sortedShadingPoints = new();
@@ -394,12 +394,12 @@ namespace Sydenor.Backend.AR.Controller
                 if (frame < sortedLightDirectionPoints[i].Frame)
                 {
                     var prevKeyPoint = sortedLightDirectionPoints[i - 1];
-                    var nextKeyPhint = sortedLightDirectionPoints[i];
-                    var t = (frame - prevKeyPoint.Frame) / (nextKeyPhint.Frame - prevKeyPoint.Frame);
+                    var nextKeyPoint = sortedLightDirectionPoints[i];
+                    var t = (frame - prevKeyPoint.Frame) / (nextKeyPoint.Frame - prevKeyPoint.Frame);
 
                     return (
-                        Mathf.Lerp(prevKeyPoint.Height, nextKeyPhint.Height, t),
-                        LerpAzimuth(prevKeyPoint.Azimuth, nextKeyPhint.Azimuth, t)
+                        Mathf.Lerp(prevKeyPoint.Height, nextKeyPoint.Height, t),
+                        LerpAzimuth(prevKeyPoint.Azimuth, nextKeyPoint.Azimuth, t)
                     );
                 }
             }
@@ -434,15 +434,15 @@ namespace Sydenor.Backend.AR.Controller
                 if (frame < sortedLightingPoints[i].Frame)
                 {
                     var prevKeyPoint = sortedLightingPoints[i - 1];
-                    var nextKeyPhint = sortedLightingPoints[i];
-                    var t = (frame - prevKeyPoint.Frame) / (nextKeyPhint.Frame - prevKeyPoint.Frame);
+                    var nextKeyPoint = sortedLightingPoints[i];
+                    var t = (frame - prevKeyPoint.Frame) / (nextKeyPoint.Frame - prevKeyPoint.Frame);
                     
                     return new ARLightingData
                     {
-                        Intensity = Mathf.Lerp(prevKeyPoint.Intensity, nextKeyPhint.Intensity, t),
-                        ShadowStrength = Mathf.Lerp(prevKeyPoint.ShadowStrength, nextKeyPhint.ShadowStrength, t),
-                        Ambient = Mathf.Lerp(prevKeyPoint.Ambient, nextKeyPhint.Ambient, t),
-                        Temperature = Mathf.Lerp(prevKeyPoint.Temperature, nextKeyPhint.Temperature, t),
+                        Intensity = Mathf.Lerp(prevKeyPoint.Intensity, nextKeyPoint.Intensity, t),
+                        ShadowStrength = Mathf.Lerp(prevKeyPoint.ShadowStrength, nextKeyPoint.ShadowStrength, t),
+                        Ambient = Mathf.Lerp(prevKeyPoint.Ambient, nextKeyPoint.Ambient, t),
+                        Temperature = Mathf.Lerp(prevKeyPoint.Temperature, nextKeyPoint.Temperature, t),
                     };
                 }
             }
@@ -460,7 +460,7 @@ namespace Sydenor.Backend.AR.Controller
             var inShadow = false;
             var prevShadePointFrame = 0f;
             var nextShadePointFrame = 0f;
-            var prevInSHadow = false;
+            var prevInShadow = false;
             var nextInShadow = false;
             float lerpFactor = 0;
             
@@ -472,7 +472,7 @@ namespace Sydenor.Backend.AR.Controller
             {
                 if (sortedShadingPoints[i].InShadow.HasValue)
                 {
-                    prevInSHadow = inShadow;
+                    prevInShadow = inShadow;
                     inShadow = nextInShadow;
                     nextInShadow = sortedShadingPoints[i].InShadow.Value;
                     prevShadePointFrame = nextShadePointFrame;
@@ -528,7 +528,7 @@ namespace Sydenor.Backend.AR.Controller
                         }
                         else if (framesFromPrevShadePoint < SmoothShadeChangeFrames)
                         {
-                            if (!prevInSHadow)
+                            if (!prevInShadow)
                             {
                                 behindFactor = 0f;
                             }
@@ -743,7 +743,7 @@ namespace Sydenor.Backend.AR.Controller
             model.SetPosition(p0 + mappedOffset - cameraOffset);
             model.SetRotation(model.RotationOffset);
             model.SetLocalScale(Vector3.one);
-            model.GroundPoint.transform.position = model.Instance.transform.position - lighDirectionHelperYOffset;
+            model.GroundPoint.transform.position = model.Instance.transform.position - lightDirectionHelperYOffset;
             model.NeedsUpdateTransform = false;
         }
 

@@ -421,9 +421,9 @@ namespace Sydenor.Backend.AR.Controller
 
             var dfc = route.GetDistanceForFrame(model.Frame);
             var dfv = route.GetDistanceForFrame(currentFrame);
-            var distanceForFrame = (float) ((dfc - dfv) / VisibilityAheadTexts);
+            var distanceRatio = (float) ((dfc - dfv) / VisibilityAheadTexts);
             model.SetLocalScale(Vector3.one *
-                                Mathf.Lerp(CloseDistanceScale, FarDistanceScale, distanceForFrame));
+                                Mathf.Lerp(CloseDistanceScale, FarDistanceScale, distanceRatio));
 
             return true;
         }
@@ -476,9 +476,9 @@ namespace Sydenor.Backend.AR.Controller
 
             var dfc = route.GetDistanceForFrame(model.Frame);
             var dfv = route.GetDistanceForFrame(currentFrame);
-            var distanceForFrame = (float) ((dfc - dfv) / VisibilityAheadTexts);
+            var distanceRatio = (float) ((dfc - dfv) / VisibilityAheadTexts);
             model.SetLocalScale(Vector3.one *
-                                Mathf.Lerp(CloseDistanceScale, FarDistanceScale, distanceForFrame));
+                                Mathf.Lerp(CloseDistanceScale, FarDistanceScale, distanceRatio));
         }
 
         private bool IsSegmentVisible(int fromFrame, int toFrame, float currentFrame)
@@ -497,9 +497,9 @@ namespace Sydenor.Backend.AR.Controller
             float laneOffset, out Vector3 left, out Vector3 right)
         {
             var rot = route.GetTrajectoryOrientationAt(frame);
-            var routePostion = route.GetMainRiderPosition(frame) + rot * Vector3.right * laneOffset;
-            left = routePostion + rot * Vector3.left * lOffset;
-            right = routePostion - rot * Vector3.left * rOffset;
+            var routePosition = route.GetMainRiderPosition(frame) + rot * Vector3.right * laneOffset;
+            left = routePosition + rot * Vector3.left * lOffset;
+            right = routePosition - rot * Vector3.left * rOffset;
         }
 
         private static bool IsValidVertex(Vector3 v)

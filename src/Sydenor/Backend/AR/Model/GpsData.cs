@@ -40,7 +40,7 @@ namespace Sydenor.Backend.AR.Model
 		public GpsDataPoint DataPoint(int index) => new GpsDataPoint()
 		{
 			Latitude = latitudes[index],
-			Longitude = longtudes[index],
+			Longitude = longitudes[index],
 			Altitude = altitudes[index],
 			RelativeTime = relativeTimes[index],
 			RelativeDistance = relativeDistances[index],
@@ -52,7 +52,7 @@ namespace Sydenor.Backend.AR.Model
 
 		public const float EmptyHeightPlaceholder = -10000;
 		private readonly double[] latitudes;
-		private readonly double[] longtudes;
+		private readonly double[] longitudes;
 		private readonly float[] relativeTimes;
 		private readonly float[] relativeDistances;
 		private readonly float[] altitudes;
@@ -63,11 +63,11 @@ namespace Sydenor.Backend.AR.Model
 
 		public Dictionary<string, float[]> AdditionalAltitudes => new Dictionary<string, float[]>(additionalAltitudes);
 
-		public GpsData(double[] latitudes, double[] longtudes, float[] altitudes, float[] relativeTimes,
+		public GpsData(double[] latitudes, double[] longitudes, float[] altitudes, float[] relativeTimes,
 			float[] relativeDistances, Dictionary<string, float[]> additionalAltitudes = null)
 		{
 			this.latitudes = latitudes;
-			this.longtudes = longtudes;
+			this.longitudes = longitudes;
 			this.altitudes = altitudes;
 			this.relativeTimes = relativeTimes;
 			this.relativeDistances = relativeDistances;
@@ -75,7 +75,7 @@ namespace Sydenor.Backend.AR.Model
 
 			DataCount = latitudes.Length;
 
-			if (DataCount != longtudes.Length ||
+			if (DataCount != longitudes.Length ||
 				DataCount != altitudes.Length ||
 				DataCount != relativeTimes.Length ||
 				DataCount != relativeDistances.Length)
@@ -91,7 +91,7 @@ namespace Sydenor.Backend.AR.Model
 			var dataPoints = points.ToArray();
 
 			latitudes = dataPoints.Select(x => x.Latitude).ToArray();
-			longtudes = dataPoints.Select(x => x.Longitude).ToArray();
+			longitudes = dataPoints.Select(x => x.Longitude).ToArray();
 			altitudes = dataPoints.Select(x => x.Altitude).ToArray();
 			relativeTimes = dataPoints.Select(x => x.RelativeTime).ToArray();
 			relativeDistances = dataPoints.Select(x => x.RelativeDistance).ToArray();
@@ -159,7 +159,7 @@ namespace Sydenor.Backend.AR.Model
 
 		public GpsData Clone() => new GpsData(
 			latitudes.ToArray(),
-			longtudes.ToArray(),
+			longitudes.ToArray(),
 			altitudes.ToArray(),
 			relativeTimes.ToArray(),
 			relativeDistances.ToArray(),

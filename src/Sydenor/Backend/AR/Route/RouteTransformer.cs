@@ -203,7 +203,7 @@ namespace Sydenor.Backend.AR.Route
                 UpdateRouteSides(first, last);
                 PositionsToInclinations(first, last);
                 SmoothInclinations(first, last);
-                InclinationsToSmootedPositions(first, last);
+                InclinationsToSmoothedPositions(first, last);
             }
         }
 
@@ -417,8 +417,8 @@ namespace Sydenor.Backend.AR.Route
                     holeRenderer.sharedMaterial = matHole;
                     holeRenderer.shadowCastingMode = ShadowCastingMode.Off;
 
-                    MeshCollider mCollien = hole.AddComponent<MeshCollider>();
-                    mCollien.sharedMesh = tempMesh;
+                    MeshCollider meshCollider = hole.AddComponent<MeshCollider>();
+                    meshCollider.sharedMesh = tempMesh;
 
                     hole.layer = 9;
                     hole.transform.parent = chunks[chunkLevels[i]].model.Instance.transform;
@@ -724,7 +724,7 @@ namespace Sydenor.Backend.AR.Route
                 routeInclinationsSmoothedRight[i] = right / n;
             }
         }
-        private void InclinationsToSmootedPositions(int fromFrame, int toFrame)
+        private void InclinationsToSmoothedPositions(int fromFrame, int toFrame)
         {
             if (routeLeftPositionsSmoothed == null || routeLeftPositionsSmoothed.Length != route.FrameCount)
                 routeLeftPositionsSmoothed = new Vector3[route.FrameCount];

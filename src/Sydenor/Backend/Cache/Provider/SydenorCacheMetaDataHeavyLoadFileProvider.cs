@@ -20,7 +20,7 @@ namespace Sydenor.Backend.Cache.Provider
     /// Note: This provider saves metadata file everytime something is changed but it doesn'r ensure it 
     //        has been don before the application ends - use WaitingForDone function in this case.
     /// </summary>
-    public class SydenorCacheMetaDataHeavyLoadFileProvider : BaseSydenorCacheMedaDataFileProvider
+    public class SydenorCacheMetaDataHeavyLoadFileProvider : BaseSydenorCacheMetaDataFileProvider
     {
         private readonly GroupLongRunningJobPipeline<List<ISydenorCacheItem>> savingPipeline;
 

@@ -18,7 +18,7 @@ namespace Sydenor.Backend.NetworkChecking.Model
         public long MaxTime { get; }
         public long AvgTime { get; }
 
-        public double SuccessRation => (TotalCount == 0) ? 0 : (double)this.NumberOfSuccesses / this.TotalCount * 100;
-        public double FailureRation => (TotalCount == 0) ? 0 : (double)this.NumberOfFailures / this.TotalCount * 100;
+        public double SuccessRatio => (TotalCount == 0) ? 0 : (double)this.NumberOfSuccesses / this.TotalCount * 100;
+        public double FailureRatio => (TotalCount == 0) ? 0 : (double)this.NumberOfFailures / this.TotalCount * 100;
     }
 }

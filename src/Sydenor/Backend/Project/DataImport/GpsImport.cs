@@ -56,7 +56,7 @@ namespace Sydenor.Backend.Project.DataImport
                     break;
 
                 case 2:
-                    gpsOutputString = GpsPointsToString.GenerateGPX2(data, startTime, trackName);
+                    gpsOutputString = GpsPointsToString.GenerateGPXWithAccuracy(data, startTime, trackName);
                     break;
 
                 default:

@@ -127,13 +127,13 @@ namespace Sydenor.Backend.Project.Remote
 
         public Dictionary<string, float[]> LoadCustomHeightProfiles(string projectId)
         {
-            var key = GetCustomHeightProfileDataKEy(projectId);
+            var key = GetCustomHeightProfileDataKey(projectId);
             return storage.LoadJson<Dictionary<string, float[]>>(key);
         }
 
         public void SaveCustomHeightProfiles(string projectId, Dictionary<string, float[]> profiles)
         {
-            var key = GetCustomHeightProfileDataKEy(projectId);
+            var key = GetCustomHeightProfileDataKey(projectId);
             storage.SaveJson(key, profiles);
         }
 
@@ -240,7 +240,7 @@ namespace Sydenor.Backend.Project.Remote
             return StorageManager.CreateUserKey(userId, ProjectsDirName, RemoteProjectsDirName, id, ImagesDirName);
         }
 
-        private string GetCustomHeightProfileDataKEy(string id)
+        private string GetCustomHeightProfileDataKey(string id)
         {
             return StorageManager.CreateUserKey(userId, ProjectsDirName, RemoteProjectsDirName, id,
                 "CustomHeightProfiles");

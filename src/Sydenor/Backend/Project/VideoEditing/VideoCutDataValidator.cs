@@ -245,16 +245,16 @@ namespace Sydenor.Backend.Project.VideoEditing
             var cutoutAreasSorted = cutoutAreas.ToList();
             cutoutAreasSorted.Sort((a, b) => a.StartFrame.CompareTo(b.StartFrame));
 
-            var currentCutouIndex = 0;
-            var currentCutout = cutoutAreasSorted[currentCutouIndex];
+            var currentCutoutIndex = 0;
+            var currentCutout = cutoutAreasSorted[currentCutoutIndex];
             var startTimeCutout = startTime.AddSeconds(currentCutout.StartFrame / currentVideoFrameRate);
             var endTimeCutout = startTime.AddSeconds(currentCutout.EndFrame / currentVideoFrameRate);
 
             GpsPoint lastPoint = GpsFiles.First().Points.First();
-            GpsPoint corresponedPoint = null;
+            GpsPoint correspondingPoint = null;
 
             int lossFixPoints = 0;
-            int corresponedPointsWithoutFix = 0;
+            int correspondingPointsWithoutFix = 0;
 
             var filesLifesDisplacement = TimeSpan.Zero;
             var lastFilePoint = startTime;
@@ -294,47 +294,47 @@ namespace Sydenor.Backend.Project.VideoEditing
                         if (lastPoint != null)
                         {
                             var pointsOnCorrectTime = false;
-                            if (!fix && currentCutouIndex < (cutoutAreasSorted.Count - 1))
+                            if (!fix && currentCutoutIndex < (cutoutAreasSorted.Count - 1))
                             {
                                 var startTimeNext =
-                                    startTime.AddSeconds(cutoutAreasSorted[currentCutouIndex + 1].StartFrame / currentVideoFrameRate);
+                                    startTime.AddSeconds(cutoutAreasSorted[currentCutoutIndex + 1].StartFrame / currentVideoFrameRate);
 
                                 pointsOnCorrectTime = pointTimeShift >= startTimeNext;
                             }
 
                             if (fix || pointsOnCorrectTime)
                             {
-                                corresponedPoint = point;
+                                correspondingPoint = point;
 
-                                double distance = lastPoint.DistanceTo(corresponedPoint);
+                                double distance = lastPoint.DistanceTo(correspondingPoint);
                                 var faultCut = distance > 30;
-                                cutoutAreasSorted[currentCutouIndex].IsFaultCut = !fix || faultCut;
-                                cutoutAreasSorted[currentCutouIndex].HasFaultGps = !fix || (faultCut && (lossFixPoints > 0 || corresponedPointsWithoutFix > 0));
-                                cutoutAreasSorted[currentCutouIndex].Distance = distance;
+                                cutoutAreasSorted[currentCutoutIndex].IsFaultCut = !fix || faultCut;
+                                cutoutAreasSorted[currentCutoutIndex].HasFaultGps = !fix || (faultCut && (lossFixPoints > 0 || correspondingPointsWithoutFix > 0));
+                                cutoutAreasSorted[currentCutoutIndex].Distance = distance;
 
-                                currentCutouIndex++;
+                                currentCutoutIndex++;
 
-                                if (currentCutouIndex >= cutoutAreasSorted.Count)
+                                if (currentCutoutIndex >= cutoutAreasSorted.Count)
                                 {
                                     terminate = true;
                                     break;
                                 }
                                 else
                                 {
-                                    currentCutout = cutoutAreasSorted[currentCutouIndex];
+                                    currentCutout = cutoutAreasSorted[currentCutoutIndex];
                                     startTimeCutout = startTime.AddSeconds(currentCutout.StartFrame / currentVideoFrameRate);
                                     endTimeCutout = startTime.AddSeconds(currentCutout.EndFrame / currentVideoFrameRate);
 
-                                    lastPoint = corresponedPoint;
-                                    corresponedPoint = null;
+                                    lastPoint = correspondingPoint;
+                                    correspondingPoint = null;
 
-                                    corresponedPointsWithoutFix = 0;
+                                    correspondingPointsWithoutFix = 0;
                                     lossFixPoints = 0;
                                 }
                             }
                             else
                             {
-                                corresponedPointsWithoutFix++;
+                                correspondingPointsWithoutFix++;
                             }
                         }
                     }

@@ -185,10 +185,10 @@ namespace Sydenor.Backend.Project.VideoStability
             var startTime = time - TimeWindow / 2;
             var endTime = time + TimeWindow / 2;
 
-            var startIdex = gyroData.Index(startTime);
+            var startIndex = gyroData.Index(startTime);
             var endIndex = gyroData.Index(endTime);
 
-            var sampleCount = endIndex - startIdex;
+            var sampleCount = endIndex - startIndex;
             if (sampleCount / samplingFrequency < MinTimeWindow)
                 return double.NaN;
 
@@ -202,7 +202,7 @@ namespace Sydenor.Backend.Project.VideoStability
             FourierTransform.GenerateHannWindow(sampleCount, hannWindow);
 
             var i = 0;
-            for (var dataIndex = startIdex; dataIndex < endIndex; dataIndex++, i++)
+            for (var dataIndex = startIndex; dataIndex < endIndex; dataIndex++, i++)
             {
                 var value = gyroData.CoordAt(dataIndex, dim);
                 real[i] = value * hannWindow[i];

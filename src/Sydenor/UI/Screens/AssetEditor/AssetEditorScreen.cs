@@ -68,7 +68,7 @@ namespace Sydenor.UI.Screens.AssetEditor
         protected override void Initialize()
         {
             base.Initialize();
-            amv = controller = new AssetEditorScreenController(this);
+            baseController = controller = new AssetEditorScreenController(this);
             gameObject.AddComponent<ARModelsControls>();
             
             atelierRoot = Resources.FindObjectsOfTypeAll<Transform>().FirstOrDefault(t => t.name == "Atelier")?.gameObject;

@@ -38,7 +38,7 @@ namespace Sydenor.UI.Screens.Common
         [SerializeField] 
         protected VisualTreeAsset splitKeyframeAsset;
         
-        protected EditRouteScreenControllerBase amv;
+        protected EditRouteScreenControllerBase baseController;
         private ContentMenu.ContentMenu contentMenu;
         private Button continueButton;
         private AspectRatioBox videoAspectRatioBox;
@@ -75,7 +75,7 @@ namespace Sydenor.UI.Screens.Common
         private IReadOnlyList<VisibilityMenuItem> DisplayOptions { get; set; }
         private InRideInstructionWidget instructionWidget;
 
-        public string CurrentProjectId => amv.ProjectId;
+        public string CurrentProjectId => baseController.ProjectId;
 
         public virtual ArManipulator AttachARManipulator(IArControl control)
         {
@@ -91,8 +91,8 @@ namespace Sydenor.UI.Screens.Common
 
         public virtual void CurrentDistanceChanged(float distance, bool playMode)
         {
-            timelineRuler.EnsureVisible(amv.GetTimelineCursorDistance(distance), playMode);
-            timelineCursor.SetPosition(amv.GetTimelineCursorDistance(distance));
+            timelineRuler.EnsureVisible(baseController.GetTimelineCursorDistance(distance), playMode);
+            timelineCursor.SetPosition(baseController.GetTimelineCursorDistance(distance));
             timelineGhostCursor.Hidden = true;
             UpdateCurrentDistanceLabel();
             UpdateToolbox();
@@ -100,14 +100,14 @@ namespace Sydenor.UI.Screens.Common
 
         public void UpdateCurrentDistanceLabel()
         {
-            var dist = amv.CursorDistanceFromStart;
+            var dist = baseController.CursorDistanceFromStart;
             currentDistanceLabel.text = dist >= 2000 ? $"{dist/1000f:0.###} km" : $"{dist:0.#} m";
         }
 
         public void LoadProject(string projectId, bool forceReload)
         {
             ShowFullScreenLoading();
-            amv.LoadProject(projectId, forceReload, UpdateProgress, true);
+            baseController.LoadProject(projectId, forceReload, UpdateProgress, true);
         }
 
         public void PlayModeUpdate(bool on)
@@ -127,8 +127,8 @@ namespace Sydenor.UI.Screens.Common
             videoAspectRatioBox.Width = renderTexture.width;
             videoAspectRatioBox.Height = renderTexture.height;
             qualityDropdown.SelectedIndexChanged -= OnVideoQualityChange;
-            qualityDropdown.Options = amv.SceneController.VideoQualityNames.ToList();            
-            qualityDropdown.SetSelectedIndexWithoutNotify(amv.SceneController.CurrentVideoQualityIndex);
+            qualityDropdown.Options = baseController.SceneController.VideoQualityNames.ToList();            
+            qualityDropdown.SetSelectedIndexWithoutNotify(baseController.SceneController.CurrentVideoQualityIndex);
             qualityDropdown.SelectedIndexChanged += OnVideoQualityChange;
         }
 
@@ -165,13 +165,13 @@ namespace Sydenor.UI.Screens.Common
 
         public void UpdateTimelinePoints()
         {
-            if (amv == null || amv.SceneController == null) return;
+            if (baseController == null || baseController.SceneController == null) return;
 
             // update "markers"
-            timelineRuler.SetStartOffset(amv.StartDistance);
+            timelineRuler.SetStartOffset(baseController.StartDistance);
 
-            var startDist = amv.SceneController.StartDistance;
-            var finishDist = amv.SceneController.FinishDistance;
+            var startDist = baseController.SceneController.StartDistance;
+            var finishDist = baseController.SceneController.FinishDistance;
             var startVisible = timelineRuler.IsDistanceVisible(startDist);
             var finishVisible = timelineRuler.IsDistanceVisible(finishDist);
             var startL = timelineRuler.LocalPositionFromDistance(startDist, true);
@@ -266,39 +266,39 @@ namespace Sydenor.UI.Screens.Common
             redoButton = timelineControls.Q<Button>("Redo") ?? throw new Exception();
             qualityDropdown = timelineControls.Q<ComboBox>("QualityDropdown") ?? throw new Exception();
             
-            continueButton.clicked += () => amv.ContinueToNextScreen();
+            continueButton.clicked += () => baseController.ContinueToNextScreen();
             globalKeyframeControl.ToggleCurrent += ToggleKeyframe;
             globalKeyframeControl.GoToPrevious += JumpToPreviousKeyframe;
             globalKeyframeControl.GoToNext += JumpToNextKeyframe;
 
-            playButton.clicked += () => amv.ScenePositionController?.TogglePlay();
-            jumpButtonRW1.clicked += () => amv.ScenePositionController.JumpDistance(-JumpDistance2);
-            jumpButtonRW2.clicked += () => amv.ScenePositionController.JumpDistance(-JumpDistance1);
-            jumpButtonFF1.clicked += () => amv.ScenePositionController.JumpDistance(JumpDistance2);
-            jumpButtonFF2.clicked += () => amv.ScenePositionController.JumpDistance(JumpDistance1);
+            playButton.clicked += () => baseController.ScenePositionController?.TogglePlay();
+            jumpButtonRW1.clicked += () => baseController.ScenePositionController.JumpDistance(-JumpDistance2);
+            jumpButtonRW2.clicked += () => baseController.ScenePositionController.JumpDistance(-JumpDistance1);
+            jumpButtonFF1.clicked += () => baseController.ScenePositionController.JumpDistance(JumpDistance2);
+            jumpButtonFF2.clicked += () => baseController.ScenePositionController.JumpDistance(JumpDistance1);
             var existingKeyframes = timelineView.Query(className:"keyframe");
             existingKeyframes.ForEach(x => x.RemoveFromHierarchy());
 
             timelineRuler.NavigateToDistance += OnTimelineCursorMove;
             timelineRuler.TimelineChanged += OnTimelineChanged;
             timelineRuler.RulerGeometryChanged += OnTimelineChanged;
-            timelineCursor.DistanceFromStart = amv.GetDistanceFromStart;
-            timelineGhostCursor.DistanceFromStart = amv.GetDistanceFromStart;
+            timelineCursor.DistanceFromStart = baseController.GetDistanceFromStart;
+            timelineGhostCursor.DistanceFromStart = baseController.GetDistanceFromStart;
             visibilityMenu.AddManipulator(new BaseCapturingPointerManipulator {OnClick = _ => OnVisibilityMenuClicked()});
             
             magnificationSlider.SetValueWithoutNotify(timelineRuler.Magnification);
             magnificationSlider.RegisterValueChangedCallback(OnMagnificationSliderValueChanged);
             
-            undoButton.clicked += amv.Undo;
-            redoButton.clicked += amv.Redo;
+            undoButton.clicked += baseController.Undo;
+            redoButton.clicked += baseController.Redo;
             qualityDropdown.SelectedIndexChanged += OnVideoQualityChange;
             
             timelineManipulator = new TimelineDistanceManipulator(timelineRuler);
             timelineHover.AddManipulator(timelineManipulator);
             
-            speedSlider.RegisterValueChangedCallback(e => amv.ScenePositionController.SetRelativePlaybackSpeed(e.newValue));
+            speedSlider.RegisterValueChangedCallback(e => baseController.ScenePositionController.SetRelativePlaybackSpeed(e.newValue));
             
-            instructionWidget = new InRideInstructionWidget(videoTexture, amv.ProjectController);
+            instructionWidget = new InRideInstructionWidget(videoTexture, baseController.ProjectController);
             timelineSegments = new SegmentsTimelineWidget(timelineView, timelineRuler);
         }
 
@@ -337,24 +337,24 @@ namespace Sydenor.UI.Screens.Common
 
         private void OnMagnificationSliderValueChanged(ChangeEvent<float> e)
         {
-            if (amv.ScenePositionController != null)
+            if (baseController.ScenePositionController != null)
             {
-                timelineRuler.SetMagnification(e.newValue, amv.ScenePositionController.TargetDistance);
+                timelineRuler.SetMagnification(e.newValue, baseController.ScenePositionController.TargetDistance);
             }
         }
 
         protected void OnTimelineChanged()
         {
-            if (amv == null || amv.ScenePositionController == null) return;
+            if (baseController == null || baseController.ScenePositionController == null) return;
             timelineGhostCursor.Hidden = true;
             magnificationSlider.SetValueWithoutNotify(timelineRuler.Magnification);
             UpdateTimelinePoints();
-            timelineCursor.SetPosition(amv.TimelineCursorDistance);
+            timelineCursor.SetPosition(baseController.TimelineCursorDistance);
         }
         
         protected virtual void OnTimelineCursorMove(float distance, bool preview)
         {
-            if (preview && distance >= 0 && distance != amv.ScenePositionController.TargetDistance)
+            if (preview && distance >= 0 && distance != baseController.ScenePositionController.TargetDistance)
             {
                 timelineGhostCursor.Hidden = false;
                 timelineGhostCursor.SetPosition(distance);
@@ -364,7 +364,7 @@ namespace Sydenor.UI.Screens.Common
                 timelineGhostCursor.Hidden = true;
                 if (!preview)
                 {
-                    amv.ScenePositionController.SeekDistance(distance - amv.TimelineCursorOffset);
+                    baseController.ScenePositionController.SeekDistance(distance - baseController.TimelineCursorOffset);
                 }
             }
         }
@@ -384,7 +384,7 @@ namespace Sydenor.UI.Screens.Common
             try
             {
                 qualityDropdown.SetEnabled(false);
-                await amv.SceneController.SwitchVideoQuality(index);
+                await baseController.SceneController.SwitchVideoQuality(index);
             }
             finally
             {
@@ -412,7 +412,7 @@ namespace Sydenor.UI.Screens.Common
             popup.OnSelect += _ =>
             {
                 // on "Reset" clicked
-                amv.UpdateDisplayOptions();
+                baseController.UpdateDisplayOptions();
                 popup.SetCheckableOptions(DisplayOptions.Select(x => x.Name).ToArray(), DisplayOptions.Select(x => x.Getter()).ToArray());
                 popup.AddLabelOption("Reset", false);
             };
@@ -421,27 +421,27 @@ namespace Sydenor.UI.Screens.Common
 
         private void InitVisibilityMenu()
         {
-            IUiAnalyticsManager analytics = amv.Analytics;
+            IUiAnalyticsManager analytics = baseController.Analytics;
             DisplayOptions =  new List<VisibilityMenuItem>
             {
-                new (VisibilityMenuItem.ItemType.Video, () => amv.SceneController.ShowVideo, val => amv.SceneController.ShowVideo = val, analytics),
-                new (VisibilityMenuItem.ItemType.Mesh, () => amv.SceneController.Show3DWorld, val => amv.SceneController.Show3DWorld = val, analytics),
-                new (VisibilityMenuItem.ItemType.Models, () => amv.SceneController.ShowModels, val => amv.SceneController.ShowModels = val, analytics),
-                new (VisibilityMenuItem.ItemType.Sounds, () => amv.SceneController.ShowSounds, val => amv.SceneController.ShowSounds = val, analytics),
-                new (VisibilityMenuItem.ItemType.StartAndSplitMarkers, () => amv.SceneController.ShowHStartSplitMarkers, val => amv.SceneController.ShowHStartSplitMarkers = val, analytics),
-                new (VisibilityMenuItem.ItemType.LaneWidthMarkers, () => amv.SceneController.ShowLaneWidthMarkers, val => amv.SceneController.ShowLaneWidthMarkers = val, analytics),
-                new (VisibilityMenuItem.ItemType.LightMarkers, () => amv.SceneController.ShowLightMarkers, val => amv.SceneController.ShowLightMarkers = val, analytics),
-                new (VisibilityMenuItem.ItemType.VisibilityMarkers, () => amv.SceneController.ShowVisibilityMarkers, val => amv.SceneController.ShowVisibilityMarkers = val, analytics),
-                new (VisibilityMenuItem.ItemType.Trajectory, () => amv.SceneController.ShowTrajectory, ShowTrajectory, analytics),
-                new (VisibilityMenuItem.ItemType.VirtualRider, () => amv.SceneController.ShowVirtualRider, val => amv.SceneController.ShowVirtualRider = val, analytics),
-                new (VisibilityMenuItem.ItemType.VisibilityRiders, () => amv.SceneController.ShowVisibilityRiders, val => amv.SceneController.ShowVisibilityRiders = val, analytics),
-                new (VisibilityMenuItem.ItemType.MaskModels, () => amv.SceneController.ShowMaskModels, val => amv.SceneController.ShowMaskModels = val, analytics),
+                new (VisibilityMenuItem.ItemType.Video, () => baseController.SceneController.ShowVideo, val => baseController.SceneController.ShowVideo = val, analytics),
+                new (VisibilityMenuItem.ItemType.Mesh, () => baseController.SceneController.Show3DWorld, val => baseController.SceneController.Show3DWorld = val, analytics),
+                new (VisibilityMenuItem.ItemType.Models, () => baseController.SceneController.ShowModels, val => baseController.SceneController.ShowModels = val, analytics),
+                new (VisibilityMenuItem.ItemType.Sounds, () => baseController.SceneController.ShowSounds, val => baseController.SceneController.ShowSounds = val, analytics),
+                new (VisibilityMenuItem.ItemType.StartAndSplitMarkers, () => baseController.SceneController.ShowHStartSplitMarkers, val => baseController.SceneController.ShowHStartSplitMarkers = val, analytics),
+                new (VisibilityMenuItem.ItemType.LaneWidthMarkers, () => baseController.SceneController.ShowLaneWidthMarkers, val => baseController.SceneController.ShowLaneWidthMarkers = val, analytics),
+                new (VisibilityMenuItem.ItemType.LightMarkers, () => baseController.SceneController.ShowLightMarkers, val => baseController.SceneController.ShowLightMarkers = val, analytics),
+                new (VisibilityMenuItem.ItemType.VisibilityMarkers, () => baseController.SceneController.ShowVisibilityMarkers, val => baseController.SceneController.ShowVisibilityMarkers = val, analytics),
+                new (VisibilityMenuItem.ItemType.Trajectory, () => baseController.SceneController.ShowTrajectory, ShowTrajectory, analytics),
+                new (VisibilityMenuItem.ItemType.VirtualRider, () => baseController.SceneController.ShowVirtualRider, val => baseController.SceneController.ShowVirtualRider = val, analytics),
+                new (VisibilityMenuItem.ItemType.VisibilityRiders, () => baseController.SceneController.ShowVisibilityRiders, val => baseController.SceneController.ShowVisibilityRiders = val, analytics),
+                new (VisibilityMenuItem.ItemType.MaskModels, () => baseController.SceneController.ShowMaskModels, val => baseController.SceneController.ShowMaskModels = val, analytics),
             };
         }
 
         protected virtual void ShowTrajectory(bool enable)
         {
-            amv.SceneController.SetTrajectoryVisualizationActive(enable, false, true, true, 0.1f);
+            baseController.SceneController.SetTrajectoryVisualizationActive(enable, false, true, true, 0.1f);
         }
 
         protected TemplateContainer CreateSplitKeyframe(ARSplitModel keyPoint, bool active = false)
@@ -471,26 +471,26 @@ namespace Sydenor.UI.Screens.Common
 
         private void OnDestroy()
         {
-            amv.OnScreenDestroyed();
+            baseController.OnScreenDestroyed();
         }
 
         protected override void OnEnable()
         {
             base.OnEnable();
-            if (amv != null && amv.ProjectController != null && amv.ProjectController.ScenePositionController != null)
+            if (baseController != null && baseController.ProjectController != null && baseController.ProjectController.ScenePositionController != null)
             {
-                amv.ProjectController.ScenePositionController.Stop();
+                baseController.ProjectController.ScenePositionController.Stop();
             }
         }
 
         protected override void OnDisable()
         {
             base.OnDisable();
-            if (amv.SceneController == null)
+            if (baseController.SceneController == null)
             {
                 return;
             }
-            amv.OnScreenDisabled();
+            baseController.OnScreenDisabled();
         }
 
         public override void OnLoadingFinished()
@@ -515,7 +515,7 @@ namespace Sydenor.UI.Screens.Common
                 shortcutController.CheckInput(ShortcutActionType.ToggleAssetEditor, () => ToggleAdminScreen(ScreenStep.ModelEditor));
 
             shortcutController.CheckInput(ShortcutActionType.ToggleDepthMaskVisibility,
-                () => amv.SceneController.ShowMaskModels = !amv.SceneController.ShowMaskModels);
+                () => baseController.SceneController.ShowMaskModels = !baseController.SceneController.ShowMaskModels);
         }
     }
 }

@@ -66,7 +66,7 @@ namespace Sydenor.UI.Screens.HeightProfile
         protected override void Initialize()
         {
             base.Initialize();
-            amv = controller = new HeightProfileScreenController(this);
+            baseController = controller = new HeightProfileScreenController(this);
         }
 
         protected override void LoadViews()

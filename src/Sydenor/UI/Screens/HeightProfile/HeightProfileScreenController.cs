@@ -135,7 +135,7 @@ namespace Sydenor.UI.Screens.HeightProfile
 			Analytics.SendHeightProfileResetInteractionEventAsync().AsyncCall();
 		}
 
-		public void Flatten(float amount, bool smoothEges = true, bool sealHistory = false)
+		public void Flatten(float amount, bool smoothEdges = true, bool sealHistory = false)
 		{
 			if (!Roi.Valid || Roi.SelectedPointCount < 3)
 				return;
@@ -157,7 +157,7 @@ namespace Sydenor.UI.Screens.HeightProfile
 					var index = interval.Indices[j];
 					var point = points[index];
 					var altitude = interval.RelaxedAltitude(index);
-					if (smoothEges && (prevInterval != null || nextInterval != null))
+					if (smoothEdges && (prevInterval != null || nextInterval != null))
 					{
 						var relativePosition = interval.RelativePosition(index);
 						var a0 = interval.FirstPoint.Altitude + prevInc * relativePosition * interval.Length;

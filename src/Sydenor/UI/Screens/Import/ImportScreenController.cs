@@ -118,7 +118,7 @@ namespace Sydenor.UI.Screens.Import
                 
                 LocalProjectGpsFileData gpsFileData = new LocalProjectGpsFileData();
                 gpsFileData.LoadGpsFileData(gpxFilepath);
-                string gpsString = GpsPointsToString.GenerateGPX2(gpsFileData.Points, gpsFileData.Points[0].Time, gpsFileName);
+                string gpsString = GpsPointsToString.GenerateGPXWithAccuracy(gpsFileData.Points, gpsFileData.Points[0].Time, gpsFileName);
                 
                 GpsMetadataLoader videoMetadataLoader = VideoImport.ImportVideoWithoutGps(videoFilePath, null, gyroFilePath);
 

@@ -35,7 +35,7 @@ namespace Sydenor.UI.Screens.LaneWidth
 		{
 			base.Initialize();
 			controller = new LaneWidthScreenController(this);
-			amv = controller;
+			baseController = controller;
 		}
 
 		protected override void LoadViews()

@@ -69,7 +69,7 @@ namespace Sydenor.UI.Screens.Lighting
         {
             base.Initialize();
 
-            amv = controller = new LightingScreenController(this);
+            baseController = controller = new LightingScreenController(this);
         }
 
         protected override void LoadViews()

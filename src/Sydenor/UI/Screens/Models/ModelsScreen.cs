@@ -78,7 +78,7 @@ namespace Sydenor.UI.Screens.Models
         protected override void Initialize()
         {
             base.Initialize();
-            amv = controller = new ModelsScreenController(this);
+            baseController = controller = new ModelsScreenController(this);
             gameObject.AddComponent<ARModelsControls>();
         }
 

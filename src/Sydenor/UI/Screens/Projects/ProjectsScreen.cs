@@ -178,7 +178,7 @@ namespace Sydenor.UI.Screens.Projects
                     listItem.DownloadStatus = () => controller.GetVideoDownloadStatus(remote!.CloudId);
                     listItem.GetVideoDownloadedSize = () =>
                         controller.GetVideoDownloadProgress(remote!.CloudId).DownloadedBytes;
-                    listItem.RequestCurrentDownloadState = () => { RefreshVidepDownloadText(listItem); };
+                    listItem.RequestCurrentDownloadState = () => { RefreshVideoDownloadText(listItem); };
                     listItem.InitVideoLine();
                 }
             }
@@ -404,7 +404,7 @@ namespace Sydenor.UI.Screens.Projects
             }
         }
 
-        private void RefreshVidepDownloadText(ProjectListItem item)
+        private void RefreshVideoDownloadText(ProjectListItem item)
         {
             RouteVideoDownloadProgress progress =
                 controller.GetVideoDownloadProgress(item.RemoteProjectData.CloudId);

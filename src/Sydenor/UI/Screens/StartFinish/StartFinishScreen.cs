@@ -29,7 +29,7 @@ namespace Sydenor.UI.Screens.StartFinish
         protected override void Initialize()
         {
             base.Initialize();
-            amv = controller = new StartFinishScreenController(this);
+            baseController = controller = new StartFinishScreenController(this);
         }
 
         protected override void LoadViews()

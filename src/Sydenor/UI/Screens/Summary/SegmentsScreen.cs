@@ -17,7 +17,7 @@ namespace Sydenor.UI.Screens.Summary {
   
         protected override void Initialize() {
             base.Initialize();
-            amv = controller = new SegmentsScreenController(this);
+            baseController = controller = new SegmentsScreenController(this);
         }
 
         protected override void LoadViews() {

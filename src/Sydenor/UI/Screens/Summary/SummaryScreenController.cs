@@ -328,9 +328,9 @@ namespace Sydenor.UI.Screens.Summary
                 return;
             }
             
-            var strm = File.ReadAllBytes(imagePath);
+            var imageBytes = File.ReadAllBytes(imagePath);
             var tex = new Texture2D(2, 2);
-            if (!tex.LoadImage(strm))
+            if (!tex.LoadImage(imageBytes))
             {
                 ScreenController.Log.Error("File at path " + imagePath + " failed to open!");
                 screen.ShowThumbnailWarnDialog();
@@ -537,9 +537,9 @@ namespace Sydenor.UI.Screens.Summary
                 return false;
             }
             
-            var strm = File.ReadAllBytes(savedImagePath);
+            var imageBytes = File.ReadAllBytes(savedImagePath);
             var tex = new Texture2D(2, 2);
-            if (!tex.LoadImage(strm))
+            if (!tex.LoadImage(imageBytes))
             {
                 ScreenController.Log.Error("Failed to load saved route thumbnail " + savedImagePath);
                 ThumbnailTexture = null;

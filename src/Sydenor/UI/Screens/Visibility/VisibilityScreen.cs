@@ -78,7 +78,7 @@ namespace Sydenor.UI.Screens.Visibility
         protected override void Initialize()
         {
             base.Initialize();
-            amv = controller = new VisibilityScreenController(this);
+            baseController = controller = new VisibilityScreenController(this);
         }
         
         protected override void LoadViews()

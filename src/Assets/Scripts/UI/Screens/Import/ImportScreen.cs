@@ -106,13 +106,13 @@ namespace Sydenor.UI.Screens.Import
             fileListView.CreateDraggableScrollbar();
             fileListView.verticalScroller.slider.direction = Slider.Direction.BottomToTop;
 
-            nameLabel.RegisterCallback<PointerUpEvent>(_ => SortHander(TableSort.NameDesc));
-            durationLabel.RegisterCallback<PointerUpEvent>(_ => SortHander(TableSort.DurationDesc));
-            gpsLabel.RegisterCallback<PointerUpEvent>(_ => SortHander(TableSort.GpsDesc));
-            videoLabel.RegisterCallback<PointerUpEvent>(_ => SortHander(TableSort.VideoHiDesc));
+            nameLabel.RegisterCallback<PointerUpEvent>(_ => SortHandler(TableSort.NameDesc));
+            durationLabel.RegisterCallback<PointerUpEvent>(_ => SortHandler(TableSort.DurationDesc));
+            gpsLabel.RegisterCallback<PointerUpEvent>(_ => SortHandler(TableSort.GpsDesc));
+            videoLabel.RegisterCallback<PointerUpEvent>(_ => SortHandler(TableSort.VideoHiDesc));
         }
 
-        private void SortHander(TableSort sortOrder)
+        private void SortHandler(TableSort sortOrder)
         {
             Controller.UpdateFileOrdering(sortOrder);
         }

@@ -22,7 +22,7 @@ namespace Sydenor.UI.Screens.Summary.Widgets
             setStartButton.clicked += OnSetStartButtonClicked;
             endStartButton = Root.Q<Button>("SetEndButton");
             endStartButton.clicked += OnSetEndButtonClicked;
-            distanceField.RegisterSubmitCallback<float>(OndDistanceFieldSubmitted);
+            distanceField.RegisterSubmitCallback<float>(OnDistanceFieldSubmitted);
             lengthField.RegisterSubmitCallback<float>(OnLengthFieldSubmitted);
         }
 
@@ -34,7 +34,7 @@ namespace Sydenor.UI.Screens.Summary.Widgets
             history.Record(new HistorySegmentChange(oldData, Data), false);
         }
 
-        private void OndDistanceFieldSubmitted(ChangeEvent<float> e)
+        private void OnDistanceFieldSubmitted(ChangeEvent<float> e)
         {
             var oldData = new SegmentData(Data);
             Controller.SetStartDistance(Controller.GetDistanceFromOrigin(e.newValue), Data);

@@ -11,12 +11,12 @@ using SydenorLib.Utils;
 
 namespace Sydenor.Backend.Cache.Provider
 {
-    public abstract class BaseSydenorCacheMedaDataFileProvider : SydenorCacheMetaDataMemoryProvider
+    public abstract class BaseSydenorCacheMetaDataFileProvider : SydenorCacheMetaDataMemoryProvider
     {
         private static readonly ILogger Log = SydenorLogger.GetLogger ();
         private string filePath;
 
-        protected BaseSydenorCacheMedaDataFileProvider(string source, List<ISydenorCacheItem> initItems)
+        protected BaseSydenorCacheMetaDataFileProvider(string source, List<ISydenorCacheItem> initItems)
 		    : base (initItems)
 	    {
 		    filePath = source;
@@ -117,13 +117,13 @@ namespace Sydenor.Backend.Cache.Provider
                 Log.Debug ("Try to load items from file: {FilePath}", filePath);
             }
 
-            var metaDataJsom = FileUtils.ReadAllText (filePath);
+            var metaDataJson = FileUtils.ReadAllText (filePath);
 
-            if (string.IsNullOrEmpty (metaDataJsom)) {
+            if (string.IsNullOrEmpty (metaDataJson)) {
                 return new List<ISydenorCacheItem> ();
             }
 
-            var result = JsonUtils.ToObject<List<SydenorCacheMetaDataItem>> (metaDataJsom);
+            var result = JsonUtils.ToObject<List<SydenorCacheMetaDataItem>> (metaDataJson);
 
             if (Debug) {
                 Log.Debug ("Items {ResultCount} loaded from file: {FilePath}", result.Count, filePath);

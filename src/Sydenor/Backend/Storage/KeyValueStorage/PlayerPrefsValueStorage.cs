@@ -8,12 +8,12 @@ using NLog;
 
 namespace Sydenor.Backend.Storage.KeyValueStorage
 {
-    public class PlayPrefsValueStorage : DictionaryValueStorage
+    public class PlayerPrefsValueStorage : DictionaryValueStorage
     {
         private static readonly ILogger Log = SydenorLogger.GetLogger();
         private const string DataRootName = "data_root";
 
-        public PlayPrefsValueStorage() : base()
+        public PlayerPrefsValueStorage() : base()
         {
             if (PlayerPrefs.HasKey(DataRootName))
             {
