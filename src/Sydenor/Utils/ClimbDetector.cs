@@ -104,7 +104,7 @@ namespace Sydenor.Utils
             }
             
             private string CalculateCategory() {
-                if (averageGradePercent < 3) return null;
+                if (averageGradePercent < ClimbThresholdGradePercent) return null;
                 
                 var categoryDefinitions = new[] {
                     (HcThreshold, "HC"),

@@ -520,7 +520,7 @@ namespace Sydenor.Backend.AR
 
         bool CanAlign(ARModelEditor obj)
         {
-            return Math.Abs(Route.GetDistanceForFrame(obj.Frame) - Route.GetDistanceForFrame(SceneController.CurrentFrame)) < 100;
+            return Math.Abs(Route.GetDistanceForFrame(obj.Frame) - Route.GetDistanceForFrame(SceneController.CurrentFrame)) < MaxAlignRange;
         }
 
         public void AlignSelectedModels()
@@ -933,7 +933,7 @@ namespace Sydenor.Backend.AR
 
             if (Input.mouseScrollDelta.y != 0)
             {
-                stickerRotation += Input.mouseScrollDelta.y * 2.0f;
+                stickerRotation += Input.mouseScrollDelta.y * StickerRotationSpeed;
                 stickerRotation = stickerRotation % 360;
             }
 
@@ -961,7 +961,7 @@ namespace Sydenor.Backend.AR
             var basePoint = SceneController.GetWorldPosition(model.Frame, model.PositionOffset.x);
             var point = basePoint + Vector3.up * 10;
 
-            var results = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(new Ray(point, Vector3.down), 100,
+            var results = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(new Ray(point, Vector3.down), RaycastDistance,
                 RaycastEnvironmentMask, QueryTriggerInteraction.Collide);
             if (results.Length == 0)
             {
@@ -995,13 +995,13 @@ namespace Sydenor.Backend.AR
             var l = new Ray(point - selectPointRight, Vector3.down);
 
 
-            var fresults = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(f, 100, RaycastEnvironmentMask,
+            var fresults = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(f, RaycastDistance, RaycastEnvironmentMask,
                 QueryTriggerInteraction.Collide);
-            var bresults = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(b, 100, RaycastEnvironmentMask,
+            var bresults = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(b, RaycastDistance, RaycastEnvironmentMask,
                 QueryTriggerInteraction.Collide);            
-            var rresults = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(r, 100, RaycastEnvironmentMask,
+            var rresults = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(r, RaycastDistance, RaycastEnvironmentMask,
                 QueryTriggerInteraction.Collide);            
-            var lresults = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(l, 100, RaycastEnvironmentMask,
+            var lresults = global::Utils.PhysicsUtils.RaycastAllHitsWithinCollider(l, RaycastDistance, RaycastEnvironmentMask,
                 QueryTriggerInteraction.Collide);
             
             if (fresults.Length == 0 || bresults.Length == 0 || rresults.Length == 0 || lresults.Length == 0)
@@ -1033,7 +1033,7 @@ namespace Sydenor.Backend.AR
             
             var egModelRotate = Vector3.SignedAngle(selectPointForward, wideVector, rightAxis);
             
-            if (egModelRotate > 30 || egModelRotate < -30 || Input.GetKey(KeyCode.X) || Input.GetKey(KeyCode.Y))
+            if (egModelRotate > MaxSnappingAngle || egModelRotate < -MaxSnappingAngle || Input.GetKey(KeyCode.X) || Input.GetKey(KeyCode.Y))
             {
                 egModelRotate = 0;
             }
@@ -1041,7 +1041,7 @@ namespace Sydenor.Backend.AR
             var egModelRotateEw = Vector3.SignedAngle(selectPointRight, heightVector, forwardAxis);
 
 
-            if (egModelRotateEw > 30 || egModelRotateEw < -30 || Input.GetKey(KeyCode.Z) || Input.GetKey(KeyCode.Y))
+            if (egModelRotateEw > MaxSnappingAngle || egModelRotateEw < -MaxSnappingAngle || Input.GetKey(KeyCode.Z) || Input.GetKey(KeyCode.Y))
             {
                 egModelRotateEw = 0;
             }
@@ -1283,7 +1283,7 @@ namespace Sydenor.Backend.AR
 
                 if (previewModel.HasTag("onetimesound"))
                 {
-                    previewModel.PlaySoundFrame = SceneController.GetFrame(SceneController.CurrentDistance + 8f);
+                    previewModel.PlaySoundFrame = SceneController.GetFrame(SceneController.CurrentDistance + PlacementLineOffset);
                 }
 
                 CloneModel(previewModel, 0, false, false);
@@ -1497,7 +1497,7 @@ namespace Sydenor.Backend.AR
                 else
                 {
                     var yAxis = Vector3.up;
-                    var yRotate = relativeDelta.x * -720;
+                    var yRotate = relativeDelta.x * -FreeRotationScreenspaceSensitivity;
                     var rotation = Quaternion.Euler(yAxis * yRotate);
                     previewModel.RotationOffset = rotation * previewModel.RotationOffset;    
                 }
@@ -1707,7 +1707,7 @@ namespace Sydenor.Backend.AR
                 
                 if (previewModel.IsOneTimeSound)
                 {
-                    previewModel.PlaySoundFrame = SceneController.GetFrame(SceneController.CurrentDistance + 8f);
+                    previewModel.PlaySoundFrame = SceneController.GetFrame(SceneController.CurrentDistance + PlacementLineOffset);
                 }
 
                 CloneModel(previewModel, 0, false, false);
@@ -1770,7 +1770,7 @@ namespace Sydenor.Backend.AR
 
         public ARModelEditor GetNextModel()
         {
-            float relevantFrame = SceneController.GetFrame(SceneController.CurrentDistance + 8f) + .1f;
+            float relevantFrame = SceneController.GetFrame(SceneController.CurrentDistance + PlacementLineOffset) + .1f;
             IOrderedEnumerable<ARModelEditor> models = SceneController.GetModels().OrderBy(x => x.Frame);
             var model = models.FirstOrDefault(x => x.Frame > relevantFrame);
             model ??= models.FirstOrDefault();
@@ -1779,7 +1779,7 @@ namespace Sydenor.Backend.AR
 
         public ARModelEditor GetPreviousModel()
         {
-            float relevantFrame = SceneController.GetFrame(SceneController.CurrentDistance + 8f) - .1f;
+            float relevantFrame = SceneController.GetFrame(SceneController.CurrentDistance + PlacementLineOffset) - .1f;
             IOrderedEnumerable<ARModelEditor> models = SceneController.GetModels().OrderBy(x => x.Frame);
             var model = models.LastOrDefault(x => x.Frame < relevantFrame);
             model ??= models.LastOrDefault();

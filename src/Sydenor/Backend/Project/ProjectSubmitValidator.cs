@@ -328,7 +328,7 @@ namespace Sydenor.Backend.Project
                 rating = VideoStabilityAnalyzer.ConvertStabilityScoreToRating(stabilityScore);
             }
 
-            if (rating < 2.5)
+            if (rating < ProjectValidationReport.MinimumStabilityRating)
             {
                 Log.Info($"ProjectSubmitValidator: Too low stability score ({rating}) for a track.");
             }

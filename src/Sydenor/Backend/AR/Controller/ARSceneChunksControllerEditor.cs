@@ -178,7 +178,7 @@ namespace Sydenor.Backend.AR.Controller
 
             chunkGo.transform.parent = chunksGameObject.transform;
 
-            ARUtils.SetLayer(9, chunkGo, true);
+            ARUtils.SetLayer(ARConstants.AREnvironmentLayer, chunkGo, true);
             chunkGo.AddComponent<MeshCollider>().enabled = true;
 
             if (chunkGo.TryGetComponent<MeshRenderer>(out var meshRenderer))

@@ -183,7 +183,7 @@ namespace Sydenor.Backend.AR.Controller
             arCamera.transform.parent = transform;
             arCamera.transform.position = Vector3.zero;
 
-            arCamera.cullingMask = (1 << 9) | (1 << 11);
+            arCamera.cullingMask = (1 << ARConstants.AREnvironmentLayer) | (1 << ARConstants.ARModelsLayer);
             arCamera.clearFlags = CameraClearFlags.Nothing;
             arCamera.depth = 1;
         }
@@ -205,7 +205,7 @@ namespace Sydenor.Backend.AR.Controller
             arLight.transform.rotation = Quaternion.Euler(60, 15, 0);
             arLight.shadows = LightShadows.Soft;
             arLight.shadowStrength = 1f;
-            arLight.cullingMask = (1 << 9) | (1 << 11);
+            arLight.cullingMask = (1 << ARConstants.AREnvironmentLayer) | (1 << ARConstants.ARModelsLayer);
         }
 
         private void SetTargetPosition(float? frame, float? distance, bool jump = false)

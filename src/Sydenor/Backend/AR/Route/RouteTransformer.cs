@@ -420,7 +420,7 @@ namespace Sydenor.Backend.AR.Route
                     MeshCollider meshCollider = hole.AddComponent<MeshCollider>();
                     meshCollider.sharedMesh = tempMesh;
 
-                    hole.layer = 9;
+                    hole.layer = ARConstants.AREnvironmentLayer;
                     hole.transform.parent = chunks[chunkLevels[i]].model.Instance.transform;
                     hole.transform.localPosition = Vector3.zero;
                     Pathholes.Add((holeStart[i], hole));

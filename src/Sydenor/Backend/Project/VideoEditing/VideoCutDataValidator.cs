@@ -119,7 +119,7 @@ namespace Sydenor.Backend.Project.VideoEditing
             {
                 var point = data[i];
 
-                if (point.Fix < 3 || point.Precision > 500) continue;
+                if (point.Fix < ProjectSubmitValidator.MinimumPointFix || point.Precision > ProjectSubmitValidator.MaximumPointPrecision) continue;
 
                 bool isLastPoint = true;
 
@@ -133,7 +133,7 @@ namespace Sydenor.Backend.Project.VideoEditing
                 {
                     var neighbourPoint = data[j];
 
-                    if (neighbourPoint.Fix < 3 || neighbourPoint.Precision > 500) continue;
+                    if (neighbourPoint.Fix < ProjectSubmitValidator.MinimumPointFix || neighbourPoint.Precision > ProjectSubmitValidator.MaximumPointPrecision) continue;
 
                     sumLatitude += neighbourPoint.Latitude;
                     sumLongitude += neighbourPoint.Longitude;
@@ -275,7 +275,7 @@ namespace Sydenor.Backend.Project.VideoEditing
                     var pointTimeShift = point.Time.Subtract(filesLifesDisplacement);
                     lastFilePoint = point.Time;
 
-                    var fix = point.Fix >= 3 && point.Precision <= 500;
+                    var fix = point.Fix >= ProjectSubmitValidator.MinimumPointFix && point.Precision <= ProjectSubmitValidator.MaximumPointPrecision;
 
                     if (pointTimeShift < startTimeCutout)
                     {

@@ -484,7 +484,7 @@ namespace Sydenor.UI.Screens.AssetEditor
         {
             RemoveThumbnailObject();
             thumbnailGameObject = Instantiate(model, stage.transform);
-            ARUtils.SetLayer(12, thumbnailGameObject, true);
+            ARUtils.SetLayer(ARConstants.Atelier, thumbnailGameObject, true);
             UpdateAssetTransform(data);
         }
 

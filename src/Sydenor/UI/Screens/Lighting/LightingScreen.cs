@@ -667,7 +667,7 @@ namespace Sydenor.UI.Screens.Lighting
 
         private void OnTemperatureValueChangedKelvin(ChangeEvent<float> e)
         {
-            float value = ARLightingController.TemperatureKelvinToRelative(Mathf.Clamp(e.newValue, 2700f, 6000f));
+            float value = ARLightingController.TemperatureKelvinToRelative(Mathf.Clamp(e.newValue, ARLightingController.TemperatureKelvinMin, ARLightingController.TemperatureKelvinMax));
             var newValue = controller.LightingController.IntensityPoints.GetCurrentState();
             newValue.Temperature = value;
             var point = controller.LightingController.IntensityPoints.GetCurrentPoint();
@@ -683,7 +683,7 @@ namespace Sydenor.UI.Screens.Lighting
 
         private void OnTemperatureValueChangedKelvinShadow(ChangeEvent<float> e)
         {
-            float value = ARLightingController.TemperatureKelvinToRelative(Mathf.Clamp(e.newValue, 2700f, 6000f));
+            float value = ARLightingController.TemperatureKelvinToRelative(Mathf.Clamp(e.newValue, ARLightingController.TemperatureKelvinMin, ARLightingController.TemperatureKelvinMax));
 
             var newValue = controller.LightingController.ShadingPoints.GetCurrentState();
             newValue.Temperature = value;

@@ -214,8 +214,8 @@ namespace Sydenor.UI.Screens.Models
 
             editTabDistance.RegisterSubmitCallback<float>(e => controller.UpdateDistance(e.newValue));
             editTabDuration.RegisterSubmitCallback<float>(e => controller.UpdateMessageDuration(e.newValue));
-            editTabDuration.SetMinMax(0, 60);
-            editTabMessage.RegisterValueChangedCallbackWithMaxLength(UpdateInRideMessage, 300);
+            editTabDuration.SetMinMax(0, ModelsScreenController.MaxInRideMessageDuration);
+            editTabMessage.RegisterValueChangedCallbackWithMaxLength(UpdateInRideMessage, ModelsScreenController.MaxInRideMessageLength);
             editTabMessage.multiline = true;
         }
 
@@ -241,7 +241,7 @@ namespace Sydenor.UI.Screens.Models
 
         private void UpdateInRideMessageCharLimitLabel(string? message)
         {
-            const int limit = 300;
+            const int limit = ModelsScreenController.MaxInRideMessageLength;
 
             var textLength = message?.Length ?? 0;
             inRideMessageCharLimitLabel.text = I18n.Ugc.Get("modelsScreenInRideMessageCharLimit", Math.Min(limit, textLength), limit);

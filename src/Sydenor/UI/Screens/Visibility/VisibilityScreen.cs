@@ -106,8 +106,8 @@ namespace Sydenor.UI.Screens.Visibility
 
             // Visibility slider
 
-            visibilitySlider.lowValue = 0;
-            visibilitySlider.highValue = 350;
+            visibilitySlider.lowValue = ARVisibilityController.VisibilityMinValue;
+            visibilitySlider.highValue = ARVisibilityController.VisibilityMaxValue;
             visibilitySlider.RegisterValueChangedCallback(OnVisibilityValueChanged);
 
             visibilityKeyframeControl.ToggleCurrent += () => ToggleVisibilityKeyFrame(controller.TimelineCursorDistance);
