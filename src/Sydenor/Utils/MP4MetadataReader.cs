@@ -50,7 +50,7 @@ namespace Sydenor.Utils
                         {
                             byte[] extSizeBytes = new byte[8];
                             fs.Read(extSizeBytes, 0, 8);
-                            atomSize = (long)BinaryPrimitives.ReadInt64BigEndian(extSizeBytes);
+                            atomSize = BinaryPrimitives.ReadInt64BigEndian(extSizeBytes);
                         }
 
                         atomSize = Math.Max(atomSize, 8);
@@ -100,7 +100,7 @@ namespace Sydenor.Utils
 
                 if (atomSize == 1)
                 {
-                    atomSize = (long)System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(
+                    atomSize = BinaryPrimitives.ReadInt64BigEndian(
                         data.Skip(8).Take(8).ToArray());
                 }
                 

@@ -405,7 +405,7 @@ namespace Utils.GpsData
 
             if (emaWindow < 1) emaWindow = 1;
 
-            float alpha = Mathf.Clamp01(2f / (float)(emaWindow + 1));
+            float alpha = Mathf.Clamp01(2f / (emaWindow + 1));
             
             for (int i = 0; i < count - 1; i++)
             {

@@ -78,7 +78,7 @@ namespace Sydenor.Backend.NetworkChecking
         private async Task FirstInitCheck()
         {
             NetworkCheckingStatus initCheckResult;
-            if ((NetworkReachability)Application.internetReachability == NetworkReachability.NotReachable)
+            if (Application.internetReachability == NetworkReachability.NotReachable)
             {
                 initCheckResult = new NetworkCheckingStatus(NetworkCheckingStatusType.NotReachable);
             }

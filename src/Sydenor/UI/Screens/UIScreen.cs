@@ -247,7 +247,7 @@ namespace Sydenor.UI.Screens
 
         protected virtual bool AreKeysHandled()
         {
-            var focusedTextInput = ((Focusable) root).focusController.focusedElement;
+            var focusedTextInput = root.focusController.focusedElement;
             if (focusedTextInput == null)
             {
                 return false;

@@ -244,7 +244,7 @@ namespace Sydenor.Backend.AR.Route
             if (routeLeftPositionsOriginal == null)
                 return 0f;
 
-            int i0 = (int)Mathf.FloorToInt(frame);
+            int i0 = Mathf.FloorToInt(frame);
             int i1 = i0 + 1;
             float t = frame - i0;
             if (i0 < 0)
@@ -432,7 +432,7 @@ namespace Sydenor.Backend.AR.Route
             float frame, out Vector3 routePos, out Vector3 routeLeftPos, out Vector3 routeRightPos,
             out float routeLeftPosOriginalY, out float routeRightPosOriginalY, out float routeLeftOffset, out float routeRightOffset)
         {
-            int i0 = (int)Mathf.FloorToInt(frame);
+            int i0 = Mathf.FloorToInt(frame);
             int i1 = i0 + 1;
             float t = frame - i0;
             if (i0 < 0)

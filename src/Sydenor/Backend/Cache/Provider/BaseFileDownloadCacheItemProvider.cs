@@ -89,7 +89,7 @@ namespace Sydenor.Backend.Cache.Provider
                 .Unwrap();
 
             var now = (DateTimeOffset)currentDateTimeProvider.GetNow();
-            var resultItem = new BasicCacheItem<K, string>((ISydenorCacheItem<K>)item, item.LocalStoreId)
+            var resultItem = new BasicCacheItem<K, string>(item, item.LocalStoreId)
             {
                 LastUpdated = now,
                 LastUsed = now

@@ -33,7 +33,7 @@ namespace Sydenor.UI.Screens.HeightProfile
             var upper = ProfilePointData.FirstOrDefault(x => x.Distance >= distance);
             var lower = ProfilePointData.LastOrDefault(x => x.Distance <= distance);
             var altitude = VTMath.Lerp(lower.Distance, lower.Altitude, upper.Distance, upper.Altitude, distance);
-            return new SimplifiedGpsDataPoint { Altitude = (float)altitude, Distance = distance };
+            return new SimplifiedGpsDataPoint { Altitude = altitude, Distance = distance };
         }
 
         public (SimplifiedGpsDataPoint point, int index) GetNearestPoint(float distance)
@@ -103,7 +103,7 @@ namespace Sydenor.UI.Screens.HeightProfile
                 {
                     if (i + 1 < ProfilePointData.Count)
                     {
-                        result.Add(new SimplifiedGpsDataPoint { Altitude = (float)VTMath.Lerp(ProfilePointData[i].Distance, ProfilePointData[i].Altitude, ProfilePointData[i + 1].Distance, ProfilePointData[i + 1].Altitude, distance), Distance = distance, Visible = ProfilePointData[i].Visible && ProfilePointData[i + 1].Visible});
+                        result.Add(new SimplifiedGpsDataPoint { Altitude = VTMath.Lerp(ProfilePointData[i].Distance, ProfilePointData[i].Altitude, ProfilePointData[i + 1].Distance, ProfilePointData[i + 1].Altitude, distance), Distance = distance, Visible = ProfilePointData[i].Visible && ProfilePointData[i + 1].Visible});
                     }
                     else
                     {

@@ -304,8 +304,8 @@ namespace Sydenor.UI.Screens.Lighting
                 float azimuth = result.Item1, elevation = result.Item2;
                 elevation = Mathf.Clamp(elevation, 0, 90);
 
-                azimuthField.value = (float)(int)azimuth;
-                heightField.value = (float)(int)elevation;
+                azimuthField.value = (int)azimuth;
+                heightField.value = (int)elevation;
             }
             else
             {

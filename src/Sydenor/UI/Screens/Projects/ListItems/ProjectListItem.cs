@@ -87,7 +87,7 @@ namespace Sydenor.UI.Screens.Projects.ListItems
 
             // Video
             background = root.Q<VisualElement>("Background");
-            var groupElement = (VisualElement)root.Q("VideoOptionsElement");
+            var groupElement = root.Q("VideoOptionsElement");
             VideoDownloadContentDownload = groupElement.Q("VideoDownload");
             VideoDownloadContentDefault = groupElement.Q("VideoDefault");
             VideoDownloadContentRemove = groupElement.Q("VideoRemove");
