@@ -160,8 +160,7 @@ namespace Sydenor.Backend.AR.Controller
                 objectToBeAligned.PositionOffset += new Vector3(0, 0, offset);
                 UpdateTransform(objectToBeAligned);
                 var (objectToBeAlignedBoundsMin, objectToBeAlignedBoundsMax) = VectorUtils.AlignBoundingBoxes(referenceModel, objectToBeAligned, sceneController);
-                var alignment = objectToBeAlignedBoundsMin;
-                var diff = objectToBeAlignedBoundsMax - alignment;
+                var diff = objectToBeAlignedBoundsMax - objectToBeAlignedBoundsMin;
                 objectToBeAligned.Instance.transform.position -= diff;
                 UpdateOffsets(objectToBeAligned);
             }
@@ -388,11 +387,10 @@ namespace Sydenor.Backend.AR.Controller
             var pos = route.GetCameraPosition(sceneController.CurrentFrame) - ARSceneControllerEditor.CameraOriginOffset;
             var rotation = Quaternion.Inverse(route.GetTrajectoryOrientation(model.Frame));
             var modelPos = route.GetFilteredCameraPosition(model.Frame) - pos;
-            var modelRotation = rotation;
             var instanceTransform = model.Instance.transform;
             var instanceGlobalRotation = instanceTransform.rotation;
-            model.RotationOffset = modelRotation * instanceGlobalRotation;
-            model.PositionOffset = modelRotation * (instanceTransform.position - modelPos);
+            model.RotationOffset = rotation * instanceGlobalRotation;
+            model.PositionOffset = rotation * (instanceTransform.position - modelPos);
             model.Scale = instanceTransform.localScale;
         }
 

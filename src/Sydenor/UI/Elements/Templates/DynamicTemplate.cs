@@ -29,29 +29,28 @@ namespace Sydenor.UI.Elements.Templates
         {
             foreach (var (_, sheet) in styles)
             {
-                var styleSheet = sheet;
                 if (element != null)
                 {
-                    if (!element.styleSheets.Contains(styleSheet))
+                    if (!element.styleSheets.Contains(sheet))
                     {
-                        element.styleSheets.Add(styleSheet);
+                        element.styleSheets.Add(sheet);
                     }
                     continue;
                 }
                     
-                if (!styleSheets.Contains(styleSheet))
+                if (!styleSheets.Contains(sheet))
                 {
-                    styleSheets.Add(styleSheet);
+                    styleSheets.Add(sheet);
                 }
 
                 foreach (var child in this.Children())
                 {
-                    if (!child.styleSheets.Contains(styleSheet))
+                    if (!child.styleSheets.Contains(sheet))
                     {
-                        child.styleSheets.Add(styleSheet);
+                        child.styleSheets.Add(sheet);
                     }
                 }
-                OnDistributeStyle(styleSheet);
+                OnDistributeStyle(sheet);
             }
         }
         private void AddStyles(StyleSheet sheet)

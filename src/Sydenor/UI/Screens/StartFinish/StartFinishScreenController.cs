@@ -24,16 +24,15 @@ namespace Sydenor.UI.Screens.StartFinish
             var frame = SceneController.GetFrame(distance);
 
             var oldFrame = SceneController.StartFrame;
-            var newFrame = frame;
 
-            if (oldFrame == newFrame)
+            if (oldFrame == frame)
                 return;
 
             SceneController.SetStartFrame(frame);
             screen.UpdateCurrentDistanceLabel();
             screen.UpdateTimelinePoints();
 
-            history.Record(new HistoryChangeRouteStart(oldFrame, newFrame));
+            history.Record(new HistoryChangeRouteStart(oldFrame, frame));
         }
 
         public void SetFinishDistance(float distance)
@@ -41,15 +40,14 @@ namespace Sydenor.UI.Screens.StartFinish
             var frame = SceneController.GetFrame(distance);
 
             var oldFrame = SceneController.FinishFrame;
-            var newFrame = frame;
 
-            if (oldFrame == newFrame)
+            if (oldFrame == frame)
                 return;
 
             SceneController.SetFinishFrame(frame);
             screen.UpdateTimelinePoints();
 
-            history.Record(new HistoryChangeRouteFinish(oldFrame, newFrame));
+            history.Record(new HistoryChangeRouteFinish(oldFrame, frame));
         }
 
         public void SetRouteLength(float length)
