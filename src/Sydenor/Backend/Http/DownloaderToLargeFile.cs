@@ -65,7 +65,6 @@ namespace Sydenor.Backend.Http
         /// <summary>
         ///  Keep temp file downloaded after unexpected stream end or network error.
         ///  File will be downloaded in next request using "Range" header if server supports it.
-        /// #AR-4015
         /// </summary>
         public bool KeepTempFile { get; set; }
 

@@ -163,7 +163,7 @@ namespace Sydenor.UI.Screens.Login
                 remote.GetStatus() == RemoteProjectDataStatus.Deleted &&
                 locals.Find(local => local.CloudId == remote.CloudId) != null).ToList().ForEach(remote => remotes.Remove(remote));
             
-            // reconcile local and remote projects issue #37985
+            // reconcile local and remote projects
             for (int iRemote = 0; iRemote < remotes.Count; iRemote++)
             {
                 var localProject = locals.FirstOrDefault(x => x.CloudId == remotes[iRemote].CloudId);

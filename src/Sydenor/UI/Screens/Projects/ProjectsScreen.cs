@@ -165,7 +165,7 @@ namespace Sydenor.UI.Screens.Projects
             }
             else
             {
-                // do not display download video for deleted remote project as project will not have video (CARUP-90)
+                // do not display download video for deleted remote project as project will not have video
                 listItem.OpenProject = () => controller.OpenRemoteProject(remote!);
                 if (remote.GetStatus() != RemoteProjectDataStatus.Deleted)
                 {
