@@ -15,7 +15,6 @@ using SydenorLib.Utils.Threading;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.UIElements.Experimental;
-using Rectangle = UnityEngine.Rect;
 
 namespace Sydenor.UI.Screens.Cutting
 {
@@ -105,7 +104,7 @@ namespace Sydenor.UI.Screens.Cutting
         private float textureRatio;
         private bool isDragging;
 
-        Rectangle cropRect;
+        Rect cropRect;
         DragState currentCropState;
         private bool isCropping;
 
