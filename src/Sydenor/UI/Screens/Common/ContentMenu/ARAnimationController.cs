@@ -724,7 +724,7 @@ namespace Sydenor.UI.Screens.Common.ContentMenu
         {
             var worldPosition = sceneController.GetWorldPosition(key.Frame, key.PositionOffset.x, 0);
             var ray = new Ray(worldPosition + Vector3.up * 10f, Vector3.down);
-            var hits = PhysicsUtils.RaycastAllHitsWithinCollider(ray, 100f, 1 << 9, QueryTriggerInteraction.Ignore);
+            var hits = PhysicsUtils.RaycastAllHitsWithinCollider(ray, ARModelsController.RaycastDistance, ARModelsController.RaycastEnvironmentMask, QueryTriggerInteraction.Ignore);
             if (hits.Length == 0)
             {
                 return;
