@@ -444,6 +444,12 @@ namespace Sydenor.UI.Screens.Common
             baseController.SceneController.SetTrajectoryVisualizationActive(enable, false, true, true, 0.1f);
         }
 
+        // The keyframe element a timeline drag started on: the temporary keyframe (a preview copy with the same id) when it holds the manipulator's target.
+        protected static VisualElement DraggedKeyframe(Dictionary<Guid, VisualElement> keyframes, Dictionary<Guid, VisualElement> tempKeyframes, Guid id, BaseCapturingPointerManipulator manipulator)
+        {
+            return tempKeyframes.TryGetValue(id, out var tempKeyframe) && tempKeyframe != null && tempKeyframe.Contains(manipulator.target) ? tempKeyframe : keyframes[id];
+        }
+
         protected TemplateContainer CreateSplitKeyframe(ARSplitModel keyPoint, bool active = false)
         {
             var keyframe = splitKeyframeAsset.Instantiate();

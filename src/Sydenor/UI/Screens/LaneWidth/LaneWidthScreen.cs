@@ -343,8 +343,7 @@ namespace Sydenor.UI.Screens.LaneWidth
 				controller.LaneWidthController.AllPoints.SelectPoints(id);
 			}
 
-			var element = tempKeyframes.TryGetValue(id, out var tempElement) && tempElement != null && tempElement.Contains(old.target) ? tempElement : keyframes[id];
-			var localPos = timelineView.WorldToLocal(element.LocalToWorld(pos));
+			var localPos = timelineView.WorldToLocal(DraggedKeyframe(keyframes, tempKeyframes, id, old).LocalToWorld(pos));
 			timelineViewManipulator.StealDragTracking(localPos, old);
 		}
 

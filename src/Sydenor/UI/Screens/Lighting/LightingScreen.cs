@@ -869,8 +869,7 @@ namespace Sydenor.UI.Screens.Lighting
         {
             if (!controller.LightingController.AllPoints.SelectedPoints.Contains(id))
                 controller.LightingController.AllPoints.SelectPoints(id);
-            var element = tempKeyframes.TryGetValue(id, out var tempElement) && tempElement != null && tempElement.Contains(old.target) ? tempElement : keyframes[id];
-            var localPosition = timelineView.WorldToLocal(element.LocalToWorld(pos));
+            var localPosition = timelineView.WorldToLocal(DraggedKeyframe(keyframes, tempKeyframes, id, old).LocalToWorld(pos));
             timelineViewManipulator.StealDragTracking(localPosition, old);
         }
 

@@ -1296,9 +1296,7 @@ namespace Sydenor.UI.Screens.Visibility
                 controller.VisibilityController.AllPoints.SelectPoints(new[] {id});
             }
 
-            var target = old.target;
-            var keyframe = tempKeyframes.TryGetValue(id, out var tempKeyframe) && tempKeyframe != null && tempKeyframe.Contains(target) ? tempKeyframe : keyframes[id];
-            var localPos = timelineView.WorldToLocal(keyframe.LocalToWorld(pos));
+            var localPos = timelineView.WorldToLocal(DraggedKeyframe(keyframes, tempKeyframes, id, old).LocalToWorld(pos));
             timelineViewManipulator.StealDragTracking(localPos, old);
         }
 
