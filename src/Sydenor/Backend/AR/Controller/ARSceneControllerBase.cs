@@ -78,8 +78,6 @@ namespace Sydenor.Backend.AR.Controller
                     leftHanded = value;
                     LeftHandChanged?.Invoke();
                 }
-
-                leftHanded = value;
             }
         }
 
