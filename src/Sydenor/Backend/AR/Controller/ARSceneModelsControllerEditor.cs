@@ -402,10 +402,10 @@ namespace Sydenor.Backend.AR.Controller
                 return false;
             }
 
-            var sortedAnimation = animation = animation.OrderBy(k => k.Frame).ToList();
+            animation = animation.OrderBy(k => k.Frame).ToList();
 
             int index = 0;
-            foreach (var item in sortedAnimation)
+            foreach (var item in animation)
             {
                 if (item.Frame >= currentFrame)
                     break; // currentFrame is within or before animation range
