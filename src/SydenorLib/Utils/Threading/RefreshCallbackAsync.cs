@@ -44,15 +44,17 @@ namespace SydenorLib.Utils.Threading
                     {
                         repeat = again;
                         again = false;
+                        running = repeat;
                     }
                 }
             }
-            finally
+            catch
             {
                 lock (sync)
                 {
                     running = false;
                 }
+                throw;
             }
         }
     }
