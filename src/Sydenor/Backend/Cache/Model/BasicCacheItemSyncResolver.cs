@@ -32,6 +32,7 @@ namespace Sydenor.Backend.Cache.Model
         private readonly ICurrentDateTimeProvider currentDateTimeProvider;
 
         private readonly object sync = new object();
+        private readonly SemaphoreSlim addOrUpdateSync = new SemaphoreSlim(1, 1);
         private readonly Dictionary<string, ISydenorCacheItem> records = new Dictionary<string, ISydenorCacheItem>();
         private readonly Dictionary<string, ISydenorCacheItem<K, T>> items = new Dictionary<string, ISydenorCacheItem<K, T>>();
         private readonly Dictionary<string, Task<ISydenorCacheItem<K, T>>> queries = new Dictionary<string, Task<ISydenorCacheItem<K, T>>>();
@@ -101,7 +102,16 @@ namespace Sydenor.Backend.Cache.Model
 
             if (manipulation is AddOrUpdateCacheManipulation<K, T> addOrUpdate)
             {
-                await AddOrUpdateAsync(addOrUpdate).ConfigureAwait(false);
+                // one add-or-update at a time: each reads the value that the one before stored
+                await addOrUpdateSync.WaitAsync(ct).ConfigureAwait(false);
+                try
+                {
+                    await AddOrUpdateAsync(addOrUpdate).ConfigureAwait(false);
+                }
+                finally
+                {
+                    addOrUpdateSync.Release();
+                }
                 return;
             }
 
